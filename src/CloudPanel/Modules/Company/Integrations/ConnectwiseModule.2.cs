@@ -1,0 +1,98 @@
+using CloudPanel.Base;
+using CloudPanel.Base.Enums;
+using CloudPanel.Base.Models.Credentials;
+using CloudPanel.Galbemex;
+using CloudPanel.Database;
+using CloudPanel.Database.EntityFramework;
+using log4net;
+using Nancy.ModelBinding;
+using CloudPanel.ActiveDirectory;
+using Galbemex;
+using CloudPanel.Base.Models;
+using Nancy.Responses.Negotiation;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using Galbemex.ConnectWise.Base.Entities.ConnectWise;
+using CloudPanel.Base.Models.Database;
+using System.Data.Entity;
+using CloudPanel.Base.Models.Report;
+using System.Net.Sockets;
+using System.Linq.Expressions;
+using Nancy;
+using CloudPanel.Util;
+using System.Security.Policy;
+using CloudPanel.Settings;
+using Galbemex.ConnectWise.Base;
+using Galbemex.ConnectWise.Base.Requests.ConnectWise.Companies;
+using Galbemex.ConnectWise.Controllers;
+using RestSharp;
+using CloudPanel.Base.Models.Authentication;
+using System.Data.SqlClient;
+using System.Web;
+using CloudPanel.Base.Models.Notifications;
+using Galbemex.ConnectWise.Base.Requests.ConnectWise;
+
+namespace CloudPanel.Modules.Company.Integrations
+{
+    public partial class ConnectwiseModule : Nancy.NancyModule
+    {
+        #region Functions
+
+        private Negotiator csa(dynamic _)
+        {
+            CloudPanelContext cpContext = null;
+
+            try
+            {
+                // Obtain a database context
+                cpContext = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
+
+                // parse company code
+                string companyCode = _.CompanyCode;
+
+                var companyx = cpContext.Companies.Include(x => x.CWCompany).Include(x => x.CWCompany.Agreements);
+
+                // obtain company
+                Companies company = companyx.Include(x => x.CWCompany.Agreements.Select(a => a.ProductToSecurityGroup))   // Agreements
+                               .Single(x => x.CompanyCode == companyCode);
+
+                int agreementId = _.AgreementID;
+
+                // Check if the agreement exists for the company
+                if (company.CWCompany != null && company.CWCompany.Agreements != null && company.CWCompany.Agreements.Any(x => x.ID == agreementId))
+                {
+                    // Retrieve the agreement
+                    tp_CWAgreements agreement = company.CWCompany.Agreements.Single(x => x.ID == agreementId);
+
+                    // Check if the agreement has a ProductToSecurityGroup
+                    if (agreement.ProductToSecurityGroup != null)
+                    {
+                        // Delete the ProductToSecurityGroup
+                        cpContext.tp_CWProductToSecurityGroup.Remove(agreement.ProductToSecurityGroup);
+                    }
+
+                    // Delete the agreement from the database
+                    cpContext.tp_CWAgreements.Remove(agreement);
+                    cpContext.SaveChanges();
+                }
+
+                // Set the model
+                return Negotiate.WithModel(new Success<string>("Successfully deleted connectwise agreement."))
+                                .WithStatusCode(HttpStatusCode.OK);
+            }
+            catch (Exception e)
+            {
+                logger.ErrorFormat("Error deleting the connectwise agreement: {0}", e.ToString());
+
+                // Whoops - something went wrong while deleting the agreement
+                return Negotiate.WithModel(new Error<string>(e.Message))
+                                .WithView("Error/500.cshtml")
+                                .WithStatusCode(HttpStatusCode.InternalServerError);
+            }
+        }
+
+        #endregion
+    }
+}
