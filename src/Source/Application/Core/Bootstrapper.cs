@@ -6,7 +6,6 @@ using Nancy.Authentication.Forms;
 using Nancy.Authentication.Stateless;
 using Nancy.Bootstrapper;
 using Nancy.Configuration;
-using Nancy.Conventions;
 using Nancy.Cryptography;
 using Nancy.Security;
 using Nancy.Session;
@@ -217,6 +216,7 @@ namespace CloudPanel
                         }
                     }
                 };
+                pipelines.AfterRequest += Trace;
 
                 Task.Run(() =>
                 {
@@ -481,6 +481,7 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "ADV_SESSIONTIMEOUT", SettingValue = "12" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_MAILPORT", SettingValue = "25" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_PASSWORDEXPIRATION_DAYS", SettingValue = "14" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "PHONEHOME_URL", SettingValue = "http://127.0.0.1:9081/phonehome" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "VERSION", SettingValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() });
 
                 db.SaveChanges("SYSTEM");

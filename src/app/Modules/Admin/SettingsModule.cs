@@ -1,5 +1,4 @@
 using CloudPanel.Base;
-using CloudPanel.Database.EntityFramework.Models;
 using Nancy;
 using Nancy.Responses;
 using Nancy.Security;

@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# CloudPanel on 127.0.0.1: ./run.sh start | stop | test
+# start: PostgreSQL, the stand-in servers of stubs/, fastcgi-mono-server4 and nginx (http://127.0.0.1:8090/)
+set -e
+cd "$(dirname "$0")"
+ROOT=$(pwd)
+PORT=${CLOUDPANEL_PORT:-8090}
+FCGI_PORT=${CLOUDPANEL_FCGI_PORT:-9090}
+DB=${CLOUDPANEL_DB:-cloudpanel}
+RUN=$ROOT/run
+
+start_db() {
+    pg_ctlcluster 15 main start 2>/dev/null || true
+    for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+    su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='cloudpanel'\"" | grep -q 1 ||
+        su postgres -c "psql -c \"CREATE ROLE cloudpanel LOGIN PASSWORD 'cloudpanel'\""
+    su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$DB'\"" | grep -q 1 ||
+        su postgres -c "createdb -O cloudpanel $DB"
+}
+
+start() {
+    stop
+    mkdir -p "$RUN" web/App_Data
+    start_db
+    dotnet build src/CloudPanel.csproj -nologo -v q
+    python3 stubs/LicenceServer/licence_server.py 9081 > "$RUN/licence.log" 2>&1 & echo $! > "$RUN/licence.pid"
+    fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
+    echo $! > "$RUN/fastcgi.pid"
+    sed -e "s|@PORT@|$PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@ROOT@|$ROOT/web|; s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"
+    nginx -c "$RUN/nginx.conf"
+    for i in $(seq 120); do
+        case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$PORT/admin/settings") in 000|502) ;; *) echo "CloudPanel is up on http://127.0.0.1:$PORT/"; return 0 ;; esac
+        sleep 1
+    done
+    echo "CloudPanel did not start" >&2; return 1
+}
+
+stop() {
+    [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null || true
+    for p in "$RUN"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; rm -f "$p"; done
+    return 0
+}
+
+case "${1:-start}" in
+    start) start ;;
+    stop) stop ;;
+    test) start; trap stop EXIT; dotnet test tests/CloudPanel.Tests/CloudPanel.Tests.csproj -nologo ;;
+esac

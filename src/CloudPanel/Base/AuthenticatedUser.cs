@@ -1,0 +1,6 @@
+namespace CloudPanel.Base
+{
+    public class AuthenticatedUser
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace CloudPanel.Base.Models.Database
+{
+    public partial class Companies
+    {
+        [Key]
+        public int CompanyId { get; set; }
+        public string CompanyCode { get; set; }
+        public string CompanyName { get; set; }
+        public string ResellerCode { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using Nancy;
+using System;
+using System.Web;
+
+namespace CloudPanel.Code
+{
+    public class ApplicationRootPathProvider : IRootPathProvider
+    {
+        public string GetRootPath()
+        {
+            return HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
+        }
+    }
+}

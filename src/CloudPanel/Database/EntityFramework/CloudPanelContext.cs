@@ -1,0 +1,46 @@
+using CloudPanel.Base.Models.Database;
+using CloudPanel.Settings;
+using System;
+using System.Data.Entity;
+using System.Data.Entity.ModelConfiguration.Conventions;
+using System.Linq;
+
+namespace CloudPanel.Database.EntityFramework
+{
+    [DbConfigurationType(typeof(EF6Npgsql.NpgsqlDbConfiguration))]
+    public partial class CloudPanelContext : DbContext
+    {
+        public CloudPanelContext() : this(SettingsRetrieve.Read<string>("SQLCONNSTR"))
+        {
+        }
+
+        public CloudPanelContext(string connectionString) : base(connectionString)
+        {
+        }
+
+        public virtual DbSet<cp_Settings> cp_Settings { get; set; }
+        public virtual DbSet<AuditTrace> AuditTrace { get; set; }
+        public virtual DbSet<AuditLog> AuditLog { get; set; }
+        public virtual DbSet<Companies> Companies { get; set; }
+        public virtual DbSet<Users> Users { get; set; }
+        public virtual DbSet<UserRoles> UserRoles { get; set; }
+        public virtual DbSet<ApiKeys> ApiKeys { get; set; }
+        public virtual DbSet<Branding> Branding { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+        }
+
+        public int SaveChanges(string username)
+        {
+            foreach (var entry in ChangeTracker.Entries<cp_Settings>().Where(x => x.State == EntityState.Added || x.State == EntityState.Modified))
+            {
+                entry.Entity.LastUpdated = DateTime.Now;
+                entry.Entity.LastUpdatedBy = username;
+            }
+
+            return SaveChanges();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System.Net;
+using Xunit;
+
+namespace CloudPanel.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void FirstStartMigratesAndSeedsTheDefaultSettings()
+        {
+            Assert.Equal("true", Host.Sql("SELECT \"SettingValue\" FROM \"cp_Settings\" WHERE \"SettingKey\" = 'MIGRATED'"));
+            Assert.Equal("SYSTEM", Host.Sql("SELECT \"LastUpdatedBy\" FROM \"cp_Settings\" WHERE \"SettingKey\" = 'AD_COMPANYNAME'"));
+            Assert.Equal("/", Host.Sql("SELECT \"SettingValue\" FROM \"cp_Settings\" WHERE \"SettingKey\" = 'APP_BASEPATH'"));
+        }
+
+        [Fact]
+        public void ApiKeySignsInAndClaimsDecide()
+        {
+            string company = Host.Company();
+            Assert.Equal(HttpStatusCode.Unauthorized, Host.Get("/audit/5", null).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Host.Get("/audit/5", "no-such-key").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Host.Get("/audit/5", Host.User(company, "CompanyAdmin", "ViewUser")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Host.Get("/audit/5", Host.User(company, "SuperAdmin")).StatusCode);
+        }
+
+        [Fact]
+        public void EveryRequestLeavesATrace()
+        {
+            string key = Host.User(Host.Company(), "SuperAdmin");
+            Host.Get("/audit/1", key).Text();
+            Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" LIKE '%NUMBER: 1%' AND \"Username\" LIKE 'u%'"));
+        }
+
+        [Fact]
+        public void SettingsRedirectToSetup()
+        {
+            var response = Host.Get("/admin/settings", null);
+            Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
+            Assert.EndsWith("/admin/setup", response.Headers.Location.ToString());
+        }
+    }
+}
