@@ -26,10 +26,17 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<Plans_ExchangeMailbox> Plans_ExchangeMailbox { get; set; }
+        public virtual DbSet<tp_CWCompanies> tp_CWCompanies { get; set; }
+        public virtual DbSet<tp_CWAgreements> tp_CWAgreements { get; set; }
+        public virtual DbSet<tp_CWProductToSecurityGroup> tp_CWProductToSecurityGroup { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Entity<Plans_ExchangeMailbox>().HasOptional(x => x.ThirdParty_Connectwise).WithRequired().WillCascadeOnDelete(true);
+            modelBuilder.Entity<Companies>().HasOptional(x => x.CWCompany).WithRequired().WillCascadeOnDelete(true);
+            modelBuilder.Entity<tp_CWAgreements>().HasOptional(x => x.ProductToSecurityGroup).WithRequired().WillCascadeOnDelete(true);
         }
 
         public int SaveChanges(string username)

@@ -482,6 +482,10 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_MAILPORT", SettingValue = "25" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_PASSWORDEXPIRATION_DAYS", SettingValue = "14" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "PHONEHOME_URL", SettingValue = "http://127.0.0.1:9081/phonehome" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_URL", SettingValue = "http://127.0.0.1:9681/v4_6_release/apis/3.0" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_COMPANYID", SettingValue = "cloudpanel" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_PUBLICKEY", SettingValue = "cloudpanel-public" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_PRIVATEKEY", SettingValue = DataProtection.Encrypt("cloudpanel-private", saltKey) });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "VERSION", SettingValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() });
 
                 db.SaveChanges("SYSTEM");

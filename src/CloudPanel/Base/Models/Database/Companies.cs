@@ -9,5 +9,6 @@ namespace CloudPanel.Base.Models.Database
         public string CompanyCode { get; set; }
         public string CompanyName { get; set; }
         public string ResellerCode { get; set; }
+        public tp_CWCompanies CWCompany { get; set; }
     }
 }

@@ -1,12 +1,8 @@
 using CloudPanel.Base;
-using CloudPanel.Base.Enums;
-using CloudPanel.Base.Models.Credentials;
-using CloudPanel.Galbemex;
 using CloudPanel.Database;
 using CloudPanel.Database.EntityFramework;
 using log4net;
 using Nancy.ModelBinding;
-using CloudPanel.ActiveDirectory;
 using Galbemex;
 using CloudPanel.Base.Models;
 using Nancy.Responses.Negotiation;
@@ -14,25 +10,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using Galbemex.ConnectWise.Base.Entities.ConnectWise;
 using CloudPanel.Base.Models.Database;
 using System.Data.Entity;
-using CloudPanel.Base.Models.Report;
 using System.Net.Sockets;
 using System.Linq.Expressions;
 using Nancy;
-using CloudPanel.Util;
 using System.Security.Policy;
 using CloudPanel.Settings;
-using Galbemex.ConnectWise.Base;
-using Galbemex.ConnectWise.Base.Requests.ConnectWise.Companies;
-using Galbemex.ConnectWise.Controllers;
-using RestSharp;
-using CloudPanel.Base.Models.Authentication;
+using CloudPanel.Models.Global;
 using System.Data.SqlClient;
 using System.Web;
-using CloudPanel.Base.Models.Notifications;
-using Galbemex.ConnectWise.Base.Requests.ConnectWise;
 
 namespace CloudPanel.Modules.Company.Integrations
 {
@@ -40,7 +27,7 @@ namespace CloudPanel.Modules.Company.Integrations
     {
         #region Functions
 
-        private Negotiator csa(dynamic _)
+        private Negotiator CW_DELETE_AGREEMENT(dynamic _)
         {
             CloudPanelContext cpContext = null;
 

@@ -2,8 +2,6 @@ using CloudPanel.Base;
 using CloudPanel.Database.EntityFramework;
 using CloudPanel.Models.ViewModels.Company.Integrations;
 using CloudPanel.Settings;
-using CloudPanel.TFA.Google;
-using CloudPanel.Util.Database;
 using Galbemex.ConnectWise;
 using Galbemex.ConnectWise.Models;
 using log4net;

@@ -1,0 +1,12 @@
+namespace CloudPanel.Models.Global
+{
+    public class Error<T>
+    {
+        public Error(T message)
+        {
+            Message = message;
+        }
+
+        public T Message { get; set; }
+    }
+}

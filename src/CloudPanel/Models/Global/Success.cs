@@ -1,0 +1,12 @@
+namespace CloudPanel.Models.Global
+{
+    public class Success<T>
+    {
+        public Success(T data)
+        {
+            Data = data;
+        }
+
+        public T Data { get; set; }
+    }
+}

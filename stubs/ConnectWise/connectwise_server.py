@@ -1,0 +1,56 @@
+# Stand-in for the ConnectWise Manage REST API (a billing service): GET answers a collection filtered by its "conditions"
+# from the records POSTed to it; GET needs the Basic credential "companyId+publicKey:privateKey" given on the command line.
+import base64, json, re, sys
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlsplit, parse_qs
+
+port, company_id, public_key, private_key = sys.argv[1:5]
+credential = "Basic " + base64.b64encode(f"{company_id}+{public_key}:{private_key}".encode()).decode()
+collections = {}
+
+
+def field(record, path):
+    for name in path.split("/"):
+        record = record.get(name) if isinstance(record, dict) else None
+    return record
+
+
+def matches(record, conditions):
+    for clause in re.split(r"\s+and\s+", conditions, flags=re.I):
+        m = re.fullmatch(r'\s*([\w/]+)\s*(like|=)\s*"?(.*?)"?\s*', clause, re.I)
+        value = str(field(record, m.group(1)))
+        if m.group(2).lower() == "like":
+            pattern = ".*".join(re.escape(p) for p in m.group(3).split("%"))
+            if not re.fullmatch(pattern, value, re.I | re.S):
+                return False
+        elif value.lower() != m.group(3).lower():
+            return False
+    return True
+
+
+class Handler(BaseHTTPRequestHandler):
+    def answer(self, status, body):
+        data = json.dumps(body).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def do_GET(self):
+        if self.headers.get("Authorization") != credential:
+            return self.answer(401, {"code": "Unauthorized", "message": "The credentials are not valid"})
+        url = urlsplit(self.path)
+        conditions = parse_qs(url.query).get("conditions", [""])[0]
+        records = collections.get(url.path.rstrip("/"), [])
+        self.answer(200, [r for r in records if not conditions or matches(r, conditions)])
+
+    def do_POST(self):
+        record = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+        records = collections.setdefault(urlsplit(self.path).path.rstrip("/"), [])
+        record.setdefault("id", max([r["id"] for r in records], default=0) + 1)
+        records.append(record)
+        self.answer(201, record)
+
+
+ThreadingHTTPServer(("127.0.0.1", int(port)), Handler).serve_forever()
