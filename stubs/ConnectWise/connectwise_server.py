@@ -1,5 +1,4 @@
-# Stand-in for the ConnectWise Manage REST API (a billing service): GET answers a collection filtered by its "conditions"
-# from the records POSTed to it; GET needs the Basic credential "companyId+publicKey:privateKey" given on the command line.
+# Stand-in for the ConnectWise Manage REST API (a billing service): keeps the records POSTed to it and answers GETs, with the Basic key of its arguments, filtered by "conditions".
 import base64, json, re, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
