@@ -26,9 +26,9 @@ namespace CloudPanel.Tests
         [Fact]
         public void EveryRequestLeavesATrace()
         {
-            string key = Host.User(Host.Company(), "SuperAdmin");
-            Host.Get("/audit/1", key).Text();
-            Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" LIKE '%NUMBER: 1%' AND \"Username\" LIKE 'u%'"));
+            string upn = Host.Unique("tracer") + "@test";
+            Host.Get("/audit/1", Host.User(Host.Company(), "SuperAdmin", upn: upn)).Text();
+            Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" = 'NUMBER: 1' AND \"Username\" = @p0", upn));
         }
 
         [Fact]
