@@ -35,7 +35,7 @@ namespace Nancy.Hosting.Aspnet
             }
         }
 
-        // The one concrete DefaultNancyBootstrapper subclass in the bin folder's assemblies, initialised once.
+        // The one concrete DefaultNancyBootstrapper subclass in the bin folder's assemblies (those that use Nancy), initialised once.
         private static DefaultNancyBootstrapper Bootstrapper()
         {
             lock (sync)
@@ -47,7 +47,11 @@ namespace Nancy.Hosting.Aspnet
                     {
                         try
                         {
-                            types.AddRange(Assembly.Load(AssemblyName.GetAssemblyName(file)).GetTypes());
+                            var assembly = Assembly.Load(AssemblyName.GetAssemblyName(file));
+                            if (assembly.GetReferencedAssemblies().Any(x => x.Name == "Nancy"))
+                            {
+                                types.AddRange(assembly.GetTypes());
+                            }
                         }
                         catch (ReflectionTypeLoadException e)
                         {

@@ -10,7 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Claims;
 
-namespace CloudPanel
+namespace CloudPanel.Modules
 {
     public static class Extensions
     {
