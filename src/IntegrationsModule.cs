@@ -1,14 +1,10 @@
 using CloudPanel.Base;
-using CloudPanel.Base.Web;
 using Nancy;
 using Nancy.Responses.Negotiation;
 using Nancy.Security;
 using System;
 using System.Security.Claims;
-using CloudPanel.Base.Database;
-using CloudPanel.Util;
 using log4net;
-using static CloudPanel.Base.Translations.TranslationSets;
 
 namespace CloudPanel.Modules.Company.Integrations
 {

@@ -3,6 +3,7 @@ using CloudPanel.Database.EntityFramework;
 using CloudPanel.Modules;
 using CloudPanel.Settings;
 using Nancy;
+using Nancy.Security;
 using Nancy.Cookies;
 using Nancy.ModelBinding;
 using Nancy.Responses.Negotiation;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Data.Entity;
 using CloudPanel.Code.ViewModels;
-using CloudPanel.Extensions;
 
 namespace CloudPanel.Modules.Widgets
 {

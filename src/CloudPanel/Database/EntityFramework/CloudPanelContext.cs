@@ -26,6 +26,10 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<DistributionGroups> DistributionGroups { get; set; }
+        public virtual DbSet<Contacts> Contacts { get; set; }
+        public virtual DbSet<ResourceMailboxes> ResourceMailboxes { get; set; }
+        public virtual DbSet<DelayedUserTask> DelayedUserTask { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

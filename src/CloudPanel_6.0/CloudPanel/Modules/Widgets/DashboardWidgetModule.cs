@@ -8,6 +8,7 @@ using CloudPanel.Database.EntityFramework;
 using CloudPanel.Settings;
 using log4net;
 using Nancy;
+using Nancy.Security;
 using CloudPanel.Code.ViewModels;
 
 namespace CloudPanel.Modules.Widgets
