@@ -26,9 +26,9 @@ namespace CloudPanel.Tests
         [Fact]
         public void EveryRequestLeavesATrace()
         {
-            string key = Host.User(Host.Company(), "SuperAdmin");
-            Host.Get("/audit/1", key).Text();
-            Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" LIKE '%NUMBER: 1%' AND \"Username\" LIKE 'u%'"));
+            string upn = Host.Unique("trace") + "@x.test";
+            Host.Get("/audit/1", Host.User(Host.Company(), "SuperAdmin", null, upn)).Text();
+            Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" LIKE '%NUMBER: 1%' AND \"Username\" = @p0", upn));
         }
 
         [Fact]

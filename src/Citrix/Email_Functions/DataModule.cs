@@ -39,12 +39,14 @@ namespace CloudPanel.Modules.Various
                     }
                     else if (Context.CurrentUser.HasClaim(System.Security.Claims.ClaimTypes.Role, "ResellerAdmin"))
                     {
-                        var companies = db.Companies.Where(x => x.ResellerCode == Context.CurrentUser.FindFirst("ResellerCode").Value).Select(x => x.CompanyCode).ToList();
+                        string resellerCode = Context.CurrentUser.FindFirst("ResellerCode").Value;
+                        var companies = db.Companies.Where(x => x.ResellerCode == resellerCode).Select(x => x.CompanyCode).ToList();
                         users = db.Users.Where(x => companies.Contains(x.CompanyCode)).ToList();
                     }
                     else
                     {
-                        users = db.Users.Where(x => x.CompanyCode == Context.CurrentUser.FindFirst("CompanyCode").Value).ToList();
+                        string companyCode = Context.CurrentUser.FindFirst("CompanyCode").Value;
+                        users = db.Users.Where(x => x.CompanyCode == companyCode).ToList();
                     }
 
                     if (Request.Query.search.HasValue)
