@@ -24,6 +24,7 @@ start() {
     start_db
     dotnet build src/CloudPanel.csproj -nologo -v q
     python3 stubs/LicenceServer/licence_server.py 9081 > "$RUN/licence.log" 2>&1 & echo $! > "$RUN/licence.pid"
+    python3 stubs/Exchange/exchange_server.py 9781 > "$RUN/exchange.log" 2>&1 & echo $! > "$RUN/exchange.pid"
     fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
     sed -e "s|@PORT@|$PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@ROOT@|$ROOT/web|; s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"

@@ -26,6 +26,10 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<exch_RetentionPolicies> exch_RetentionPolicies { get; set; }
+        public virtual DbSet<exch_RetentionTags> exch_RetentionTags { get; set; }
+        public virtual DbSet<exch_RetentionTagToPolicy> exch_RetentionTagToPolicy { get; set; }
+        public virtual DbSet<exch_Databases> exch_Databases { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

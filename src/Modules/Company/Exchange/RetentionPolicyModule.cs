@@ -2,7 +2,6 @@ using CloudPanel.Base.Models.Database;
 using CloudPanel.Database.EntityFramework;
 using CloudPanel.Exchange;
 using CloudPanel.Exchange.Models;
-using CloudPanel.Modules.Admin.Admin;
 using CloudPanel.Rollback;
 using CloudPanel.Settings;
 using Nancy;

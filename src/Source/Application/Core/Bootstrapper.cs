@@ -440,6 +440,7 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_VERSION", SettingValue = @"2019" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_WARNINGSIZEPERCENTAGE", SettingValue = @"90" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_CONNECTION", SettingValue = @"Basic" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_SERVER", SettingValue = "127.0.0.1:9781" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_OUNAME", SettingValue = "Exchange" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_GROUPSOU", SettingValue = "Exchange" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_CONTACTSOU", SettingValue = "Exchange" });

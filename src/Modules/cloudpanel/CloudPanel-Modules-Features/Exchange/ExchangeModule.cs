@@ -9,11 +9,11 @@ using Nancy;
 using Nancy.Responses.Negotiation;
 using log4net;
 
-namespace CloudPanel.Modules.Features.Exchange
+namespace CloudPanel.Modules.Company.Exchange
 {
-    public partial class ExchangeModule : NancyModule
+    public partial class RetentionPolicyModule : NancyModule
     {
-        private static readonly ILog logger = LogManager.GetLogger(typeof(ExchangeModule));
+        private static readonly ILog logger = LogManager.GetLogger(typeof(RetentionPolicyModule));
 
         public static List<exch_Databases> GetMailboxDatabases()
         {
@@ -90,6 +90,74 @@ namespace CloudPanel.Modules.Features.Exchange
             catch (Exception ex)
             {
                 logger.ErrorFormat("Error retrieving rentention policy: {0}", ex.ToString());
+                return this.Negotiate.WithModel(new { Message = ex.Message }).WithView("Error/500.cshtml").WithStatusCode(HttpStatusCode.InternalServerError);
+            }
+            finally
+            {
+                db?.Dispose();
+            }
+        }
+
+        private Negotiator GetRetentionTags(dynamic parameters)
+        {
+            CloudPanelContext db = null;
+            try
+            {
+                db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
+                db.Database.Connection.Open();
+
+                var model = db.exch_RetentionTags.OrderBy(x => x.Name).Select(x => new RetentionTagsViewModel()
+                {
+                    TagGuid = x.TagGuid,
+                    Name = x.Name,
+                    RetentionType = x.RetentionType,
+                    RetentionAction = x.RetentionAction,
+                    AgeLimitForRetention = x.AgeLimitForRetention,
+                    Comment = x.Comment,
+                    CompanyCode = x.CompanyCode,
+                    RetentionPolicies = x.RetentionPolicyToTags.Select(a => a.RetentionPolicy).ToList()
+                }).ToList();
+
+                return this.Negotiate.WithModel(new { RetentionTags = model });
+            }
+            catch (Exception ex)
+            {
+                logger.ErrorFormat("Error retrieving retention tags: {0}", ex.ToString());
+                return this.Negotiate.WithModel(new { Message = ex.Message }).WithView("Error/500.cshtml").WithStatusCode(HttpStatusCode.InternalServerError);
+            }
+            finally
+            {
+                db?.Dispose();
+            }
+        }
+
+        private Negotiator GetRetentionTag(dynamic parameters)
+        {
+            CloudPanelContext db = null;
+            try
+            {
+                db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
+                db.Database.Connection.Open();
+
+                Guid tagGuid = parameters.TagGuid;
+
+                var model = db.exch_RetentionTags.Where(x => x.TagGuid == tagGuid).Select(x => new RetentionTagsViewModel()
+                {
+                    TagGuid = x.TagGuid,
+                    Name = x.Name,
+                    RetentionType = x.RetentionType,
+                    RetentionAction = x.RetentionAction,
+                    AgeLimitForRetention = x.AgeLimitForRetention,
+                    Comment = x.Comment,
+                    CompanyCode = x.CompanyCode,
+                    RetentionPolicies = x.RetentionPolicyToTags.Select(a => a.RetentionPolicy).ToList()
+                }).FirstOrDefault();
+
+                return this.Negotiate.WithModel(new { RetentionTag = model });
+            }
+            catch (Exception ex)
+            {
+                logger.ErrorFormat("Error retrieving retention tag: {0}", ex.ToString());
                 return this.Negotiate.WithModel(new { Message = ex.Message }).WithView("Error/500.cshtml").WithStatusCode(HttpStatusCode.InternalServerError);
             }
             finally
