@@ -26,6 +26,14 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<DistributionGroups> DistributionGroups { get; set; }
+        public virtual DbSet<Contacts> Contacts { get; set; }
+        public virtual DbSet<ResourceMailboxes> ResourceMailboxes { get; set; }
+        public virtual DbSet<DelayedUserTask> DelayedUserTask { get; set; }
+        public virtual DbSet<exch_RetentionPolicies> exch_RetentionPolicies { get; set; }
+        public virtual DbSet<exch_RetentionTags> exch_RetentionTags { get; set; }
+        public virtual DbSet<exch_RetentionTagToPolicy> exch_RetentionTagToPolicy { get; set; }
+        public virtual DbSet<exch_Databases> exch_Databases { get; set; }
         public virtual DbSet<Plans_ExchangeMailbox> Plans_ExchangeMailbox { get; set; }
         public virtual DbSet<tp_CWCompanies> tp_CWCompanies { get; set; }
         public virtual DbSet<tp_CWAgreements> tp_CWAgreements { get; set; }
