@@ -28,6 +28,8 @@ def matches(record, conditions):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def answer(self, status, body):
         data = json.dumps(body).encode()
         self.send_response(status)
