@@ -26,6 +26,9 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<doc_category> Doc_Category { get; set; }
+        public virtual DbSet<doc_password> Doc_Password { get; set; }
+        public virtual DbSet<doc_passwordaudit> Doc_PasswordAudit { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

@@ -2,7 +2,6 @@ using Nancy;
 using Nancy.Security;
 using System;
 using Microsoft.Reporting.WebForms;
-using RestSharp;
 using log4net;
 using System.Collections.Generic;
 

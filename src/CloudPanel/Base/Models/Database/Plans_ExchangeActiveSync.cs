@@ -1,0 +1,6 @@
+namespace CloudPanel.Base.Models.Database
+{
+    public class Plans_ExchangeActiveSync
+    {
+    }
+}
