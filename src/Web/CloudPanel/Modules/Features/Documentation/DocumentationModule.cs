@@ -76,7 +76,7 @@ namespace CloudPanel.Modules.Features.Documentation
                             : String.Empty;
                         int totalRecords;
 
-                        var categories = db.Doc_Category.OrderBy(x => x.Name).Skip(start).Take(pageSize).ToList();
+                        var categories = db.Doc_Category.OrderBy(x => x.Name).ToList();
                         List<doc_category> filteredCategories = new List<doc_category>();
                         if (searchValue != null)
                         {
@@ -128,6 +128,7 @@ namespace CloudPanel.Modules.Features.Documentation
                         }
 
                         totalRecords = filteredCategories.Count();
+                        filteredCategories = filteredCategories.Skip(start).Take(pageSize).ToList();
 
                         return Negotiate.WithModel(new
                             {
