@@ -30,6 +30,10 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<Contacts> Contacts { get; set; }
         public virtual DbSet<ResourceMailboxes> ResourceMailboxes { get; set; }
         public virtual DbSet<DelayedUserTask> DelayedUserTask { get; set; }
+        public virtual DbSet<exch_RetentionPolicies> exch_RetentionPolicies { get; set; }
+        public virtual DbSet<exch_RetentionTags> exch_RetentionTags { get; set; }
+        public virtual DbSet<exch_RetentionTagToPolicy> exch_RetentionTagToPolicy { get; set; }
+        public virtual DbSet<exch_Databases> exch_Databases { get; set; }
         public virtual DbSet<doc_category> Doc_Category { get; set; }
         public virtual DbSet<doc_password> Doc_Password { get; set; }
         public virtual DbSet<doc_passwordaudit> Doc_PasswordAudit { get; set; }
