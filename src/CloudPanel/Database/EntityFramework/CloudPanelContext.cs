@@ -34,6 +34,9 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<exch_RetentionTags> exch_RetentionTags { get; set; }
         public virtual DbSet<exch_RetentionTagToPolicy> exch_RetentionTagToPolicy { get; set; }
         public virtual DbSet<exch_Databases> exch_Databases { get; set; }
+        public virtual DbSet<doc_category> Doc_Category { get; set; }
+        public virtual DbSet<doc_password> Doc_Password { get; set; }
+        public virtual DbSet<doc_passwordaudit> Doc_PasswordAudit { get; set; }
         public virtual DbSet<Plans_ExchangeMailbox> Plans_ExchangeMailbox { get; set; }
         public virtual DbSet<tp_CWCompanies> tp_CWCompanies { get; set; }
         public virtual DbSet<tp_CWAgreements> tp_CWAgreements { get; set; }
