@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
 # CloudPanel on 127.0.0.1: ./run.sh start | stop | test
+# test: start on a new, empty database, run the tests, stop
 # start: PostgreSQL, the stand-in servers of stubs/, fastcgi-mono-server4 and nginx (http://127.0.0.1:8090/)
 set -e
 cd "$(dirname "$0")"
@@ -14,6 +15,7 @@ start_db() {
     for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
     su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='cloudpanel'\"" | grep -q 1 ||
         su postgres -c "psql -c \"CREATE ROLE cloudpanel LOGIN PASSWORD 'cloudpanel'\""
+    [ -z "$FRESH" ] || su postgres -c "dropdb --if-exists $DB"
     su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$DB'\"" | grep -q 1 ||
         su postgres -c "createdb -O cloudpanel $DB"
 }
@@ -46,5 +48,5 @@ stop() {
 case "${1:-start}" in
     start) start ;;
     stop) stop ;;
-    test) start; trap stop EXIT; dotnet test tests/CloudPanel.Tests/CloudPanel.Tests.csproj -nologo ;;
+    test) FRESH=1 start; trap stop EXIT; dotnet test tests/CloudPanel.Tests/CloudPanel.Tests.csproj -nologo ;;
 esac
