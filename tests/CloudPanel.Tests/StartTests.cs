@@ -32,6 +32,17 @@ namespace CloudPanel.Tests
         }
 
         [Fact]
+        public void BrowsingACompanyMakesItTheActiveCompany()
+        {
+            string company = Host.Company();
+            string key = Host.User(company, "SuperAdmin");
+            var page = Host.Get($"/company/{company}/integrations", key, "text/html");
+            Assert.Contains(page.Headers.GetValues("Set-Cookie"), x => x.StartsWith("_cpsc="));
+            var json = Host.Get($"/company/{company}/audits", key);
+            Assert.DoesNotContain(json.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies : new string[0], x => x.StartsWith("_cpsc="));
+        }
+
+        [Fact]
         public void SettingsRedirectToSetup()
         {
             var response = Host.Get("/admin/settings", null);
