@@ -24,6 +24,7 @@ start() {
     start_db
     dotnet build src/CloudPanel.csproj -nologo -v q
     python3 stubs/LicenceServer/licence_server.py 9081 > "$RUN/licence.log" 2>&1 & echo $! > "$RUN/licence.pid"
+    python3 stubs/PwnedPasswords/pwned_server.py 9381 > "$RUN/pwned.log" 2>&1 & echo $! > "$RUN/pwned.pid"
     fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
     sed -e "s|@PORT@|$PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@ROOT@|$ROOT/web|; s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"
@@ -37,7 +38,7 @@ start() {
 
 stop() {
     [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null || true
-    for p in "$RUN"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; rm -f "$p"; done
+    for p in "$RUN"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null || true; rm -f "$p"; done
     return 0
 }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Security.Cryptography;
 
 namespace CloudPanel.Base
@@ -21,6 +22,12 @@ namespace CloudPanel.Base
             }
 
             return new string(chars);
+        }
+
+        public static string RandomCharacters(int length, bool specialCharacters)
+        {
+            string text = RandomCharacters(length);
+            return specialCharacters ? new string(text.Select((c, i) => i % 4 == 3 ? "!#$%&*+-=?@^_~"[c % 14] : c).ToArray()) : text;
         }
     }
 }

@@ -26,6 +26,16 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<doc_category> Doc_Category { get; set; }
+        public virtual DbSet<doc_password> Doc_Password { get; set; }
+        public virtual DbSet<doc_passwordaudit> Doc_PasswordAudit { get; set; }
+        public virtual DbSet<doc_passwordchangelog> Doc_PasswordChangeLog { get; set; }
+        public virtual DbSet<audit_log_detailed> Audit_Log_Detailed { get; set; }
+        public virtual DbSet<doc_generic_file> Doc_Generic_File { get; set; }
+        public virtual DbSet<doc_tutorial> Doc_Tutorial { get; set; }
+        public virtual DbSet<doc_tutorial_changes> Doc_Tutorial_Changes { get; set; }
+        public virtual DbSet<doc_product_key> Doc_Product_Key { get; set; }
+        public virtual DbSet<doc_ssl_certificate> Doc_SSL_Certificate { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

@@ -482,6 +482,9 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_MAILPORT", SettingValue = "25" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "SN_PASSWORDEXPIRATION_DAYS", SettingValue = "14" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "PHONEHOME_URL", SettingValue = "http://127.0.0.1:9081/phonehome" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR, SettingValue = Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "Files") });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "ADV_HAVEIBEENPWNED_ENABLED", SettingValue = "true" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "ADV_HAVEIBEENPWNED_URL", SettingValue = "http://127.0.0.1:9381" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "VERSION", SettingValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() });
 
                 db.SaveChanges("SYSTEM");

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using Nancy;
 using Nancy.ModelBinding;
+using Nancy.Security;
 using Nancy.Responses.Negotiation;
 using CloudPanel.Base;
 using CloudPanel.Base.Models.Database;
@@ -15,7 +16,7 @@ namespace CloudPanel.Modules.Company.Documentation
 {
     public partial class DocumentationModule : NancyModule
     {
-        public DocumentationModule() : base("/documentation")
+        private void PasswordUpdateRoute()
         {
             Put("/password/update/{passwordId}", async (_, cancellationToken) =>
             {

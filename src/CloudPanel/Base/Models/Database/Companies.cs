@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 
 namespace CloudPanel.Base.Models.Database
@@ -9,5 +10,6 @@ namespace CloudPanel.Base.Models.Database
         public string CompanyCode { get; set; }
         public string CompanyName { get; set; }
         public string ResellerCode { get; set; }
+        public ICollection<doc_password> Doc_Passwords { get; set; }
     }
 }

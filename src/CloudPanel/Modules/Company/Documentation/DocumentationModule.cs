@@ -5,6 +5,7 @@ using CloudPanel.Modules.Company.Services;
 using log4net;
 using Nancy;
 using Nancy.Responses;
+using Nancy.Security;
 using Nancy.Responses.Negotiation;
 using System;
 using System.Collections.Generic;
@@ -18,12 +19,13 @@ using Spyc;
 
 namespace CloudPanel.Modules.Company.Documentation
 {
-    public class DocumentationModule : NancyModule
+    public partial class DocumentationModule : NancyModule
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(DocumentationModule));
 
         public DocumentationModule(IRootPathProvider rootPath) : base("/company/{CompanyCode}/documentation")
         {
+            PasswordUpdateRoute();
 
 
             Get("/", _ =>
@@ -124,7 +126,7 @@ namespace CloudPanel.Modules.Company.Documentation
                     {
                         ctx.Database.Connection.Open();
                         int passwordId = (int)_.PasswordId;
-                        doc_password pw = ctx.Doc_Password.FirstOrDefault(x => x.ID == passwordId);
+                        doc_password pw = ctx.Doc_Password.FirstOrDefault(x => x.PasswordId == passwordId);
 
                         if (pw == null)
                         {
@@ -159,14 +161,14 @@ namespace CloudPanel.Modules.Company.Documentation
                     {
                         ctx.Database.Connection.Open();
                         int passwordId = (int)_.PasswordId;
-                        doc_password pw = ctx.Doc_Password.FirstOrDefault(x => x.ID == passwordId);
+                        doc_password pw = ctx.Doc_Password.FirstOrDefault(x => x.PasswordId == passwordId);
 
                         if (pw == null)
                         {
                             return Negotiate.WithModel(new ErrorPayload("Password could not be found!")).WithStatusCode(HttpStatusCode.NotFound);
                         }
 
-                        IQueryable < audit_log_detailed > changes = ctx.Audit_Log_Detailed.Where(x => x.ForeignKey == pw.ID && x.Type == "Documentation-Passwords").ToList().AsQueryable();
+                        IQueryable < audit_log_detailed > changes = ctx.Audit_Log_Detailed.Where(x => x.ForeignKey == pw.PasswordId && x.Type == "Documentation-Passwords").ToList().AsQueryable();
 
                         return Negotiate.WithModel(new BasePayload<IQueryable<audit_log_detailed>>(changes)).WithView("Partials/Documentation/password_log.cshtml");
                     }
@@ -284,7 +286,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
                         if (Request.Query["mode"] != null && Request.Query["mode"] == "download")
                         {
-                            return Response.AsFile(filePath, "applications/octet-stream", true);
+                            return Response.AsFile(filePath, "application/octet-stream", true);
                         }
                         else
                         {
@@ -482,7 +484,7 @@ namespace CloudPanel.Modules.Company.Documentation
                         { "Description", description  }
                     };
 
-                    md = "---\n" + Spyc.Dump(yaml) + "---\n\n" + md;
+                    md = "---\n" + Spyc.Spyc.Dump(yaml) + "---\n\n" + md;
 
                     StringBuilder sb = new StringBuilder();
                     sb.AppendLine("/**");
@@ -581,7 +583,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     Dictionary<string, string> d = new Dictionary<string, string>()
                     {
-                        { "url", $"{Request.Url.SiteBase}/documentation/tutorials/{dt.Title}/image/{file.Name}" }
+                        { "url", $"{Request.Url.SiteBase}{Request.Url.BasePath}/company/{_.CompanyCode}/documentation/tutorials/{dt.ID}/image/{file.Name}" }
                     };
 
                     return Negotiate.WithModel(d);
@@ -667,7 +669,7 @@ namespace CloudPanel.Modules.Company.Documentation
                         { "Description", description  }
                     };
 
-                    md = "---\n" + Spyc.Dump(yaml) + "---\n\n" + md;
+                    md = "---\n" + Spyc.Spyc.Dump(yaml) + "---\n\n" + md;
 
                     var tutorialDir = Path.Combine(CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), "CloudPanel-Documents", CloudPanel.Rollback.FileSaver.FileSaver.SHA256Hash(Context.CurrentUser.Identity.Name), "Tutorials", name);
                     if(!Directory.Exists(tutorialDir))

@@ -1,0 +1,12 @@
+namespace CloudPanel.Base.Models.API
+{
+    public class ErrorPayload
+    {
+        public ErrorPayload(string message)
+        {
+            Message = message;
+        }
+
+        public string Message { get; set; }
+    }
+}

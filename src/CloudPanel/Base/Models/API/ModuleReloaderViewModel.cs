@@ -1,0 +1,6 @@
+namespace CloudPanel.Base.Models.API
+{
+    public class ModuleReloaderViewModel
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace CloudPanel.Base.Models.API
+{
+    public enum PasswordVisibility
+    {
+        Public,
+        Private
+    }
+}

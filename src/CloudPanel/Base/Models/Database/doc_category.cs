@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace CloudPanel.Base.Models.Database
+{
+    public class doc_category
+    {
+        [Key]
+        public int CategoryId { get; set; }
+        public string Name { get; set; }
+    }
+}
