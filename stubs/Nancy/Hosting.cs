@@ -138,8 +138,8 @@ namespace Nancy.Hosting.Aspnet
                 }
                 var headers = Encoding.UTF8.GetString(data, partStart, headersEnd - partStart);
                 int bodyStart = headersEnd + 4, bodyLength = Math.Max(0, next - 2 - bodyStart);
-                var name = Regex.Match(headers, "\\bname=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
-                var fileName = Regex.Match(headers, "\\bfilename=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
+                var name = Regex.Match(headers, "\\bname=(?:\"(?<v>[^\"]*)\"|(?<v>[^;\\r\\n]*))", RegexOptions.IgnoreCase).Groups["v"].Value;
+                var fileName = Regex.Match(headers, "\\bfilename=(?:\"(?<v>[^\"]*)\"|(?<v>[^;\\r\\n]*))", RegexOptions.IgnoreCase).Groups["v"].Value;
                 if (fileName.Length > 0)
                 {
                     var contentType = Regex.Match(headers, @"Content-Type:\s*([^\r\n]+)", RegexOptions.IgnoreCase).Groups[1].Value;
