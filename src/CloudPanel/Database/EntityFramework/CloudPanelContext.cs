@@ -26,9 +26,21 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<UserRoles> UserRoles { get; set; }
         public virtual DbSet<ApiKeys> ApiKeys { get; set; }
         public virtual DbSet<Branding> Branding { get; set; }
+        public virtual DbSet<DistributionGroups> DistributionGroups { get; set; }
+        public virtual DbSet<Contacts> Contacts { get; set; }
+        public virtual DbSet<ResourceMailboxes> ResourceMailboxes { get; set; }
+        public virtual DbSet<DelayedUserTask> DelayedUserTask { get; set; }
+        public virtual DbSet<exch_RetentionPolicies> exch_RetentionPolicies { get; set; }
+        public virtual DbSet<exch_RetentionTags> exch_RetentionTags { get; set; }
+        public virtual DbSet<exch_RetentionTagToPolicy> exch_RetentionTagToPolicy { get; set; }
+        public virtual DbSet<exch_Databases> exch_Databases { get; set; }
         public virtual DbSet<doc_category> Doc_Category { get; set; }
         public virtual DbSet<doc_password> Doc_Password { get; set; }
         public virtual DbSet<doc_passwordaudit> Doc_PasswordAudit { get; set; }
+        public virtual DbSet<Plans_ExchangeMailbox> Plans_ExchangeMailbox { get; set; }
+        public virtual DbSet<tp_CWCompanies> tp_CWCompanies { get; set; }
+        public virtual DbSet<tp_CWAgreements> tp_CWAgreements { get; set; }
+        public virtual DbSet<tp_CWProductToSecurityGroup> tp_CWProductToSecurityGroup { get; set; }
         public virtual DbSet<doc_passwordchangelog> Doc_PasswordChangeLog { get; set; }
         public virtual DbSet<audit_log_detailed> Audit_Log_Detailed { get; set; }
         public virtual DbSet<doc_generic_file> Doc_Generic_File { get; set; }
@@ -40,6 +52,9 @@ namespace CloudPanel.Database.EntityFramework
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Entity<Plans_ExchangeMailbox>().HasOptional(x => x.ThirdParty_Connectwise).WithRequired().WillCascadeOnDelete(true);
+            modelBuilder.Entity<Companies>().HasOptional(x => x.CWCompany).WithRequired().WillCascadeOnDelete(true);
+            modelBuilder.Entity<tp_CWAgreements>().HasOptional(x => x.ProductToSecurityGroup).WithRequired().WillCascadeOnDelete(true);
         }
 
         public int SaveChanges(string username)

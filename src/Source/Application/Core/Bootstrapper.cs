@@ -440,6 +440,7 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_VERSION", SettingValue = @"2019" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_WARNINGSIZEPERCENTAGE", SettingValue = @"90" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_CONNECTION", SettingValue = @"Basic" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_SERVER", SettingValue = "127.0.0.1:9781" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_OUNAME", SettingValue = "Exchange" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_GROUPSOU", SettingValue = "Exchange" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "EX_CONTACTSOU", SettingValue = "Exchange" });
@@ -485,6 +486,10 @@ namespace CloudPanel
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR, SettingValue = Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "Files") });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "ADV_HAVEIBEENPWNED_ENABLED", SettingValue = "true" });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "ADV_HAVEIBEENPWNED_URL", SettingValue = "http://127.0.0.1:9381" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_URL", SettingValue = "http://127.0.0.1:9681/v4_6_release/apis/3.0" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_COMPANYID", SettingValue = "cloudpanel" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_PUBLICKEY", SettingValue = "cloudpanel-public" });
+                db.cp_Settings.Add(new cp_Settings() { SettingKey = "INT_CW_PRIVATEKEY", SettingValue = DataProtection.Encrypt("cloudpanel-private", saltKey) });
                 db.cp_Settings.Add(new cp_Settings() { SettingKey = "VERSION", SettingValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() });
 
                 db.SaveChanges("SYSTEM");

@@ -11,5 +11,6 @@ namespace CloudPanel.Base.Models.Database
         public string CompanyName { get; set; }
         public string ResellerCode { get; set; }
         public ICollection<doc_password> Doc_Passwords { get; set; }
+        public tp_CWCompanies CWCompany { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace CloudPanel.Base.Models.Database
         [Key]
         public int CategoryId { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
     }
 }
