@@ -41,6 +41,13 @@ namespace CloudPanel.Database.EntityFramework
         public virtual DbSet<tp_CWCompanies> tp_CWCompanies { get; set; }
         public virtual DbSet<tp_CWAgreements> tp_CWAgreements { get; set; }
         public virtual DbSet<tp_CWProductToSecurityGroup> tp_CWProductToSecurityGroup { get; set; }
+        public virtual DbSet<doc_passwordchangelog> Doc_PasswordChangeLog { get; set; }
+        public virtual DbSet<audit_log_detailed> Audit_Log_Detailed { get; set; }
+        public virtual DbSet<doc_generic_file> Doc_Generic_File { get; set; }
+        public virtual DbSet<doc_tutorial> Doc_Tutorial { get; set; }
+        public virtual DbSet<doc_tutorial_changes> Doc_Tutorial_Changes { get; set; }
+        public virtual DbSet<doc_product_key> Doc_Product_Key { get; set; }
+        public virtual DbSet<doc_ssl_certificate> Doc_SSL_Certificate { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

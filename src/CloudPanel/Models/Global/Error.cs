@@ -2,11 +2,11 @@ namespace CloudPanel.Models.Global
 {
     public class Error<T>
     {
-        public Error(T message)
+        public Error(T error)
         {
-            Message = message;
+            this.error = error;
         }
 
-        public T Message { get; set; }
+        public T error { get; set; }
     }
 }

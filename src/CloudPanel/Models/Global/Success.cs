@@ -4,9 +4,9 @@ namespace CloudPanel.Models.Global
     {
         public Success(T data)
         {
-            Data = data;
+            this.data = data;
         }
 
-        public T Data { get; set; }
+        public T data { get; set; }
     }
 }
