@@ -14,15 +14,22 @@ def field(record, path):
     return record
 
 
+# A condition is field, operator and value (quoted, with \" inside, or plain); conditions are joined by "and" outside quotes.
+condition = re.compile(r'\s*([\w/]+)\s*(like|=)\s*(?:"((?:[^"\\]|\\.)*)"|(\S+))\s*(?:and\s+|$)', re.I)
+
+
 def matches(record, conditions):
-    for clause in re.split(r"\s+and\s+", conditions, flags=re.I):
-        m = re.fullmatch(r'\s*([\w/]+)\s*(like|=)\s*"?(.*?)"?\s*', clause, re.I)
+    pos = 0
+    while pos < len(conditions):
+        m = condition.match(conditions, pos)
+        pos = m.end()
+        wanted = m.group(4) if m.group(3) is None else re.sub(r"\\(.)", r"\1", m.group(3))
         value = str(field(record, m.group(1)))
         if m.group(2).lower() == "like":
-            pattern = ".*".join(re.escape(p) for p in m.group(3).split("%"))
+            pattern = ".*".join(re.escape(p) for p in wanted.split("%"))
             if not re.fullmatch(pattern, value, re.I | re.S):
                 return False
-        elif value.lower() != m.group(3).lower():
+        elif value.lower() != wanted.lower():
             return False
     return True
 

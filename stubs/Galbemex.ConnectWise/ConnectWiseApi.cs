@@ -21,12 +21,12 @@ namespace Galbemex.ConnectWise
 
         public List<CatalogItem> GetCatalogItems(string search)
         {
-            return Get<List<CatalogItem>>("/procurement/catalog", string.IsNullOrEmpty(search) ? null : "description like \"%" + search + "%\"");
+            return Get<List<CatalogItem>>("/procurement/catalog", string.IsNullOrEmpty(search) ? null : "description like \"%" + search.Replace("\"", "\\\"") + "%\"");
         }
 
         public List<Company> GetCompanies(string search)
         {
-            return Get<List<Company>>("/company/companies", string.IsNullOrEmpty(search) ? null : "name like \"%" + search + "%\"");
+            return Get<List<Company>>("/company/companies", string.IsNullOrEmpty(search) ? null : "name like \"%" + search.Replace("\"", "\\\"") + "%\"");
         }
 
         public List<Agreement> GetAgreementsByCompanyId(int companyId)

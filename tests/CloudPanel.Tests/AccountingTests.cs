@@ -26,14 +26,14 @@ namespace CloudPanel.Tests
             int plan = Plan(company, name);
             string path = $"/company/{company}/accounting/map/mailboxplans";
 
-            Host.Form(HttpMethod.Post, path, key, "ProductId", "5", "ProductName", " Mailbox 50GB ", "MailboxPlanId", plan.ToString()).Json();
+            Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "5", "ProductName", " Mailbox 50GB ", "MailboxPlanId", plan.ToString()).Json();
             Assert.Equal(2, Audits(company));
-            Host.Form(HttpMethod.Post, path, key, "ProductId", "5", "ProductName", "Mailbox 50GB", "MailboxPlanId", plan.ToString()).Json();
+            Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "5", "ProductName", "Mailbox 50GB", "MailboxPlanId", plan.ToString()).Json();
             Assert.Equal(2, Audits(company));
             var mapping = Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", key).Json()["data"].Single(x => (int)x["MailboxPlanID"] == plan)["ThirdParty_Connectwise"];
             Assert.Equal("Mailbox 50GB", (string)mapping["CWDescription"]);
 
-            Host.Form(HttpMethod.Post, path, key, "ProductId", "6", "ProductName", "Mailbox 100GB", "MailboxPlanId", plan.ToString()).Json();
+            Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "6", "ProductName", "Mailbox 100GB", "MailboxPlanId", plan.ToString()).Json();
             Assert.Equal(3, Audits(company));
             string html = Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", key, "text/html").Text();
             Assert.Contains(name, html);
@@ -50,14 +50,14 @@ namespace CloudPanel.Tests
             string company = Host.Company();
             string key = Host.User(company, "SuperAdmin");
             string path = $"/company/{company}/accounting/map/mailboxplans";
-            Assert.Equal("ProductId is required", (string)Host.Form(HttpMethod.Post, path, key, "ProductName", "P", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
-            Assert.Equal("ProductName is required", (string)Host.Form(HttpMethod.Post, path, key, "ProductId", "1", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
-            Assert.Equal("MailboxPlanId is required", (string)Host.Form(HttpMethod.Post, path, key, "ProductId", "1", "ProductName", "P").Json(HttpStatusCode.BadRequest)["Error"]);
+            Assert.Equal("ProductId is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductName", "P", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
+            Assert.Equal("ProductName is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "1", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
+            Assert.Equal("MailboxPlanId is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "1", "ProductName", "P").Json(HttpStatusCode.BadRequest)["Error"]);
             Assert.Equal(0, Audits(company));
 
             string billing = Host.User(company, "BillingAdmin");
             Assert.Equal(HttpStatusCode.Forbidden, Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", billing).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, path, billing, "ProductId", "1", "ProductName", "P", "MailboxPlanId", "1").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, path, billing, "application/json", "ProductId", "1", "ProductName", "P", "MailboxPlanId", "1").StatusCode);
         }
     }
 }

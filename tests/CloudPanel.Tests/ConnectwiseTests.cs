@@ -39,15 +39,15 @@ namespace CloudPanel.Tests
         public void ProductsAndCustomersAreSearched()
         {
             string tag = Host.Unique("t");
-            Give("/procurement/catalog", new { identifier = "P1", description = "Mailbox " + tag + " 50GB" });
+            Give("/procurement/catalog", new { identifier = "P1", description = "Backup and Recovery " + tag + " 50GB" });
             Give("/procurement/catalog", new { identifier = "P2", description = "Archive " + tag });
-            int customer = Give("/company/companies", new { identifier = "C1", name = tag + " Corp" });
+            int customer = Give("/company/companies", new { identifier = "C1", name = tag + " and Sons" });
             string key = Host.User(Host.Company(), "BillingAdmin");
 
-            var products = Host.Get(Path("X", "/products?q=mailbox " + tag.ToUpper()), key).Json();
-            Assert.Equal("Mailbox " + tag + " 50GB", (string)products.Single()["Description"]);
+            var products = Host.Get(Path("X", "/products?q=Backup and Recovery " + tag), key).Json();
+            Assert.Equal("Backup and Recovery " + tag + " 50GB", (string)products.Single()["Description"]);
             Assert.Equal(2, Host.Get(Path("X", "/products?q=" + tag), key).Json().Count());
-            Assert.Equal(customer, (int)Host.Get(Path("X", "/customers?q=" + tag), key).Json().Single()["Id"]);
+            Assert.Equal(customer, (int)Host.Get(Path("X", "/customers?q=" + tag + " and Sons"), key).Json().Single()["Id"]);
         }
 
         [Fact]
@@ -93,8 +93,8 @@ namespace CloudPanel.Tests
             int[] ids = Mapped(company, key);
             int foreign = Mapped(other, key)[0];
 
-            Host.Form(HttpMethod.Post, Path(company, "/mappings/securitygroup"), key, "AgreementID", ids[0].ToString(), "CWProductId", "12", "CWDescription", "Mailbox", "SecurityGroup", "Mail Users").Json();
-            Host.Form(HttpMethod.Post, Path(company, "/mappings/update"), key, "ID", ids[0].ToString(), "CWAgreementId", "9", "CWAgreementName", "A2").Json();
+            Host.Form(HttpMethod.Post, Path(company, "/mappings/securitygroup"), key, "application/json", "AgreementID", ids[0].ToString(), "CWProductId", "12", "CWDescription", "Mailbox", "SecurityGroup", "Mail Users").Json();
+            Host.Form(HttpMethod.Post, Path(company, "/mappings/update"), key, "application/json", "ID", ids[0].ToString(), "CWAgreementId", "9", "CWAgreementName", "A2").Json();
             var agreement = Host.Get(Path(company, "/mappings"), key).Json()["Agreements"].Single(x => (int)x["ID"] == ids[0]);
             Assert.Equal(9, (int)agreement["CWAgreementId"]);
             Assert.Equal("A2", (string)agreement["CWAgreementName"]);
@@ -103,8 +103,8 @@ namespace CloudPanel.Tests
             Assert.Equal(2L, Host.Sql("SELECT count(*) FROM \"AuditLog\" WHERE \"CompanyCode\" = @p0 AND (\"Message\" LIKE '%security group Mail Users%' OR \"Message\" LIKE '%A2 has been updated%')", company));
 
             // Another company's agreement is not found through this company.
-            Host.Form(HttpMethod.Post, Path(company, "/mappings/securitygroup"), key, "AgreementID", foreign.ToString(), "CWProductId", "1").Json(HttpStatusCode.NotFound);
-            Host.Form(HttpMethod.Post, Path(company, "/mappings/update"), key, "ID", foreign.ToString(), "CWAgreementName", "X").Json(HttpStatusCode.NotFound);
+            Host.Form(HttpMethod.Post, Path(company, "/mappings/securitygroup"), key, "application/json", "AgreementID", foreign.ToString(), "CWProductId", "1").Json(HttpStatusCode.NotFound);
+            Host.Form(HttpMethod.Post, Path(company, "/mappings/update"), key, "application/json", "ID", foreign.ToString(), "CWAgreementName", "X").Json(HttpStatusCode.NotFound);
             Host.Send(HttpMethod.Delete, Path(company, $"/mappings/agreement/{foreign}"), key).Json();
             Assert.Equal(2, Host.Get(Path(other, "/mappings"), key).Json()["Agreements"].Count());
 

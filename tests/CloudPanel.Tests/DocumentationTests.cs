@@ -27,17 +27,6 @@ namespace CloudPanel.Tests
             return (int)Host.Sql("INSERT INTO \"doc_category\" (\"Name\") VALUES (@p0) RETURNING \"CategoryId\"", name);
         }
 
-        // As the page's scripts send them: form fields, answered with the module reloader view.
-        private HttpResponseMessage Submit(HttpMethod method, string path, params string[] pairs)
-        {
-            var values = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                values.Add(new KeyValuePair<string, string>(pairs[i], pairs[i + 1]));
-            }
-            return Host.Send(method, docs + path, key, "text/html", new FormUrlEncodedContent(values));
-        }
-
         private HttpResponseMessage Upload(HttpMethod method, string path, string fileName, string content, params string[] pairs)
         {
             var form = new MultipartFormDataContent();
@@ -52,9 +41,10 @@ namespace CloudPanel.Tests
             return Host.Send(method, docs + path, key, "*/*", form);
         }
 
+        // Made on this company's page by a super admin of another company.
         private int CreatePassword(string name, string password, int category)
         {
-            Assert.Contains("Saved", Submit(HttpMethod.Post, "/passwords", "name", name, "password", password, "secrecy", "1", "category_id", category.ToString(), "reference", "rack 4").Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Post, docs + "/passwords", Host.User(Host.Company(), "SuperAdmin"), "text/html", "name", name, "password", password, "secrecy", "1", "category_id", category.ToString(), "reference", "rack 4").Text());
             return (int)Host.Sql("SELECT max(\"PasswordId\") FROM \"doc_password\" WHERE \"Description\" = @p0", name);
         }
 
@@ -83,13 +73,13 @@ namespace CloudPanel.Tests
             Assert.Equal("Private", (string)read["Secrecy"]);
             Assert.Contains("s3cret!", Host.Get(docs + "/passwords/" + id, key, "text/html").Text());
 
-            Assert.Contains("Saved", Submit(HttpMethod.Put, "/passwords/" + id, "name", name, "password", "n3w", "secrecy", "0", "category_id", category.ToString(), "reference", "rack 4").Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Put, docs + "/passwords/" + id, key, "text/html", "name", name, "password", "n3w", "secrecy", "0", "category_id", category.ToString(), "reference", "rack 4").Text());
             Assert.Equal("n3w", (string)Host.Get(docs + "/passwords/" + id, key).Json()["Data"]["Password"]);
             var log = Host.Get(docs + "/passwords/" + id + "/changelog", key).Json()["Data"];
             Assert.Equal(new[] { "Created password " + name, "Updated password " + name + ": password, secrecy" }, log.Select(x => (string)x["Message"]));
             Assert.Contains("Created password", Host.Get(docs + "/passwords/" + id + "/changelog", key, "text/html").Text());
 
-            Assert.Contains("Saved", Submit(HttpMethod.Delete, "/passwords/" + id).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Delete, docs + "/passwords/" + id, key, "text/html").Text());
             Host.Get(docs + "/passwords/" + id, key).Json(HttpStatusCode.NotFound);
         }
 
@@ -120,14 +110,14 @@ namespace CloudPanel.Tests
         [Fact]
         public void PasswordFieldsAndPermissionsAreChecked()
         {
-            Assert.Equal("Password cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/passwords", key, "name", "n", "password", "", "secrecy", "0").Json(HttpStatusCode.BadRequest)["Message"]);
-            Assert.Equal("Password Name cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/passwords", key, "password", "p", "secrecy", "0").Json(HttpStatusCode.BadRequest)["Message"]);
-            Assert.Equal("Secrecy cannot be empty", (string)Host.Form(HttpMethod.Put, docs + "/passwords/1", key, "name", "n", "password", "p").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Password cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/passwords", key, "application/json", "name", "n", "password", "", "secrecy", "0").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Password Name cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/passwords", key, "application/json", "password", "p", "secrecy", "0").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Secrecy cannot be empty", (string)Host.Form(HttpMethod.Put, docs + "/passwords/1", key, "application/json", "name", "n", "password", "p").Json(HttpStatusCode.BadRequest)["Message"]);
 
             string viewer = Host.User(company, "CompanyAdmin", "ViewPassword");
             Assert.Equal(HttpStatusCode.OK, Host.Get(docs + "/passwords", viewer).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, docs + "/passwords", viewer, "name", "n", "password", "p", "secrecy", "0").StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, docs + "/productkeys", viewer, "product", "p", "key", "k", "expiry", "2030-01-01").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, docs + "/passwords", viewer, "application/json", "name", "n", "password", "p", "secrecy", "0").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, docs + "/productkeys", viewer, "application/json", "product", "p", "key", "k", "expiry", "2030-01-01").StatusCode);
             string plain = Host.User(company, "CompanyAdmin");
             foreach (var path in new[] { "/passwords", "/productkeys", "/sslcertificates" })
             {
@@ -161,7 +151,7 @@ namespace CloudPanel.Tests
             Assert.Equal("Document Name can not be blank", (string)Upload(HttpMethod.Post, "/files", "a.txt", "x", "name", "").Json(HttpStatusCode.BadRequest)["Message"]);
             Assert.Equal("No file supplied", (string)Upload(HttpMethod.Post, "/files", null, null, "name", "n").Json(HttpStatusCode.BadRequest)["Message"]);
 
-            Assert.Contains("Saved", Submit(HttpMethod.Delete, "/files/" + file["ID"]).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Delete, docs + "/files/" + file["ID"], key, "text/html").Text());
             Assert.DoesNotContain(Host.Get(docs + "/files", key).Json()["Data"], x => (int)x["ID"] == (int)file["ID"]);
         }
 
@@ -170,7 +160,7 @@ namespace CloudPanel.Tests
         {
             string title = Host.Unique("Setup ");
             Assert.Contains("name=\"markdown\"", Host.Get(docs + "/tutorials/new", key, "text/html").Text());
-            Assert.Contains("Saved", Submit(HttpMethod.Post, "/tutorials/new", "name", title, "description", "How: to start", "markdown", "# Start\n\nRun **this**.").Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Post, docs + "/tutorials/new", key, "text/html", "name", title, "description", "How: to start", "markdown", "# Start\n\nRun **this**.").Text());
             var tutorial = Host.Get(docs + "/tutorials", key).Json()["Data"].Single(x => (string)x["Title"] == title);
             string path = docs + "/tutorials/" + tutorial["ID"];
             Assert.StartsWith("---\nAuthor: ", File.ReadAllText((string)tutorial["FilePath"]));
@@ -187,10 +177,10 @@ namespace CloudPanel.Tests
             Host.Get(path + "/changes/0", key).Json(HttpStatusCode.NotFound);
 
             Assert.Contains("Run **this**.", Host.Get(path + "/edit", key, "text/html").Text());
-            Assert.Contains("Saved", Submit(HttpMethod.Post, "/tutorials/" + tutorial["ID"] + "/edit", "description", "Changed", "markdown", "# Again").Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Post, docs + "/tutorials/" + tutorial["ID"] + "/edit", key, "text/html", "description", "Changed", "markdown", "# Again").Text());
             Assert.Contains("<h1 id=\"again\">Again</h1>", Host.Get(path, key, "text/html").Text());
             Assert.Equal(2, Host.Get(path, key).Json()["Data"]["Item2"].Count());
-            Assert.Equal("Please enter a description", (string)Host.Form(HttpMethod.Post, path + "/edit", key, "markdown", "x").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Please enter a description", (string)Host.Form(HttpMethod.Post, path + "/edit", key, "application/json", "markdown", "x").Json(HttpStatusCode.BadRequest)["Message"]);
 
             string url = (string)Upload(HttpMethod.Post, "/tutorials/" + tutorial["ID"] + "/edit/image", "shot.png", "PNGDATA").Json()["url"];
             Assert.EndsWith(path + "/image/shot.png", url);
@@ -198,7 +188,7 @@ namespace CloudPanel.Tests
             Assert.Equal("PNGDATA", image.Text());
             Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
 
-            Assert.Contains("Saved", Submit(HttpMethod.Delete, "/tutorials/" + tutorial["ID"]).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Delete, docs + "/tutorials/" + tutorial["ID"], key, "text/html").Text());
             Host.Get(path, key).Json(HttpStatusCode.NotFound);
         }
 
@@ -206,9 +196,9 @@ namespace CloudPanel.Tests
         public void TutorialNamesAndFieldsAreChecked()
         {
             string title = Host.Unique("T");
-            Submit(HttpMethod.Post, "/tutorials/new", "name", title, "description", "d", "markdown", "m").Text();
+            Host.Form(HttpMethod.Post, docs + "/tutorials/new", key, "text/html", "name", title, "description", "d", "markdown", "m").Text();
             Func<string, string, string, string> refused = (name, description, markdown) =>
-                (string)Host.Form(HttpMethod.Post, docs + "/tutorials/new", key, "name", name, "description", description, "markdown", markdown).Json(HttpStatusCode.BadRequest)["Message"];
+                (string)Host.Form(HttpMethod.Post, docs + "/tutorials/new", key, "application/json", "name", name, "description", description, "markdown", markdown).Json(HttpStatusCode.BadRequest)["Message"];
             Assert.Equal("Tutorial name already exists", refused(title, "d", "m"));
             Assert.Equal("Tutorial names cannot contain special characters", refused("a/b", "d", "m"));
             Assert.Equal("Please enter a name for this tutorial", refused("", "d", "m"));
@@ -223,7 +213,7 @@ namespace CloudPanel.Tests
             string product = Host.Unique("Windows");
             Assert.Contains(Host.Get(docs + "/productkeys", key).Json(), x => (int)x["CategoryId"] == category);
             Assert.Contains("name=\"key\"", Host.Get(docs + "/productkeys", key, "text/html").Text());
-            Assert.Contains("Saved", Submit(HttpMethod.Post, "/productkeys", "product", product, "key", "AAAA-BBBB", "expiry", "2030-01-31", "category_id", category.ToString(), "reference", "po-1").Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Post, docs + "/productkeys", key, "text/html", "product", product, "key", "AAAA-BBBB", "expiry", "2030-01-31", "category_id", category.ToString(), "reference", "po-1").Text());
             int id = (int)Host.Sql("SELECT \"ID\" FROM \"doc_product_key\" WHERE \"Product\" = @p0", product);
             Assert.NotEqual("AAAA-BBBB", Host.Sql("SELECT \"Key\" FROM \"doc_product_key\" WHERE \"ID\" = @p0", id));
 
@@ -232,14 +222,14 @@ namespace CloudPanel.Tests
             Assert.Equal(new DateTime(2030, 1, 31), (DateTime)read["Expiry"]);
             Assert.Contains("AAAA-BBBB", Host.Get(docs + "/productkeys/" + id, key, "text/html").Text());
 
-            Assert.Contains("Saved", Submit(HttpMethod.Put, "/productkeys/" + id, "product", product, "key", "CCCC-DDDD", "expiry", "2031-02-28", "category_id", category.ToString()).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Put, docs + "/productkeys/" + id, key, "text/html", "product", product, "key", "CCCC-DDDD", "expiry", "2031-02-28", "category_id", category.ToString()).Text());
             Assert.Equal("CCCC-DDDD", (string)Host.Get(docs + "/productkeys/" + id, key).Json()["Data"]["Key"]);
 
-            Assert.Equal("Product Key cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/productkeys", key, "product", "p", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
-            Assert.Equal("Product cannot be empty", (string)Host.Form(HttpMethod.Put, docs + "/productkeys/" + id, key, "key", "k", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
-            Assert.Equal("Expiry cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/productkeys", key, "product", "p", "key", "k").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Product Key cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/productkeys", key, "application/json", "product", "p", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Product cannot be empty", (string)Host.Form(HttpMethod.Put, docs + "/productkeys/" + id, key, "application/json", "key", "k", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
+            Assert.Equal("Expiry cannot be empty", (string)Host.Form(HttpMethod.Post, docs + "/productkeys", key, "application/json", "product", "p", "key", "k").Json(HttpStatusCode.BadRequest)["Message"]);
 
-            Assert.Contains("Saved", Submit(HttpMethod.Delete, "/productkeys/" + id).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Delete, docs + "/productkeys/" + id, key, "text/html").Text());
             Host.Get(docs + "/productkeys/" + id, key).Json(HttpStatusCode.NotFound);
         }
 
@@ -274,7 +264,7 @@ namespace CloudPanel.Tests
             Assert.Equal("A certificate file must be provided", (string)Upload(HttpMethod.Post, "/sslcertificates", null, null, "product", "p", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
             Assert.Equal("Expiry cannot be empty", (string)Upload(HttpMethod.Put, "/sslcertificates/" + id, null, null, "product", "p").Json(HttpStatusCode.BadRequest)["Message"]);
 
-            Assert.Contains("Saved", Submit(HttpMethod.Delete, "/sslcertificates/" + id).Text());
+            Assert.Contains("Saved", Host.Form(HttpMethod.Delete, docs + "/sslcertificates/" + id, key, "text/html").Text());
             Host.Get(docs + "/sslcertificates/" + id, key).Json(HttpStatusCode.NotFound);
         }
     }

@@ -53,29 +53,29 @@ namespace CloudPanel.Tests
             string name = Host.Unique("cat"), renamed = name + "-renamed";
             string key = Host.User(Host.Company(), "SuperAdmin");
 
-            var added = Host.Form(HttpMethod.Post, Base + "/categories", key, "Name", name, "Description", "first").Json();
+            var added = Host.Form(HttpMethod.Post, Base + "/categories", key, "application/json", "Name", name, "Description", "first").Json();
             Assert.Equal("Successfully added category.", (string)added["success"]);
             int id = (int)Host.Sql("SELECT \"CategoryId\" FROM doc_category WHERE \"Name\" = @p0", name);
             Assert.Equal("first", (string)Host.Get($"{Base}/categories/{id}", key).Json()["category"]["Description"]);
             Assert.Equal(1, Audits(name));
 
-            var duplicate = Host.Form(HttpMethod.Post, Base + "/categories", key, "Name", name).Json(HttpStatusCode.InternalServerError);
+            var duplicate = Host.Form(HttpMethod.Post, Base + "/categories", key, "application/json", "Name", name).Json(HttpStatusCode.InternalServerError);
             Assert.Equal("The category already exists", (string)duplicate["error"]);
             Assert.Equal(1L, Host.Sql("SELECT count(*) FROM doc_category WHERE \"Name\" = @p0", name));
 
-            Host.Form(HttpMethod.Put, Base + "/categories", key, "CategoryId", id.ToString(), "Name", renamed, "Description", "second").Json();
+            Host.Form(HttpMethod.Put, Base + "/categories", key, "application/json", "CategoryId", id.ToString(), "Name", renamed, "Description", "second").Json();
             Assert.Equal("second", Host.Sql("SELECT \"Description\" FROM doc_category WHERE \"Name\" = @p0", renamed));
             Assert.Equal(1, Audits(renamed));
             string otherName = Host.Unique("cat");
             int other = Category(otherName);
-            Host.Form(HttpMethod.Put, Base + "/categories", key, "CategoryId", other.ToString(), "Name", renamed).Json(HttpStatusCode.InternalServerError);
+            Host.Form(HttpMethod.Put, Base + "/categories", key, "application/json", "CategoryId", other.ToString(), "Name", renamed).Json(HttpStatusCode.InternalServerError);
 
             Password(Host.Company(), id, "root", "in use");
-            var inUse = Host.Form(HttpMethod.Delete, Base + "/categories", key, "CategoryId", id.ToString()).Json(HttpStatusCode.InternalServerError);
+            var inUse = Host.Form(HttpMethod.Delete, Base + "/categories", key, "application/json", "CategoryId", id.ToString()).Json(HttpStatusCode.InternalServerError);
             Assert.Contains("already in use", (string)inUse["error"]);
-            Host.Form(HttpMethod.Delete, Base + "/categories", key).Json(HttpStatusCode.InternalServerError);
+            Host.Form(HttpMethod.Delete, Base + "/categories", key, "application/json").Json(HttpStatusCode.InternalServerError);
 
-            var deleted = Host.Form(HttpMethod.Delete, Base + "/categories", key, "CategoryId", other.ToString()).Json();
+            var deleted = Host.Form(HttpMethod.Delete, Base + "/categories", key, "application/json", "CategoryId", other.ToString()).Json();
             Assert.DoesNotContain(deleted["categories"], x => (int)x["CategoryId"] == other);
             Assert.Null(Host.Sql("SELECT 1 FROM doc_category WHERE \"CategoryId\" = @p0", other));
             Assert.Equal(1, Audits(otherName));
@@ -91,10 +91,11 @@ namespace CloudPanel.Tests
             Password(b, category, "bob", tag + " router");
             Password(b, category, "carol", "other");
             string key = Host.User(Host.Company(), "SuperAdmin");
+            Host.Form(HttpMethod.Post, "/company/" + b + "/documentation/passwords", key, "text/html", "name", "no user name", "password", "p", "secrecy", "0", "category_id", category.ToString()).Text();
 
             var all = Host.Get(Base + "/passwords", key).Json();
             Assert.Equal(1, all["data"].Count(x => (string)x["CompanyCode"] == a));
-            Assert.Equal(2, all["data"].Count(x => (string)x["CompanyCode"] == b));
+            Assert.Equal(3, all["data"].Count(x => (string)x["CompanyCode"] == b));
 
             var json = Host.Get($"{Base}/passwords?draw=2&start=0&length=10&search[value]={tag}&order[0][column]=1&order[0][dir]=desc&columns[1][data]=username", key).Json();
             Assert.Equal(2, (int)json["recordsFiltered"]);

@@ -76,14 +76,14 @@ namespace CloudPanel.Tests
             return Send(HttpMethod.Get, path, apiKey, accept);
         }
 
-        public static HttpResponseMessage Form(HttpMethod method, string path, string apiKey, params string[] pairs)
+        public static HttpResponseMessage Form(HttpMethod method, string path, string apiKey, string accept, params string[] pairs)
         {
             var values = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < pairs.Length; i += 2)
             {
                 values.Add(new KeyValuePair<string, string>(pairs[i], pairs[i + 1]));
             }
-            return Send(method, path, apiKey, "application/json", new FormUrlEncodedContent(values));
+            return Send(method, path, apiKey, accept, new FormUrlEncodedContent(values));
         }
 
         public static JToken Json(this HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)

@@ -24,7 +24,7 @@ namespace CloudPanel.Tests
 
         private Guid Tag(string name, string days = null, string companyCode = null)
         {
-            Host.Form(HttpMethod.Post, Path("retentiontags", companyCode), companyCode == null ? key : Host.User(companyCode, "SuperAdmin"), "Name", name, "RetentionType", "All",
+            Host.Form(HttpMethod.Post, Path("retentiontags", companyCode), companyCode == null ? key : Host.User(companyCode, "SuperAdmin"), "application/json", "Name", name, "RetentionType", "All",
                 "RetentionAction", "DeleteAndAllowRecovery", "AgeLimitForRetention", days == null ? "never" : "days", "AgeLimitForRetentionDays", days ?? "", "Comment", "c").Json();
             return (Guid)Host.Sql("SELECT \"TagGuid\" FROM \"exch_RetentionTags\" WHERE \"Name\" = @p0", name);
         }
@@ -32,7 +32,7 @@ namespace CloudPanel.Tests
         private Guid Policy(string name, params Guid[] tags)
         {
             var pairs = new[] { "Name", name, "Description", "d" }.Concat(tags.SelectMany(x => new[] { "RetentionPolicyTagLinks", x.ToString() })).ToArray();
-            Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, pairs).Json();
+            Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, "application/json", pairs).Json();
             return (Guid)Host.Sql("SELECT \"RetentionId\" FROM \"exch_RetentionPolicies\" WHERE \"Name\" = @p0", name);
         }
 
@@ -82,7 +82,7 @@ namespace CloudPanel.Tests
         {
             Guid tag = Tag(Host.Unique("t"), "30");
             string name = Host.Unique("t");
-            Host.Form(HttpMethod.Put, Path("retentiontags/" + tag), key, "Name", name, "RetentionAction", "PermanentlyDelete", "AgeLimitForRetention", "never").Json();
+            Host.Form(HttpMethod.Put, Path("retentiontags/" + tag), key, "application/json", "Name", name, "RetentionAction", "PermanentlyDelete", "AgeLimitForRetention", "never").Json();
             var read = Host.Get(Path("retentiontags/" + tag), key).Json()["RetentionTag"];
             Assert.Equal(name, (string)read["Name"]);
             Assert.Equal("PermanentlyDelete", (string)read["RetentionAction"]);
@@ -136,14 +136,14 @@ namespace CloudPanel.Tests
             Guid first = Tag(Host.Unique("t")), second = Tag(Host.Unique("t")), foreign = Tag(Host.Unique("t"), null, Host.Company());
             Guid policy = Policy(Host.Unique("p"), first);
             string name = Host.Unique("p");
-            Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "Name", name, "Description", "new",
+            Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "application/json", "Name", name, "Description", "new",
                 "RetentionPolicyTagLinks", second.ToString(), "RetentionPolicyTagLinks", foreign.ToString()).Json();
             var read = Host.Get(Path("retentionpolicies/" + policy), key).Json()["RetentionPolicy"];
             Assert.Equal(new[] { name, "new" }, new[] { (string)read["Name"], (string)read["Description"] });
             Assert.Equal(second, (Guid)read["RetentionTags"].Single()["TagGuid"]);
             Assert.Equal(name, (string)Exchange("RetentionPolicy", policy)["Name"]);
 
-            Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "Name", name, "Description", "new").Json();
+            Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "application/json", "Name", name, "Description", "new").Json();
             Assert.Empty(Host.Get(Path("retentionpolicies/" + policy), key).Json()["RetentionPolicy"]["RetentionTags"]);
         }
 
@@ -162,12 +162,12 @@ namespace CloudPanel.Tests
         public void MissingFieldsAnswerTheirMessage()
         {
             var error = HttpStatusCode.InternalServerError;
-            Assert.Equal("Missing field Name", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "RetentionAction", "MoveToArchive").Json(error)["error"]);
-            Assert.Equal("Missing field RetentionAction", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "Name", "x").Json(error)["error"]);
-            Assert.Equal("Missing field AgeLimitForRetentionDays", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "Name", "x", "RetentionType", "All", "RetentionAction", "MoveToArchive", "AgeLimitForRetention", "days").Json(error)["error"]);
-            Assert.Equal("Missing field Description", (string)Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, "Name", "x").Json(error)["error"]);
+            Assert.Equal("Missing field Name", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "application/json", "RetentionAction", "MoveToArchive").Json(error)["error"]);
+            Assert.Equal("Missing field RetentionAction", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "application/json", "Name", "x").Json(error)["error"]);
+            Assert.Equal("Missing field AgeLimitForRetentionDays", (string)Host.Form(HttpMethod.Post, Path("retentiontags"), key, "application/json", "Name", "x", "RetentionType", "All", "RetentionAction", "MoveToArchive", "AgeLimitForRetention", "days").Json(error)["error"]);
+            Assert.Equal("Missing field Description", (string)Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, "application/json", "Name", "x").Json(error)["error"]);
             Guid policy = Policy(Host.Unique("p"));
-            Assert.Equal("Missing field Name", (string)Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "Description", "x").Json(error)["error"]);
+            Assert.Equal("Missing field Name", (string)Host.Form(HttpMethod.Put, Path("retentionpolicies/" + policy), key, "application/json", "Description", "x").Json(error)["error"]);
         }
 
         [Fact]
@@ -176,8 +176,8 @@ namespace CloudPanel.Tests
             Guid tag = Tag(Host.Unique("t"));
             string other = Host.Company();
             string viewer = Host.User(company, "CompanyAdmin", "ViewUser"), outsider = Host.User(other, "CompanyAdmin", "CreateRetention,UpdateRetention,DeleteRetention");
-            Assert.Equal(HttpStatusCode.Unauthorized, Host.Form(HttpMethod.Post, Path("retentiontags"), null, "Name", "x").StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, Path("retentionpolicies"), viewer, "Name", "x").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Host.Form(HttpMethod.Post, Path("retentiontags"), null, "application/json", "Name", "x").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Host.Form(HttpMethod.Post, Path("retentionpolicies"), viewer, "application/json", "Name", "x").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Host.Send(HttpMethod.Delete, Path("retentiontags/" + tag), outsider).StatusCode);
             // Through its own company's path, an admin doesn't reach another company's tag.
             Assert.Equal("Unable to find retention tag in the database", (string)Host.Send(HttpMethod.Delete, Path("retentiontags/" + tag, other), outsider).Json(HttpStatusCode.InternalServerError)["error"]);
@@ -192,8 +192,8 @@ namespace CloudPanel.Tests
                 "ALTER TABLE \"exch_RetentionTags\" ADD CONSTRAINT test_fail CHECK (\"Name\" <> '" + tag + "')");
             try
             {
-                Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, "Name", policy, "Description", "d").Json(HttpStatusCode.InternalServerError);
-                Host.Form(HttpMethod.Post, Path("retentiontags"), key, "Name", tag, "RetentionType", "All", "RetentionAction", "MoveToArchive", "AgeLimitForRetention", "never").Json(HttpStatusCode.InternalServerError);
+                Host.Form(HttpMethod.Post, Path("retentionpolicies"), key, "application/json", "Name", policy, "Description", "d").Json(HttpStatusCode.InternalServerError);
+                Host.Form(HttpMethod.Post, Path("retentiontags"), key, "application/json", "Name", tag, "RetentionType", "All", "RetentionAction", "MoveToArchive", "AgeLimitForRetention", "never").Json(HttpStatusCode.InternalServerError);
             }
             finally
             {

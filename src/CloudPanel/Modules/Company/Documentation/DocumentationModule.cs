@@ -104,7 +104,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     DocumentationModelService s = new DocumentationModelService();
 
-                    await s.PasswordInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    await s.PasswordInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.CompanyCode, name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")

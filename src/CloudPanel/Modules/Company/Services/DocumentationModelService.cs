@@ -22,12 +22,10 @@ namespace CloudPanel.Modules.Company.Services
     {
         private const string PasswordLog = "Documentation-Passwords";
 
-        // The password belongs to the company of the user who stores it.
-        public async Task PasswordInsert(string connectionString, string name, string password, string secrecy, string user, int categoryId, string reference)
+        public async Task PasswordInsert(string connectionString, string companyCode, string name, string password, string secrecy, string user, int categoryId, string reference)
         {
             using (CloudPanelContext ctx = new CloudPanelContext(connectionString))
             {
-                string companyCode = ctx.Users.Where(x => x.UserPrincipalName == user).Select(x => x.CompanyCode).FirstOrDefault();
                 var pw = new doc_password { CompanyId = ctx.Companies.Single(x => x.CompanyCode == companyCode).CompanyId };
                 ctx.Doc_Password.Add(pw);
                 Fill(pw, name, password, secrecy, categoryId, reference);

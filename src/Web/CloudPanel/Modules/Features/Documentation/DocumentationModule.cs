@@ -384,10 +384,10 @@ namespace CloudPanel.Modules.Features.Documentation
                                   passwords.Where(
                                       d =>
                                           d.CategoryName.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1 ||
-                                          d.Username.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1 ||
+                                          (d.Username != null && d.Username.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1) ||
                                           d.CompanyName.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1 ||
                                           (d.Url != null && d.Url.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1) ||
-                                          d.Description.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1).ToList();
+                                          (d.Description != null && d.Description.IndexOf(searchValue, StringComparison.InvariantCultureIgnoreCase) != -1)).ToList();
                               totalRecords = passwords.Count;
                             } 
                             logger.DebugFormat("Total passwords returned after filtering is {0}. Sorting acsending? {1}", totalRecords, orderAsc);
