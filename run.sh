@@ -5,9 +5,6 @@
 set -e
 cd "$(dirname "$0")"
 ROOT=$(pwd)
-PORT=${CLOUDPANEL_PORT:-8090}
-FCGI_PORT=${CLOUDPANEL_FCGI_PORT:-9090}
-DB=${CLOUDPANEL_DB:-cloudpanel}
 RUN=$ROOT/run
 
 start_db() {
@@ -15,9 +12,9 @@ start_db() {
     for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
     su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='cloudpanel'\"" | grep -q 1 ||
         su postgres -c "psql -c \"CREATE ROLE cloudpanel LOGIN PASSWORD 'cloudpanel'\""
-    [ -z "$FRESH" ] || su postgres -c "dropdb --if-exists $DB"
-    su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$DB'\"" | grep -q 1 ||
-        su postgres -c "createdb -O cloudpanel $DB"
+    [ -z "$FRESH" ] || su postgres -c "dropdb --if-exists cloudpanel"
+    su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='cloudpanel'\"" | grep -q 1 ||
+        su postgres -c "createdb -O cloudpanel cloudpanel"
 }
 
 start() {
@@ -29,12 +26,12 @@ start() {
     python3 stubs/PwnedPasswords/pwned_server.py 9381 > "$RUN/pwned.log" 2>&1 & echo $! > "$RUN/pwned.pid"
     python3 stubs/ConnectWise/connectwise_server.py 9681 cloudpanel cloudpanel-public cloudpanel-private > "$RUN/connectwise.log" 2>&1 & echo $! > "$RUN/connectwise.pid"
     python3 stubs/Exchange/exchange_server.py 9781 > "$RUN/exchange.log" 2>&1 & echo $! > "$RUN/exchange.pid"
-    fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
+    fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:9090 /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
-    sed -e "s|@PORT@|$PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@ROOT@|$ROOT/web|; s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"
+    sed -e "s|@ROOT@|$ROOT/web|; s|@RUN@|$RUN|g" nginx.conf > "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     for i in $(seq 120); do
-        case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$PORT/admin/settings") in 000|502) ;; *) echo "CloudPanel is up on http://127.0.0.1:$PORT/"; return 0 ;; esac
+        case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:8090/admin/settings") in 000|502) ;; *) echo "CloudPanel is up on http://127.0.0.1:8090/"; return 0 ;; esac
         sleep 1
     done
     echo "CloudPanel did not start" >&2; return 1

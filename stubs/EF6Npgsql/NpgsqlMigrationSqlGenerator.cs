@@ -28,60 +28,10 @@ namespace EF6Npgsql
             return "CREATE TABLE " + Table(o.Name) + " (" + string.Join(", ", columns) + ")";
         }
 
-        private string Generate(DropTableOperation o)
-        {
-            return "DROP TABLE " + Table(o.Name);
-        }
-
-        private string Generate(AddColumnOperation o)
-        {
-            var c = o.Column;
-            var fill = c.IsNullable == false && c.DefaultValue == null && c.DefaultValueSql == null && !c.IsIdentity;
-            return "ALTER TABLE " + Table(o.Table) + " ADD " + Quote(c.Name) + " " + Column(c) + (fill ? " DEFAULT " + Literal(c.ClrDefaultValue) : "");
-        }
-
-        private string Generate(DropColumnOperation o)
-        {
-            return "ALTER TABLE " + Table(o.Table) + " DROP COLUMN " + Quote(o.Name);
-        }
-
-        private string Generate(AlterColumnOperation o)
-        {
-            var c = o.Column;
-            var column = "ALTER COLUMN " + Quote(c.Name);
-            var sql = "ALTER TABLE " + Table(o.Table) + " " + column + " TYPE " + Type(c) + " USING " + Quote(c.Name) + "::" + Type(c) + ", "
-                + column + (c.IsNullable == false ? " SET NOT NULL" : " DROP NOT NULL");
-            if (!c.IsIdentity)
-            {
-                sql += ", " + column + (Default(c) == "" ? " DROP DEFAULT" : " SET" + Default(c));
-            }
-            return sql;
-        }
-
-        private string Generate(RenameColumnOperation o)
-        {
-            return "ALTER TABLE " + Table(o.Table) + " RENAME COLUMN " + Quote(o.Name) + " TO " + Quote(o.NewName);
-        }
-
-        private string Generate(AddPrimaryKeyOperation o)
-        {
-            return "ALTER TABLE " + Table(o.Table) + " ADD CONSTRAINT " + Quote(o.Name) + " PRIMARY KEY (" + Quote(o.Columns) + ")";
-        }
-
-        private string Generate(DropPrimaryKeyOperation o)
-        {
-            return "ALTER TABLE " + Table(o.Table) + " DROP CONSTRAINT " + Quote(o.Name);
-        }
-
         private string Generate(AddForeignKeyOperation o)
         {
             return "ALTER TABLE " + Table(o.DependentTable) + " ADD CONSTRAINT " + Quote(o.Name) + " FOREIGN KEY (" + Quote(o.DependentColumns) + ") REFERENCES "
                 + Table(o.PrincipalTable) + " (" + Quote(o.PrincipalColumns) + ")" + (o.CascadeDelete ? " ON DELETE CASCADE" : "");
-        }
-
-        private string Generate(DropForeignKeyOperation o)
-        {
-            return "ALTER TABLE " + Table(o.DependentTable) + " DROP CONSTRAINT " + Quote(o.Name);
         }
 
         // PostgreSQL's index names are per schema, SQL Server's per table: the table's name goes in front.
@@ -90,17 +40,7 @@ namespace EF6Npgsql
             return "CREATE " + (o.IsUnique ? "UNIQUE " : "") + "INDEX " + Quote(Table(o.Table, false) + "_" + o.Name) + " ON " + Table(o.Table) + " (" + Quote(o.Columns) + ")";
         }
 
-        private string Generate(DropIndexOperation o)
-        {
-            return "DROP INDEX " + Quote(Table(o.Table, false) + "_" + o.Name);
-        }
-
-        private string Generate(SqlOperation o)
-        {
-            return o.Sql;
-        }
-
-        // Inserts into (or deletes from) __MigrationHistory: the provider's own statement with its parameters written as literals.
+        // Inserts into __MigrationHistory: the provider's own statement with its parameters written as literals.
         private string Generate(HistoryOperation o)
         {
             return string.Join(";\n", o.CommandTrees.Select(tree =>
@@ -129,15 +69,9 @@ namespace EF6Npgsql
         private static string Column(ColumnModel c)
         {
             var type = c.IsIdentity && c.Type == PrimitiveTypeKind.Int32 ? "serial"
-                : c.IsIdentity && c.Type == PrimitiveTypeKind.Int64 ? "bigserial"
                 : c.IsIdentity && c.Type == PrimitiveTypeKind.Guid ? "uuid DEFAULT gen_random_uuid()"
                 : Type(c);
-            return type + (c.IsNullable == false ? " NOT NULL" : "") + Default(c);
-        }
-
-        private static string Default(ColumnModel c)
-        {
-            return c.DefaultValueSql != null ? " DEFAULT " + c.DefaultValueSql : c.DefaultValue != null ? " DEFAULT " + Literal(c.DefaultValue) : "";
+            return type + (c.IsNullable == false ? " NOT NULL" : "");
         }
 
         private static string Type(ColumnModel c)
@@ -146,15 +80,8 @@ namespace EF6Npgsql
             {
                 case PrimitiveTypeKind.Binary: return "bytea";
                 case PrimitiveTypeKind.Boolean: return "boolean";
-                case PrimitiveTypeKind.Byte: return "smallint";
                 case PrimitiveTypeKind.DateTime: return "timestamp";
-                case PrimitiveTypeKind.DateTimeOffset: return "timestamptz";
-                case PrimitiveTypeKind.Time: return "time";
-                case PrimitiveTypeKind.Decimal: return "numeric(" + (c.Precision ?? 18) + "," + (c.Scale ?? 2) + ")";
-                case PrimitiveTypeKind.Double: return "double precision";
-                case PrimitiveTypeKind.Single: return "real";
                 case PrimitiveTypeKind.Guid: return "uuid";
-                case PrimitiveTypeKind.Int16: return "smallint";
                 case PrimitiveTypeKind.Int32: return "integer";
                 case PrimitiveTypeKind.Int64: return "bigint";
                 case PrimitiveTypeKind.String: return c.MaxLength != null ? "varchar(" + c.MaxLength + ")" : "text";
@@ -165,11 +92,8 @@ namespace EF6Npgsql
         private static string Literal(object value)
         {
             if (value == null || value is DBNull) return "NULL";
-            if (value is bool) return (bool)value ? "true" : "false";
             if (value is byte[]) return "'\\x" + BitConverter.ToString((byte[])value).Replace("-", "") + "'";
-            if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'";
-            if (value is string || value is Guid || value is DateTimeOffset || value is TimeSpan) return "'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
-            return Convert.ToString(value, CultureInfo.InvariantCulture);
+            return "'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
         }
     }
 }

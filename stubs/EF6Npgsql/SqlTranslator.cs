@@ -31,9 +31,6 @@ namespace EF6Npgsql
             sql = Regex.Replace(sql, @"(?i) AS uniqueidentifier\)", " AS uuid)");
             sql = Regex.Replace(sql, @"(?i) AS varbinary\((max|\d+)\)\)", " AS bytea)");
             sql = Regex.Replace(sql, @"\bLIKE\b", "ILIKE");
-            sql = Regex.Replace(sql, @"\bLEN\(", "length(");
-            sql = Regex.Replace(sql, @"(?i)\b(SYSDATETIME|GETDATE)\(\)", "LOCALTIMESTAMP");
-            sql = Regex.Replace(sql, @"(?i)\bSYSUTCDATETIME\(\)", "(now() AT TIME ZONE 'utc')");
             if (concat)
             {
                 sql = sql.Replace(" + ", " || ");

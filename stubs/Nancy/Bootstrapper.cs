@@ -22,15 +22,7 @@ namespace Nancy
         string GetRootPath();
     }
 
-    internal class DefaultRootPathProvider : IRootPathProvider
-    {
-        public string GetRootPath()
-        {
-            return AppDomain.CurrentDomain.BaseDirectory;
-        }
-    }
-
-    public class DefaultNancyBootstrapper
+    public abstract class DefaultNancyBootstrapper
     {
         private static readonly ConcurrentDictionary<string, RoutePattern> patterns = new ConcurrentDictionary<string, RoutePattern>();
         private readonly Pipelines pipelines = new Pipelines();
@@ -40,10 +32,7 @@ namespace Nancy
 
         protected TinyIoCContainer ApplicationContainer { get; private set; }
 
-        protected virtual IRootPathProvider RootPathProvider
-        {
-            get { return new DefaultRootPathProvider(); }
-        }
+        protected abstract IRootPathProvider RootPathProvider { get; }
 
         protected virtual Func<ITypeCatalog, NancyInternalConfiguration> InternalConfiguration
         {
@@ -206,7 +195,7 @@ namespace Nancy
             return exception;
         }
 
-        // "/a/{Id:int}/{Name}.pdf": literal segments case-insensitive, captures (with int/long/guid constraints) anywhere in a segment.
+        // "/a/{Id:int}/{Name}.pdf": literal segments case-insensitive, captures (with int/guid constraints) anywhere in a segment.
         private class RoutePattern
         {
             private readonly Regex regex;
@@ -266,14 +255,11 @@ namespace Nancy
             private static object Constrain(string value, string constraint)
             {
                 int number;
-                long big;
                 Guid guid;
                 switch (constraint)
                 {
                     case "int":
                         return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? (object)number : null;
-                    case "long":
-                        return long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out big) ? (object)big : null;
                     case "guid":
                         return Guid.TryParse(value, out guid) ? (object)guid : null;
                     default:

@@ -61,7 +61,7 @@ namespace Nancy.Hosting.Aspnet
                         {
                         }
                     }
-                    var type = types.FirstOrDefault(x => x.IsSubclassOf(typeof(DefaultNancyBootstrapper)) && !x.IsAbstract) ?? typeof(DefaultNancyBootstrapper);
+                    var type = types.First(x => x.IsSubclassOf(typeof(DefaultNancyBootstrapper)) && !x.IsAbstract);
                     var instance = (DefaultNancyBootstrapper)Activator.CreateInstance(type);
                     instance.Initialise();
                     bootstrapper = instance;
@@ -77,7 +77,7 @@ namespace Nancy.Hosting.Aspnet
             var request = new Request
             {
                 Method = source.HttpMethod,
-                Url = new Url { Scheme = source.Url.Scheme, HostName = source.Url.Host, Port = source.Url.Port, BasePath = basePath, Path = path.Length == 0 ? "/" : path, Query = source.Url.Query },
+                Url = new Url { Scheme = source.Url.Scheme, HostName = source.Url.Host, Port = source.Url.Port, BasePath = basePath, Path = path.Length == 0 ? "/" : path },
                 Query = Parse(source.Url.Query.TrimStart('?')),
                 Headers = new RequestHeaders(source.Headers.AllKeys.ToDictionary(x => x, x => (IEnumerable<string>)source.Headers.GetValues(x))),
                 UserHostAddress = source.UserHostAddress
@@ -142,8 +142,7 @@ namespace Nancy.Hosting.Aspnet
                 var fileName = Regex.Match(headers, "\\bfilename=(?:\"(?<v>[^\"]*)\"|(?<v>[^;\\r\\n]*))", RegexOptions.IgnoreCase).Groups["v"].Value;
                 if (fileName.Length > 0)
                 {
-                    var contentType = Regex.Match(headers, @"Content-Type:\s*([^\r\n]+)", RegexOptions.IgnoreCase).Groups[1].Value;
-                    files.Add(new HttpFile { Name = Path.GetFileName(fileName), Key = name, ContentType = contentType, Value = new MemoryStream(data, bodyStart, bodyLength, false) });
+                    files.Add(new HttpFile { Name = Path.GetFileName(fileName), Value = new MemoryStream(data, bodyStart, bodyLength, false) });
                 }
                 else
                 {
@@ -178,14 +177,7 @@ namespace Nancy.Hosting.Aspnet
             target.ContentType = response.ContentType;
             foreach (var header in response.Headers)
             {
-                if (header.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
-                {
-                    target.ContentType = header.Value;
-                }
-                else
-                {
-                    target.AppendHeader(header.Key, header.Value);
-                }
+                target.AppendHeader(header.Key, header.Value);
             }
             foreach (var cookie in response.Cookies)
             {

@@ -38,8 +38,6 @@ namespace Nancy
 
         public string Path { get; set; } = "/";
 
-        public string Query { get; set; } = string.Empty;
-
         public string SiteBase
         {
             get
@@ -53,10 +51,6 @@ namespace Nancy
     public class HttpFile
     {
         public string Name { get; set; }
-
-        public string ContentType { get; set; }
-
-        public string Key { get; set; }
 
         public Stream Value { get; set; }
     }
@@ -164,11 +158,6 @@ namespace Nancy
             return new Response { StatusCode = statusCode };
         }
 
-        public static implicit operator Response(int statusCode)
-        {
-            return new Response { StatusCode = (HttpStatusCode)statusCode };
-        }
-
         internal static Response Text(string text, string contentType)
         {
             return Bytes(Encoding.UTF8.GetBytes(text ?? string.Empty), contentType);
@@ -200,12 +189,6 @@ namespace Nancy
             response.Cookies.Add(cookie);
             return response;
         }
-
-        public static Response WithContentType(this Response response, string contentType)
-        {
-            response.ContentType = contentType;
-            return response;
-        }
     }
 
     public class NancyContext
@@ -221,8 +204,6 @@ namespace Nancy
         public dynamic Parameters { get; set; }
 
         public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
-
-        public IDictionary<string, object> Items { get; } = new Dictionary<string, object>();
     }
 }
 
@@ -245,8 +226,6 @@ namespace Nancy.Cookies
 
         string Value { get; }
 
-        DateTime? Expires { get; set; }
-
         string Path { get; set; }
 
         bool HttpOnly { get; set; }
@@ -264,8 +243,6 @@ namespace Nancy.Cookies
 
         public string Value { get; }
 
-        public DateTime? Expires { get; set; }
-
         public string Path { get; set; }
 
         public bool HttpOnly { get; set; }
@@ -273,10 +250,6 @@ namespace Nancy.Cookies
         public override string ToString()
         {
             var cookie = new StringBuilder(HttpUtility.UrlEncode(Name) + "=" + HttpUtility.UrlEncode(Value));
-            if (Expires.HasValue)
-            {
-                cookie.Append("; expires=" + Expires.Value.ToUniversalTime().ToString("R", CultureInfo.InvariantCulture));
-            }
             if (Path != null)
             {
                 cookie.Append("; path=" + Path);

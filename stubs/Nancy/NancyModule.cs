@@ -63,18 +63,13 @@ namespace Nancy
 
         public AfterPipeline After { get; set; } = new AfterPipeline();
 
-        public void Get(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null) { Add("GET", path, condition, (p, t) => action(p)); }
-        public void Get(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("GET", path, condition, (p, t) => action(p)); }
-        public void Get(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("GET", path, condition, (p, t) => action(p, t)); }
-        public void Post(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null) { Add("POST", path, condition, (p, t) => action(p)); }
-        public void Post(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("POST", path, condition, (p, t) => action(p)); }
-        public void Post(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("POST", path, condition, (p, t) => action(p, t)); }
-        public void Put(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null) { Add("PUT", path, condition, (p, t) => action(p)); }
-        public void Put(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("PUT", path, condition, (p, t) => action(p)); }
-        public void Put(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("PUT", path, condition, (p, t) => action(p, t)); }
-        public void Delete(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null) { Add("DELETE", path, condition, (p, t) => action(p)); }
-        public void Delete(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("DELETE", path, condition, (p, t) => action(p)); }
-        public void Delete(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null) { Add("DELETE", path, condition, (p, t) => action(p, t)); }
+        public void Get(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null) { Add("GET", path, condition, (p, t) => action(p)); }
+        public void Post(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null) { Add("POST", path, condition, (p, t) => action(p)); }
+        public void Post(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null) { Add("POST", path, condition, (p, t) => action(p)); }
+        public void Put(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null) { Add("PUT", path, condition, (p, t) => action(p)); }
+        public void Put(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null) { Add("PUT", path, condition, (p, t) => action(p)); }
+        public void Put(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null) { Add("PUT", path, condition, (p, t) => action(p, t)); }
+        public void Delete(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null) { Add("DELETE", path, condition, (p, t) => action(p)); }
 
         private void Add(string method, string path, Func<NancyContext, bool> condition, Func<object, CancellationToken, object> action)
         {
@@ -102,11 +97,6 @@ namespace Nancy
         public Response this[string viewName]
         {
             get { return Views.Render(module, viewName, null); }
-        }
-
-        public Response this[string viewName, object model]
-        {
-            get { return Views.Render(module, viewName, model); }
         }
     }
 
@@ -206,7 +196,6 @@ namespace Nancy.Responses.Negotiation
     public class Negotiator
     {
         internal readonly NancyModule Module;
-        internal readonly Dictionary<string, string> Headers = new Dictionary<string, string>();
         internal readonly List<string> AllowedRanges = new List<string>();
         internal object Model;
         internal string ViewName;
@@ -232,12 +221,6 @@ namespace Nancy.Responses.Negotiation
         public Negotiator WithStatusCode(HttpStatusCode statusCode)
         {
             StatusCode = statusCode;
-            return this;
-        }
-
-        public Negotiator WithHeader(string header, string value)
-        {
-            Headers[header] = value;
             return this;
         }
 
@@ -269,10 +252,6 @@ namespace Nancy.Responses.Negotiation
             else
             {
                 return HttpStatusCode.NotAcceptable;
-            }
-            foreach (var header in Headers)
-            {
-                response.Headers[header.Key] = header.Value;
             }
             return response.WithStatusCode(StatusCode);
         }

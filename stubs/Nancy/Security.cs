@@ -15,11 +15,6 @@ namespace Nancy.Security
     // In a module constructor these add a module Before hook; inside a running route they check at once and end the route.
     public static class ModuleSecurity
     {
-        public static void RequiresAuthentication(this INancyModule module)
-        {
-            Require(module, context => IsAuthenticated(context.CurrentUser) ? null : (Response)HttpStatusCode.Unauthorized);
-        }
-
         public static void RequiresClaims(this INancyModule module, params Predicate<Claim>[] requiredClaims)
         {
             Require(module, context => !IsAuthenticated(context.CurrentUser) ? HttpStatusCode.Unauthorized
@@ -92,11 +87,6 @@ namespace Nancy.Authentication.Forms
                 }
                 return null;
             };
-        }
-
-        public static string EncryptAndSignCookie(string cookieValue, FormsAuthenticationConfiguration configuration)
-        {
-            return configuration.CryptographyConfiguration.Seal(cookieValue);
         }
     }
 }

@@ -12,11 +12,6 @@ namespace CloudPanel.Tests
             return (int)Host.Sql("INSERT INTO \"Plans_ExchangeMailbox\" (\"MailboxPlanName\", \"CompanyCode\") VALUES (@p0, @p1) RETURNING \"MailboxPlanID\"", name, company);
         }
 
-        private static long Audits(string company)
-        {
-            return (long)Host.Sql("SELECT count(*) FROM \"AuditLog\" WHERE \"CompanyCode\" = @p0", company);
-        }
-
         [Fact]
         public void MailboxPlanIsMappedRemappedAndUnmapped()
         {
@@ -27,14 +22,14 @@ namespace CloudPanel.Tests
             string path = $"/company/{company}/accounting/map/mailboxplans";
 
             Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "5", "ProductName", " Mailbox 50GB ", "MailboxPlanId", plan.ToString()).Json();
-            Assert.Equal(2, Audits(company));
+            Assert.Equal(2, Host.Audits("CompanyCode", company));
             Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "5", "ProductName", "Mailbox 50GB", "MailboxPlanId", plan.ToString()).Json();
-            Assert.Equal(2, Audits(company));
+            Assert.Equal(2, Host.Audits("CompanyCode", company));
             var mapping = Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", key).Json()["data"].Single(x => (int)x["MailboxPlanID"] == plan)["ThirdParty_Connectwise"];
             Assert.Equal("Mailbox 50GB", (string)mapping["CWDescription"]);
 
             Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "6", "ProductName", "Mailbox 100GB", "MailboxPlanId", plan.ToString()).Json();
-            Assert.Equal(3, Audits(company));
+            Assert.Equal(3, Host.Audits("CompanyCode", company));
             string html = Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", key, "text/html").Text();
             Assert.Contains(name, html);
             Assert.Contains("Mailbox 100GB", html);
@@ -53,7 +48,7 @@ namespace CloudPanel.Tests
             Assert.Equal("ProductId is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductName", "P", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
             Assert.Equal("ProductName is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "1", "MailboxPlanId", "1").Json(HttpStatusCode.BadRequest)["Error"]);
             Assert.Equal("MailboxPlanId is required", (string)Host.Form(HttpMethod.Post, path, key, "application/json", "ProductId", "1", "ProductName", "P").Json(HttpStatusCode.BadRequest)["Error"]);
-            Assert.Equal(0, Audits(company));
+            Assert.Equal(0, Host.Audits("CompanyCode", company));
 
             string billing = Host.User(company, "BillingAdmin");
             Assert.Equal(HttpStatusCode.Forbidden, Host.Get($"/company/{company}/accounting/connectwise/map/mailboxplans", billing).StatusCode);

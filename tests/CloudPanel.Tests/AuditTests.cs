@@ -7,19 +7,13 @@ namespace CloudPanel.Tests
 {
     public class AuditTests
     {
-        private static string Log(string message, string action, string user = "auditor@test")
-        {
-            Host.Sql("INSERT INTO \"AuditLog\" (\"TimeStamp\", \"Action\", \"Username\", \"IPAddress\", \"CompanyCode\", \"TargetObject\", \"Message\") VALUES (now(), @p0, @p1, '127.0.0.1', '', '', @p2)", action, user, message);
-            return message;
-        }
-
         [Fact]
         public void AuditListIsSearchedSortedAndPaged()
         {
             string tag = Host.Unique("audit");
-            Log(tag + " b", "POST");
-            Log(tag + " a", "DELETE");
-            Log(tag + " c", "PUT");
+            Host.Audit("", "POST", "auditor@test", tag + " b");
+            Host.Audit("", "DELETE", "auditor@test", tag + " a");
+            Host.Audit("", "PUT", "auditor@test", tag + " c");
             string key = Host.User(Host.Company(), "SuperAdmin");
 
             var json = Host.Get($"/audit?draw=3&start=0&length=2&search[value]={tag}&order[0][column]=4&order[0][dir]=asc", key).Json();
@@ -32,7 +26,8 @@ namespace CloudPanel.Tests
         [Fact]
         public void LastAuditLogsAreNewestFirst()
         {
-            string newest = Log(Host.Unique("newest"), "PUT");
+            string newest = Host.Unique("newest");
+            Host.Audit("", "PUT", "auditor@test", newest);
             var json = Host.Get("/audit/1", Host.User(Host.Company(), "SuperAdmin")).Json();
             Assert.Equal(newest, (string)json.Single()["Message"]);
         }

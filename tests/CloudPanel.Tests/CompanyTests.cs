@@ -6,11 +6,6 @@ namespace CloudPanel.Tests
 {
     public class CompanyTests
     {
-        private static void Audit(string company, string action, string user, string message)
-        {
-            Host.Sql("INSERT INTO \"AuditLog\" (\"TimeStamp\", \"Action\", \"Username\", \"IPAddress\", \"CompanyCode\", \"TargetObject\", \"Message\") VALUES (now(), @p0, @p1, '127.0.0.1', @p2, '', @p3)", action, user, company, message);
-        }
-
         private static void Insert(string table, string guidColumn, string company, string name, string email, string emailColumn = "Email")
         {
             Host.Sql($"INSERT INTO \"{table}\" (\"{guidColumn}\", \"CompanyCode\", \"DistinguishedName\", \"DisplayName\", \"{emailColumn}\") VALUES (gen_random_uuid(), @p0, 'CN=x', @p1, @p2)", company, name, email);
@@ -20,10 +15,10 @@ namespace CloudPanel.Tests
         public void CompanyAuditsAreSearchedSortedAndPaged()
         {
             string company = Host.Company(), other = Host.Company();
-            Audit(company, "POST", "user10@test", "created mailbox");
-            Audit(company, "DELETE", "user9@test", "deleted mailbox");
-            Audit(company, "PUT", "user2@test", "renamed group");
-            Audit(other, "PUT", "user1@test", "other mailbox");
+            Host.Audit(company, "POST", "user10@test", "created mailbox");
+            Host.Audit(company, "DELETE", "user9@test", "deleted mailbox");
+            Host.Audit(company, "PUT", "user2@test", "renamed group");
+            Host.Audit(other, "PUT", "user1@test", "other mailbox");
             string key = Host.User(company, "CompanyAdmin", "ViewUser");
 
             var json = Host.Get($"/company/{company}/audits?draw=4&start=0&length=1&search[value]=MAILBOX&order[0][column]=2&order[0][dir]=asc", key).Json();

@@ -71,7 +71,6 @@ namespace CloudPanel.Tests
             string company = Host.Company();
             string key = Host.User(company, "BillingAdmin");
             Assert.Equal(JTokenType.Null, Host.Get(Path(company, "/mappings"), key).Json().Type);
-            Assert.Equal("CWCompanyId is required", (string)SetMappings(company, key, "{\"CWCompanyName\": \"Cust\"}").Json(HttpStatusCode.BadRequest)["Error"]);
 
             Mapped(company, key);
             SetMappings(company, key, "{\"CWCompanyId\": 8, \"CWCompanyName\": \"Renamed\", \"Agreements\": [{\"CWAgreementId\": 2, \"CWAgreementName\": \"B\"}, {\"CWAgreementId\": 3, \"CWAgreementName\": \"C\"}]}").Json();

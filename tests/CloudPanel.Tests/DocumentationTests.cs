@@ -22,11 +22,6 @@ namespace CloudPanel.Tests
             docs = "/company/" + company + "/documentation";
         }
 
-        private static int Category(string name)
-        {
-            return (int)Host.Sql("INSERT INTO \"doc_category\" (\"Name\") VALUES (@p0) RETURNING \"CategoryId\"", name);
-        }
-
         private HttpResponseMessage Upload(HttpMethod method, string path, string fileName, string content, params string[] pairs)
         {
             var form = new MultipartFormDataContent();
@@ -52,7 +47,7 @@ namespace CloudPanel.Tests
         public void DocumentationPageAndCategoriesAreShown()
         {
             string category = Host.Unique("Servers");
-            Category(category);
+            Host.Category(category);
             Assert.Contains("documentation/passwords", Host.Get(docs, key, "text/html").Text());
             Assert.Contains(category, Host.Get(docs + "/passwords", key).Json().Select(x => (string)x["Name"]));
             Assert.Contains(category, Host.Get(docs + "/passwords", key, "text/html").Text());
@@ -61,7 +56,7 @@ namespace CloudPanel.Tests
         [Fact]
         public void PasswordIsStoredEncryptedReadChangedLoggedAndDeleted()
         {
-            int category = Category(Host.Unique("Cat"));
+            int category = Host.Category(Host.Unique("Cat"));
             string name = Host.Unique("Router");
             int id = CreatePassword(name, "s3cret!", category);
             Assert.Equal(category, (int)Host.Sql("SELECT \"CategoryId\" FROM \"doc_password\" WHERE \"PasswordId\" = @p0", id));
@@ -86,7 +81,7 @@ namespace CloudPanel.Tests
         [Fact]
         public void PasswordUpdateLogsTheOldPasswordAuditsAndRefusesPwnedPasswords()
         {
-            int category = Category(Host.Unique("Cat"));
+            int category = Host.Category(Host.Unique("Cat"));
             int id = CreatePassword(Host.Unique("Db"), "old-one", category);
             var update = "/password/update/" + id;
 
@@ -209,7 +204,7 @@ namespace CloudPanel.Tests
         [Fact]
         public void ProductKeyIsStoredEncryptedReadUpdatedAndDeleted()
         {
-            int category = Category(Host.Unique("Cat"));
+            int category = Host.Category(Host.Unique("Cat"));
             string product = Host.Unique("Windows");
             Assert.Contains(Host.Get(docs + "/productkeys", key).Json(), x => (int)x["CategoryId"] == category);
             Assert.Contains("name=\"key\"", Host.Get(docs + "/productkeys", key, "text/html").Text());
@@ -239,7 +234,7 @@ namespace CloudPanel.Tests
             const string leaf = "-----BEGIN CERTIFICATE-----\nTEVBRg==\n-----END CERTIFICATE-----";
             const string ca = "-----BEGIN CERTIFICATE-----\nQ0E=\n-----END CERTIFICATE-----";
             const string privateKey = "-----BEGIN PRIVATE KEY-----\nS0VZ\n-----END PRIVATE KEY-----";
-            int category = Category(Host.Unique("Cat"));
+            int category = Host.Category(Host.Unique("Cat"));
             string product = Host.Unique("Web");
             Assert.Contains(Host.Get(docs + "/sslcertificates", key).Json(), x => (int)x["CategoryId"] == category);
             Assert.Contains("type=\"file\"", Host.Get(docs + "/sslcertificates", key, "text/html").Text());

@@ -10,29 +10,19 @@ namespace CloudPanel.Tests
     {
         private const string Base = "/features/documentation";
 
-        public static int Category(string name, string description = "")
-        {
-            return (int)Host.Sql("INSERT INTO doc_category (\"Name\", \"Description\") VALUES (@p0, @p1) RETURNING \"CategoryId\"", name, description);
-        }
-
         public static int Password(string companyCode, int categoryId, string username, string description, string url = null)
         {
             return (int)Host.Sql("INSERT INTO doc_password (\"CompanyId\", \"CategoryId\", \"Username\", \"Description\", \"Url\") " +
                 "VALUES ((SELECT \"CompanyId\" FROM \"Companies\" WHERE \"CompanyCode\" = @p0), @p1, @p2, @p3, @p4) RETURNING \"PasswordId\"", companyCode, categoryId, username, description, url);
         }
 
-        private static long Audits(string target)
-        {
-            return (long)Host.Sql("SELECT count(*) FROM \"AuditLog\" WHERE \"TargetObject\" = @p0", target);
-        }
-
         [Fact]
         public void CategoriesAreSearchedSortedAndPagedAfterTheSearch()
         {
             string tag = Host.Unique("cat");
-            Category(tag + " 10", "b");
-            Category(tag + " 9", "c");
-            Category(tag + " 2", "a");
+            Host.Category(tag + " 10", "b");
+            Host.Category(tag + " 9", "c");
+            Host.Category(tag + " 2", "a");
             string key = Host.User(Host.Company(), "SuperAdmin");
 
             var byName = Host.Get($"{Base}/categories?draw=5&start=1&length=1&search[value]={tag.ToUpper()}&order[0][column]=0&order[0][dir]=asc", key).Json();
@@ -57,7 +47,7 @@ namespace CloudPanel.Tests
             Assert.Equal("Successfully added category.", (string)added["success"]);
             int id = (int)Host.Sql("SELECT \"CategoryId\" FROM doc_category WHERE \"Name\" = @p0", name);
             Assert.Equal("first", (string)Host.Get($"{Base}/categories/{id}", key).Json()["category"]["Description"]);
-            Assert.Equal(1, Audits(name));
+            Assert.Equal(1, Host.Audits("TargetObject", name));
 
             var duplicate = Host.Form(HttpMethod.Post, Base + "/categories", key, "application/json", "Name", name).Json(HttpStatusCode.InternalServerError);
             Assert.Equal("The category already exists", (string)duplicate["error"]);
@@ -65,9 +55,9 @@ namespace CloudPanel.Tests
 
             Host.Form(HttpMethod.Put, Base + "/categories", key, "application/json", "CategoryId", id.ToString(), "Name", renamed, "Description", "second").Json();
             Assert.Equal("second", Host.Sql("SELECT \"Description\" FROM doc_category WHERE \"Name\" = @p0", renamed));
-            Assert.Equal(1, Audits(renamed));
+            Assert.Equal(1, Host.Audits("TargetObject", renamed));
             string otherName = Host.Unique("cat");
-            int other = Category(otherName);
+            int other = Host.Category(otherName);
             Host.Form(HttpMethod.Put, Base + "/categories", key, "application/json", "CategoryId", other.ToString(), "Name", renamed).Json(HttpStatusCode.InternalServerError);
 
             Password(Host.Company(), id, "root", "in use");
@@ -78,14 +68,14 @@ namespace CloudPanel.Tests
             var deleted = Host.Form(HttpMethod.Delete, Base + "/categories", key, "application/json", "CategoryId", other.ToString()).Json();
             Assert.DoesNotContain(deleted["categories"], x => (int)x["CategoryId"] == other);
             Assert.Null(Host.Sql("SELECT 1 FROM doc_category WHERE \"CategoryId\" = @p0", other));
-            Assert.Equal(1, Audits(otherName));
+            Assert.Equal(1, Host.Audits("TargetObject", otherName));
         }
 
         [Fact]
         public void PasswordsOfEveryCompanyAreSearchedAndSorted()
         {
             string tag = Host.Unique("pw");
-            int category = Category(Host.Unique("cat"));
+            int category = Host.Category(Host.Unique("cat"));
             string a = Host.Company(), b = Host.Company(Host.Company());
             Password(a, category, "alice", tag + " mail", "https://mail.test");
             Password(b, category, "bob", tag + " router");
@@ -124,7 +114,7 @@ namespace CloudPanel.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, Host.Get(Base + "/companies?q=a", null).StatusCode);
 
             string name = Host.Unique("cat");
-            Category(name);
+            Host.Category(name);
             string key = Host.User(company, "SuperAdmin");
             Assert.Contains("<h1>Documentation</h1>", Host.Get(Base, key, "text/html").Text());
             Assert.Contains(name, Host.Get(Base + "/categories", key, "text/html").Text());

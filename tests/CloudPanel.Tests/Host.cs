@@ -14,8 +14,8 @@ namespace CloudPanel.Tests
     // The program as ./run.sh start runs it: HTTP to 127.0.0.1, data made with SQL, an ApiKey to sign in.
     public static class Host
     {
-        public static readonly string Url = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("CLOUDPANEL_PORT") ?? "8090");
-        public static readonly string Db = "Host=127.0.0.1;Port=5432;Username=cloudpanel;Password=cloudpanel;Database=" + (Environment.GetEnvironmentVariable("CLOUDPANEL_DB") ?? "cloudpanel");
+        public static readonly string Url = "http://127.0.0.1:8090";
+        public static readonly string Db = "Host=127.0.0.1;Port=5432;Username=cloudpanel;Password=cloudpanel;Database=cloudpanel";
         public static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
         public static object Sql(string sql, params object[] args)
@@ -61,6 +61,22 @@ namespace CloudPanel.Tests
             string key = Unique("key");
             Sql("INSERT INTO \"ApiKeys\" (\"Key\", \"UserID\") VALUES (@p0, @p1)", key, userId);
             return key;
+        }
+
+        public static int Category(string name, string description = "")
+        {
+            return (int)Sql("INSERT INTO doc_category (\"Name\", \"Description\") VALUES (@p0, @p1) RETURNING \"CategoryId\"", name, description);
+        }
+
+        public static void Audit(string company, string action, string user, string message)
+        {
+            Sql("INSERT INTO \"AuditLog\" (\"TimeStamp\", \"Action\", \"Username\", \"IPAddress\", \"CompanyCode\", \"TargetObject\", \"Message\") VALUES (now(), @p0, @p1, '127.0.0.1', @p2, '', @p3)", action, user, company, message);
+        }
+
+        // The audit logs whose column holds the value.
+        public static long Audits(string column, string value)
+        {
+            return (long)Sql($"SELECT count(*) FROM \"AuditLog\" WHERE \"{column}\" = @p0", value);
         }
 
         public static HttpResponseMessage Send(HttpMethod method, string path, string apiKey, string accept = "application/json", HttpContent content = null)

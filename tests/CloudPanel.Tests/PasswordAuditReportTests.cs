@@ -27,7 +27,7 @@ namespace CloudPanel.Tests
         public void AuditByUserHasThatUsersRowsOfTheCompany()
         {
             string company = Host.Company(), other = Host.Company();
-            int category = GlobalDocumentationTests.Category(Host.Unique("cat"));
+            int category = Host.Category(Host.Unique("cat"));
             int mine = GlobalDocumentationTests.Password(company, category, "root", "server");
             int theirs = GlobalDocumentationTests.Password(other, category, "root", "server");
             string user = Host.Unique("u") + "@test";
@@ -47,7 +47,7 @@ namespace CloudPanel.Tests
         public void AuditByPasswordHasThatPasswordsRows()
         {
             string company = Host.Company();
-            int category = GlobalDocumentationTests.Category(Host.Unique("cat"));
+            int category = Host.Category(Host.Unique("cat"));
             int password = GlobalDocumentationTests.Password(company, category, "root", "server");
             int another = GlobalDocumentationTests.Password(company, category, "admin", "router");
             Audit(password, "a@test", "n-first");

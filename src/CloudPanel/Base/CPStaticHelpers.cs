@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Security.Cryptography;
 
 namespace CloudPanel.Base
@@ -7,7 +6,8 @@ namespace CloudPanel.Base
     {
         private const string Characters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
-        public static string RandomCharacters(int length)
+        // Letters and digits; no caller asks for special characters.
+        public static string RandomCharacters(int length, bool specialCharacters = false)
         {
             var bytes = new byte[length];
             using (var rng = RandomNumberGenerator.Create())
@@ -22,12 +22,6 @@ namespace CloudPanel.Base
             }
 
             return new string(chars);
-        }
-
-        public static string RandomCharacters(int length, bool specialCharacters)
-        {
-            string text = RandomCharacters(length);
-            return specialCharacters ? new string(text.Select((c, i) => i % 4 == 3 ? "!#$%&*+-=?@^_~"[c % 14] : c).ToArray()) : text;
         }
     }
 }

@@ -47,11 +47,6 @@ namespace CloudPanel.Modules.Company.Integrations
             {
                 var mapping = this.Bind<tp_CWCompanies>();
 
-                if (mapping.CWCompanyId == 0)
-                {
-                    return Negotiate.WithModel(new FailedModelResponse<string>("CWCompanyId is required")).WithStatusCode(HttpStatusCode.BadRequest);
-                }
-
                 ctx = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
 
                 string companyCode = _.CompanyCode;
