@@ -142,7 +142,7 @@ namespace Nancy.Hosting.Aspnet
                 var fileName = Regex.Match(headers, "\\bfilename=(?:\"(?<v>[^\"]*)\"|(?<v>[^;\\r\\n]*))", RegexOptions.IgnoreCase).Groups["v"].Value;
                 if (fileName.Length > 0)
                 {
-                    files.Add(new HttpFile { Name = Path.GetFileName(fileName), Value = new MemoryStream(data, bodyStart, bodyLength, false) });
+                    files.Add(new HttpFile { Name = fileName, Value = new MemoryStream(data, bodyStart, bodyLength, false) });
                 }
                 else
                 {

@@ -36,7 +36,7 @@ namespace Microsoft.Reporting.WebForms
         public object Value { get; }
     }
 
-    public class LocalReport
+    public class LocalReport : IDisposable
     {
         private const int LinesPerPage = 60;
         private readonly List<ReportParameter> parameters = new List<ReportParameter>();
@@ -105,6 +105,11 @@ namespace Microsoft.Reporting.WebForms
             }
             pdf.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             return Encoding.GetEncoding("ISO-8859-1").GetBytes(pdf.ToString());
+        }
+
+        // Nothing is held between renders.
+        public void Dispose()
+        {
         }
     }
 }

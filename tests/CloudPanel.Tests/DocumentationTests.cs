@@ -125,7 +125,7 @@ namespace CloudPanel.Tests
         public void FileIsUploadedListedFetchedReplacedAndDeleted()
         {
             string name = Host.Unique("Handbook");
-            Assert.Equal(HttpStatusCode.OK, Upload(HttpMethod.Post, "/files", "guide.txt", "version one", "name", name).StatusCode);
+            Assert.Contains("Saved", Upload(HttpMethod.Post, "/files", "guide.txt", "version one", "name", name).Text());
             var file = Host.Get(docs + "/files", key).Json()["Data"].Single(x => (string)x["Name"] == name);
             string url = docs + "/files/" + file["ID"];
             Assert.Contains(name, Host.Get(docs + "/files", key, "text/html").Text());
@@ -137,7 +137,7 @@ namespace CloudPanel.Tests
             var download = Host.Get(url + "?mode=download", key, "*/*");
             Assert.Equal("attachment", download.Content.Headers.ContentDisposition.DispositionType);
 
-            Assert.Equal(HttpStatusCode.OK, Upload(HttpMethod.Put, "/files/" + file["ID"], "guide2.txt", "version two", "name", name + "-2").StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Upload(HttpMethod.Put, "/files/" + file["ID"], "drafts/guide2.txt", "version two", "name", name + "-2").StatusCode);
             Assert.Equal("version two", Host.Get(url, key, "*/*").Text());
             var replaced = Host.Get(docs + "/files", key).Json()["Data"].Single(x => (int)x["ID"] == (int)file["ID"]);
             Assert.Equal(2, (int)replaced["Version"]);
@@ -177,7 +177,7 @@ namespace CloudPanel.Tests
             Assert.Equal(2, Host.Get(path, key).Json()["Data"]["Item2"].Count());
             Assert.Equal("Please enter a description", (string)Host.Form(HttpMethod.Post, path + "/edit", key, "application/json", "markdown", "x").Json(HttpStatusCode.BadRequest)["Message"]);
 
-            string url = (string)Upload(HttpMethod.Post, "/tutorials/" + tutorial["ID"] + "/edit/image", "shot.png", "PNGDATA").Json()["url"];
+            string url = (string)Upload(HttpMethod.Post, "/tutorials/" + tutorial["ID"] + "/edit/image", "shots/shot.png", "PNGDATA").Json()["url"];
             Assert.EndsWith(path + "/image/shot.png", url);
             var image = Host.Get(url.Substring(Host.Url.Length), key, "*/*");
             Assert.Equal("PNGDATA", image.Text());
@@ -255,6 +255,7 @@ namespace CloudPanel.Tests
             read = Host.Get(docs + "/sslcertificates/" + id, key).Json()["Data"];
             Assert.Equal(product + "-2", (string)read["Product"]);
             Assert.Equal(privateKey, (string)read["KeyBinary"]);
+            Assert.Contains("Saved", Upload(HttpMethod.Put, "/sslcertificates/" + id, "certs/renewed.pem", leaf + "\n" + privateKey, "product", product, "expiry", "2031-03-01", "category_id", category.ToString()).Text());
 
             Assert.Equal("A certificate file must be provided", (string)Upload(HttpMethod.Post, "/sslcertificates", null, null, "product", "p", "expiry", "2030-01-01").Json(HttpStatusCode.BadRequest)["Message"]);
             Assert.Equal("Expiry cannot be empty", (string)Upload(HttpMethod.Put, "/sslcertificates/" + id, null, null, "product", "p").Json(HttpStatusCode.BadRequest)["Message"]);

@@ -50,6 +50,7 @@ namespace CloudPanel.Modules.Reports
                 fReport.DataSources.Add(new ReportDataSource(fDataSetName, PasswordAuditReport.PasswordAuditByUser(company.CompanyCode, UserName)));
 
                 var pdfContent = fReport.Render("PDF");   // "PDF", "Excel", "Image"
+                fReport.Dispose();
 
                 return Response.FromByteArray(pdfContent, "application/pdf");
             });
@@ -90,6 +91,7 @@ namespace CloudPanel.Modules.Reports
                 fReport.DataSources.Add(new ReportDataSource(fDataSetName, PasswordAuditReport.PasswordAuditByPassword(CompanyCode, PasswordId)));
 
                 var pdfContent = fReport.Render("PDF");   // "PDF", "Excel", "Image"
+                fReport.Dispose();
 
                 return Response.FromByteArray(pdfContent, "application/pdf");
             });

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Web;
 using ByteSizeLib;
 using CloudPanel.Base.Models.Database;
 
@@ -84,13 +85,13 @@ namespace CloudPanel.Models.ViewModels
                 link += $"<li><a href=\"#\" onclick=\"javascript:CloudPanel.Passwords.viewPassword({PasswordId}, '{CompanyCode}'); return false;\"><i class=\"fa fa-eye\"></i> View</a></li>";
                 link += $"<li class=\"claim-edit\"><a href=\"#\" onclick=\"javascript:CloudPanel.Passwords.getPassword({PasswordId}, '{CompanyCode}'); return false;\"><i class=\"fa fa-pencil\"></i> Edit</a></li>";
                 link += "<li style=\"visibility: true\" class=\"divider\"></li>";
-                link += $"<li class=\"claim-delete\"><a href=\"#\" onclick=\"javascript:CloudPanel.Passwords.deletePassword({PasswordId}, '{Username}', '{CompanyCode}'); return false;\"><i class=\"glyphicon glyphicon-trash\"></i> Delete</a></li>";
+                link += $"<li class=\"claim-delete\"><a href=\"#\" onclick=\"javascript:CloudPanel.Passwords.deletePassword({PasswordId}, '{HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(Username))}', '{CompanyCode}'); return false;\"><i class=\"glyphicon glyphicon-trash\"></i> Delete</a></li>";
                 link += "<li class=\"divider\"></li>";
                 link += $"<li><a href=\"javascript:ViewReport({PasswordId}, '{CompanyCode}');\"><i class=\"fa fa-file-text\"></i> View Report</a></li>";
 
                 if (!string.IsNullOrEmpty(Url))
                 {
-                    link += "<li><a href=\"" + (Url.StartsWith("http") || Url.StartsWith("ftp") || Url.StartsWith("sftp") ? Url : "http://" + Url) + "\" target=\"_blank\"><i class=\"fa fa-globe\"></i> Browse to Url</a></li>";
+                    link += "<li><a href=\"" + HttpUtility.HtmlAttributeEncode(Url.StartsWith("http") || Url.StartsWith("ftp") || Url.StartsWith("sftp") ? Url : "http://" + Url) + "\" target=\"_blank\"><i class=\"fa fa-globe\"></i> Browse to Url</a></li>";
                 }
                 return "<div class=\"text-nowrap\"><div class=\"btn-group\"><button type=\"button\" class=\"btn btn-primary btn-xs dropdown-toggle\" data-toggle=\"dropdown\"><i class=\"fa fa-pencil\"></i> Modify <span class=\"caret\"></span></button><ul class=\"dropdown-menu pull-right\" role=\"menu\">" + link + "</ul></div>&nbsp;<button class=\"btn btn-primary btn-xs\" onclick=\"javascript:CloudPanel.Passwords.viewPassword(" + PasswordId + ", '" + CompanyCode + "'); return false;\"><i class=\"fa fa-eye\"></i></button></div>";
             }

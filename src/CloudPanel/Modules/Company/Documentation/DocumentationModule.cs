@@ -325,7 +325,7 @@ namespace CloudPanel.Modules.Company.Documentation
                     Negotiator rendered = Negotiate.WithAllowedMediaRange("text/html")
                       .WithView("Partials/ModuleReloader.cshtml")
                       .WithModel(new ModuleReloaderViewModel());
-                    return Response.AsJson(rendered);
+                    return rendered;
                 }
                 catch (Exception ex)
                 {
@@ -383,11 +383,13 @@ namespace CloudPanel.Modules.Company.Documentation
             Get("/tutorials", _ =>
             {
                 ModuleSecurity.RequiresClaims(this, x => x.Type == ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, _.CompanyCode, null));
-                CloudPanelContext ctx = new CloudPanelContext(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"));
-                ctx.Database.Connection.Open();
-                IEnumerable<doc_tutorial> doc = ctx.Doc_Tutorial.OrderBy(x => x.Title);
+                using (CloudPanelContext ctx = new CloudPanelContext(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR")))
+                {
+                    ctx.Database.Connection.Open();
+                    IEnumerable<doc_tutorial> doc = ctx.Doc_Tutorial.OrderBy(x => x.Title).ToList();
 
-                return Negotiate.WithModel(new BasePayload<IEnumerable<doc_tutorial>>(doc)).WithView("Company/Documentation/tutorials.cshtml");
+                    return Negotiate.WithModel(new BasePayload<IEnumerable<doc_tutorial>>(doc)).WithView("Company/Documentation/tutorials.cshtml");
+                }
             });
 
             Get("/tutorials/{TutorialId:int}", _ =>
@@ -492,9 +494,9 @@ namespace CloudPanel.Modules.Company.Documentation
                     sb.AppendLine($"* Title: {dt.Title}");
                     sb.AppendLine($"* Markdown File: {dt.FilePath}");
                     sb.AppendLine($"* HTML File: {dt.HTMLPath}");
-                    sb.AppendLine($"* Description: {dt.Description}");
-                    sb.AppendLine($"* Last Edit: {dt.LastEdit}");
-                    sb.AppendLine($"* Last Edited By: {dt.LastEditBy}");
+                    sb.AppendLine($"* Description: {description}");
+                    sb.AppendLine($"* Last Edit: {DateTime.Now.ToShortDateString()}");
+                    sb.AppendLine($"* Last Edited By: {Context.CurrentUser.Identity.Name}");
                     sb.AppendLine("*/");
 
                     File.WriteAllText(dt.FilePath, md);
@@ -537,7 +539,7 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     string dir = Path.GetDirectoryName(dt.FilePath);
-                    string f = Path.Combine(dir, _.FileName);
+                    string f = Path.Combine(dir, Path.GetFileName((string)_.FileName));
                     if (!File.Exists(f))
                     {
                         return Negotiate.WithModel(new ErrorPayload("Failed to find expected file")).WithStatusCode(HttpStatusCode.NotFound);
@@ -569,7 +571,7 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     string dir = Path.GetDirectoryName(dt.FilePath);
-                    string f = Path.Combine(dir, file.Name);
+                    string f = Path.Combine(dir, Path.GetFileName(file.Name));
 
                     if (File.Exists(f))
                     {
@@ -583,7 +585,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     Dictionary<string, string> d = new Dictionary<string, string>()
                     {
-                        { "url", $"{Request.Url.SiteBase}{Request.Url.BasePath}/company/{_.CompanyCode}/documentation/tutorials/{dt.ID}/image/{file.Name}" }
+                        { "url", $"{Request.Url.SiteBase}{Request.Url.BasePath}/company/{_.CompanyCode}/documentation/tutorials/{dt.ID}/image/{Path.GetFileName(f)}" }
                     };
 
                     return Negotiate.WithModel(d);
@@ -604,10 +606,11 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     ctx.Doc_Tutorial.Remove(dt);
+                    ctx.Doc_Tutorial_Changes.RemoveRange(ctx.Doc_Tutorial_Changes.Where(x => x.Title == dt.Title));
 
                     ctx.SaveChanges();
 
-                    string dir = Path.GetDirectoryName(dt.FilePath);
+                    string dir = Path.GetDirectoryName(Path.GetDirectoryName(dt.FilePath));
                     if (Directory.Exists(dir))
                     {
                         Directory.Delete(dir, true);
@@ -880,7 +883,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     DocumentationModelService s = new DocumentationModelService();
 
-                    s.ProductKeyUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.KeyId, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    s.ProductKeyUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.KeyId, product, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")

@@ -99,7 +99,7 @@ namespace CloudPanel.Modules.Company.Services
                     }
 
                     doc.Version++;
-                    doc.Filename = Guid.NewGuid().ToString("N").Substring(0, 8) + "_" + file.Name;
+                    doc.Filename = Guid.NewGuid().ToString("N").Substring(0, 8) + "_" + Path.GetFileName(file.Name);
                     doc.Uploaded = DateTime.Now;
                     doc.UploadedBy = user;
                     Write(saver.GetDirectory("CloudPanel-Documents", user), doc.Filename, file);
@@ -139,12 +139,13 @@ namespace CloudPanel.Modules.Company.Services
             }
         }
 
-        public void ProductKeyUpdate(string connectionString, dynamic keyId, string key, string expiry, string user, int categoryId, string reference)
+        public void ProductKeyUpdate(string connectionString, dynamic keyId, string product, string key, string expiry, string user, int categoryId, string reference)
         {
             int id = keyId;
             using (CloudPanelContext ctx = new CloudPanelContext(connectionString))
             {
                 var pk = ctx.Doc_Product_Key.Single(x => x.ID == id);
+                pk.Product = product;
                 pk.Key = new FileSaver(connectionString).Encrypt(key, user);
                 pk.Expiry = Date(expiry);
                 pk.CategoryId = categoryId;
@@ -219,7 +220,7 @@ namespace CloudPanel.Modules.Company.Services
                 return;
             }
 
-            byte[] data = Write(saver.GetDirectory("CloudPanel-Documents", user) + "/SSL/", file.Name, file);
+            byte[] data = Write(saver.GetDirectory("CloudPanel-Documents", user) + "/SSL/", Path.GetFileName(file.Name), file);
             string text = Encoding.UTF8.GetString(data);
             var chain = Regex.Matches(text, "-----BEGIN CERTIFICATE-----.+?-----END CERTIFICATE-----", RegexOptions.Singleline).Cast<Match>().Select(x => x.Value).ToList();
             string single = chain.Count > 0 ? chain[0] : Convert.ToBase64String(data);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using TravelRepublic.DnsClient.Records;
 
 namespace CloudPanel.Models.ViewModels.Company
@@ -22,7 +23,7 @@ namespace CloudPanel.Models.ViewModels.Company
                 }
                 for (int i = 0; i < SPFRecords.Count; i++)
                 {
-                    html += SPFRecords[i];
+                    html += WebUtility.HtmlEncode(SPFRecords[i]);
                     if (i + 1 != SPFRecords.Count)
                     {
                         html += "<br/>";
@@ -43,7 +44,7 @@ namespace CloudPanel.Models.ViewModels.Company
                 }
                 for (int i = 0; i < MXRecords.Count; i++)
                 {
-                    html += $"{MXRecords[i].Preference}:{MXRecords[i].MailExchange}";
+                    html += $"{MXRecords[i].Preference}:{WebUtility.HtmlEncode(MXRecords[i].MailExchange)}";
                     if (i + 1 != MXRecords.Count)
                     {
                         html += "<br/>";
