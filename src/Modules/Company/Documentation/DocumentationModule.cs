@@ -28,7 +28,7 @@ namespace CloudPanel.Modules.Company.Documentation
 
             };
 
-            Get["/Company/Documentation/Passwords/Delete/{CompanyCode}/{PasswordId}"] = x =>
+            Delete["/Company/Documentation/Passwords/Delete/{CompanyCode}/{PasswordId}"] = x =>
             {
                 this.RequiresAuthentication();
                 this.RequiresClaims(y => y.Type == ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(this.Context.CurrentUser, x.CompanyCode, "DeletePassword"));

@@ -56,9 +56,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Get["/passwords"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "ViewPassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "ViewPassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         ViewBag.CompanyCode = Request.Query["companyCode"];
                         ViewBag.Company = new CompaniesFactory().GetItem(Request.Query["companyCode"]);
                         ViewBag.UserGroups = new List<CloudPanel.Base.Models.Database.UserGroups>();
@@ -157,7 +157,7 @@ namespace CloudPanel.Modules.Company.Documentation
                                         Description = x.CompanyPassword.Description,
                                         Id = x.CompanyPasswordId,
                                         Notes = x.CompanyPassword.Notes,
-                                        Password = x.CompanyPassword.Password,
+                                        Password = x.PasswordViewAccess == "TRUE" || Context.CurrentUser.Claims.Any(u => u.Type.Equals("AllowCompanyAdminAll")) ? x.CompanyPassword.Password : "*****",
                                         Url = x.CompanyPassword.Url,
                                         Username = x.CompanyPassword.Username,
                                         View = false
@@ -219,9 +219,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Get["/passwords/view/{passwordId}"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "ViewPassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "ViewPassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         int passwordId = parameters.passwordId;
                         ViewBag.CompanyCode = Request.Query["companyCode"];
 
@@ -269,9 +269,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Get["/passwords/edit/{passwordId}"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "CreatePassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "CreatePassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         int passwordId = int.Parse(parameters.passwordId);
                         ViewBag.CompanyCode = Request.Query["companyCode"];
 
@@ -296,9 +296,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Post["/passwords/edit/{passwordId}"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "ViewPassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "CreatePassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         int passwordId = parameters.passwordId;
                         var passwordData = this.Bind<CompanyPassword>();
 
@@ -312,7 +312,8 @@ namespace CloudPanel.Modules.Company.Documentation
                         CloudPanelContext db = new CloudPanelContext();
 
                         // Get old password entity
-                        CompanyPassword oldPassword = db.CompanyPasswords.FirstOrDefault(x => x.Id == passwordId);
+                        CompanyPassword oldPassword = db.CompanyPasswords.FirstOrDefault(x => x.Id == passwordId && x.CompanyCode == companyCode);
+                        if (oldPassword == null) return Negotiate.WithStatusCode(HttpStatusCode.NotFound);
 
                         // Save new password entity if something changed
                         if (oldPassword != null)
@@ -409,15 +410,15 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Get["/passwords/delete/{passwordId}"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "CreatePassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "CreatePassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         int passwordId = int.Parse(parameters.passwordId);
 
                         // DB Initialization
                         CloudPanelContext db = new CloudPanelContext();
 
-                        CompanyPassword oldPassword = db.CompanyPasswords.FirstOrDefault(x => x.Id == passwordId);
+                        CompanyPassword oldPassword = db.CompanyPasswords.FirstOrDefault(x => x.Id == passwordId && x.CompanyCode == companyCode);
 
                         // Delete records
                         foreach (CompanyPasswordInheritance cpi in db.CompanyPasswordInheritances.Where(x => x.CompanyCode == companyCode && x.CompanyPasswordId == passwordId).ToList())
@@ -438,9 +439,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Get["/passwords/create"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "CreatePassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "CreatePassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         ViewBag.CompanyCode = Request.Query["companyCode"];
 
                         // DB Initialization
@@ -456,9 +457,9 @@ namespace CloudPanel.Modules.Company.Documentation
             this.Post["/passwords/create"] = parameters =>
                 {
                     // Check For Module Access
-                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, parameters.CompanyCode, "CreatePassword")) != null)
+                    if (Context.CurrentUser.Claims.FirstOrDefault(x => x.Type == System.Security.Claims.ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, (string)Request.Query["companyCode"], "CreatePassword")) != null)
                     {
-                        string companyCode = parameters.CompanyCode;
+                        string companyCode = Request.Query["companyCode"];
                         var passwordData = this.Bind<CompanyPassword>();
 
                         if (string.IsNullOrEmpty(passwordData.Description))

@@ -18,7 +18,7 @@ namespace CloudPanel.Modules.Company.Documentation
     {
         public DocumentationModule()
         {
-            Get("/Company/Documentation/Tutorials", _ =>
+            Get("/Company/{CompanyCode}/Documentation/Tutorials", _ =>
             {
                 this.RequiresClaims(x =>
                 {
@@ -67,7 +67,7 @@ namespace CloudPanel.Modules.Company.Documentation
                 }
             });
 
-            Get("/Company/Documentation/Tutorials/Tutorial/{TutorialId}", _ =>
+            Get("/Company/{CompanyCode}/Documentation/Tutorials/Tutorial/{TutorialId}", _ =>
             {
                 this.RequiresClaims(x =>
                 {
@@ -77,10 +77,12 @@ namespace CloudPanel.Modules.Company.Documentation
                 string companyCode = _.CompanyCode;
                 int tutorialId = _.TutorialId;
 
+                CloudPanelContext context = null;
+
                 try
                 {
 
-                    CloudPanelContext context = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
+                    context = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
                     context.Database.Connection.Open();
 
                     var query = context.Companies.Include(x => x.Doc_Tutorials)
@@ -103,6 +105,10 @@ namespace CloudPanel.Modules.Company.Documentation
                 {
                     return Negotiate.WithModel(new { ErrorMessage = ex.Message }).WithView("error/500.cshtml").WithStatusCode(HttpStatusCode.InternalServerError);
 
+                }
+                finally
+                {
+                    context?.Dispose();
                 }
             });
         }
