@@ -28,7 +28,7 @@ class Handler(BaseHTTPRequestHandler):
             guid = str(uuid.uuid4())
             item = dict(request["Parameters"], Guid=guid)
             if noun == "RetentionPolicy":
-                item["RetentionId"] = guid
+                item["RetentionId"] = str(uuid.uuid4())
             objects[guid] = item
             return self.answer(200, item)
         if identity not in objects:

@@ -23,7 +23,7 @@ namespace CloudPanel.Tests
 
             var json = Host.Get($"/company/{company}/audits?draw=4&start=0&length=1&search[value]=MAILBOX&order[0][column]=2&order[0][dir]=asc", key).Json();
             Assert.Equal(4, (int)json["draw"]);
-            Assert.Equal(2, (int)json["recordsTotal"]);
+            Assert.Equal(new[] { 3, 2 }, new[] { (int)json["recordsTotal"], (int)json["recordsFiltered"] });
             Assert.Equal("user9@test", (string)json["data"].Single()["Username"]);
 
             json = Host.Get($"/company/{company}/audits?order[0][column]=2&order[0][dir]=desc", key).Json();

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using Xunit;
 
 namespace CloudPanel.Tests
@@ -26,9 +27,12 @@ namespace CloudPanel.Tests
         [Fact]
         public void EveryRequestLeavesATrace()
         {
-            string upn = Host.Unique("tracer") + "@test";
-            Host.Get("/audit/1", Host.User(Host.Company(), "SuperAdmin", upn: upn)).Text();
+            string upn = Host.Unique("tracer") + "@test", company = Host.Company(), key = Host.User(company, "SuperAdmin", upn: upn);
+            Host.Get("/audit/1", key).Text();
             Assert.Equal(1L, Host.Sql("SELECT count(*) FROM \"AuditTrace\" WHERE \"Route\" = '/audit/1' AND \"Parameters\" = 'NUMBER: 1' AND \"Username\" = @p0", upn));
+            // A key signing in through the form is not kept.
+            Host.Form(HttpMethod.Post, "/company/" + company + "/documentation/passwords", null, "application/json", "ApiKey", key, "name", "n");
+            Assert.Equal("CompanyCode: " + company + "||name: n", Host.Sql("SELECT \"Parameters\" FROM \"AuditTrace\" WHERE \"Method\" = 'POST' AND \"Username\" = @p0", upn));
         }
 
         [Fact]

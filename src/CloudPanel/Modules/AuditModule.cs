@@ -176,7 +176,7 @@ namespace CloudPanel.Modules
             catch (Exception e)
             {
                 logger.ErrorFormat("Error getting audit logs: {0}", e.ToString());
-                return null;
+                throw;
             }
             finally
             {

@@ -23,7 +23,7 @@ namespace CloudPanel.Modules.Widgets
             {
                 using (var db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR")))
                 {
-                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 1).Where(x => x.Acknowledged == false).OrderByDescending(x => x.Created).Select(x => new DelayedUserTaskViewModel()
+                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 1).Where(x => x.Acknowledged == false).OrderByDescending(x => x.Created).Take(TOP).Select(x => new DelayedUserTaskViewModel()
                     {
                         TaskID = x.TaskID,
                         UserID = x.UserID,
@@ -54,7 +54,7 @@ namespace CloudPanel.Modules.Widgets
             {
                 using (var db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR")))
                 {
-                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 3).OrderByDescending(x => x.Created).Select(x => new DelayedUserTaskViewModel()
+                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 3).OrderByDescending(x => x.Created).Take(TOP).Select(x => new DelayedUserTaskViewModel()
                     {
                         TaskID = x.TaskID,
                         UserID = x.UserID,

@@ -38,7 +38,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key != "password" && key != "Password" && key != "pwd" && key != "Pwd")
+                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
                         {
                             builder.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }
@@ -95,7 +95,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key != "password" && key != "Password" && key != "pwd" && key != "Pwd")
+                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
                         {
                             builder.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }

@@ -47,7 +47,7 @@ namespace CloudPanel.Modules.Company.Exchange {
                     RetentionPolicy newPolicy = exchPowershell.New_RetentionPolicy(new RetentionPolicy() { Name = ob.Name, RetentionPolicyTagLinks = ob.RetentionPolicyTagLinks });
                     actions.AddAction(Rollback.Actions.Exch_New_RetentionPolicy, newPolicy.Guid.ToString());
 
-                    ob.RetentionId = newPolicy.RetentionId;
+                    ob.RetentionId = newPolicy.Guid;
 
                     ob.RetentionPolicyToTags = new List<exch_RetentionTagToPolicy>();
                     foreach (var foundTag in companyTags) {

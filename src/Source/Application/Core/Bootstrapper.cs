@@ -303,7 +303,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key != "password" && key != "Password" && key != "pwd" && key != "Pwd")
+                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
                         {
                             queryString.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }
@@ -497,6 +497,7 @@ namespace CloudPanel
             catch (Exception ex)
             {
                 logger.ErrorFormat("Error loading settings: {0}", ex.ToString());
+                throw;
             }
             finally
             {

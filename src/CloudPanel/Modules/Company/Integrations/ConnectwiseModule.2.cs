@@ -78,6 +78,10 @@ namespace CloudPanel.Modules.Company.Integrations
                                 .WithView("Error/500.cshtml")
                                 .WithStatusCode(HttpStatusCode.InternalServerError);
             }
+            finally
+            {
+                cpContext?.Dispose();
+            }
         }
 
         #endregion

@@ -34,6 +34,7 @@ namespace CloudPanel.Modules.Widgets
 
                     var toReturn = context.DelayedUserTask.Include(x => x.User).Where(x => x.Acknowledged == true)
                         .OrderByDescending(x => x.Created)
+                        .Take(top)
                         .Select(x => new DelayedUserTaskViewModel
                         {
                             TaskID = x.TaskID,

@@ -113,14 +113,14 @@ namespace CloudPanel.Modules.Company
                         }
                     }
 
-                    totalRecordsWithoutSearch = audits.Count();
+                    totalRecordsWithoutSearch = auditLogs.Count();
 
                     List<AuditViewModel> pagedAuditLogs = audits.Skip(offset).Take(limit > 0 ? limit : totalRecordsWithoutSearch).ToList();
 
                     return Negotiate.WithModel(new
                     {
                         draw = draw,
-                        recordsFiltered = totalRecordsWithoutSearch,
+                        recordsFiltered = audits.Count(),
                         recordsTotal = totalRecordsWithoutSearch,
                         data = pagedAuditLogs
                     });
