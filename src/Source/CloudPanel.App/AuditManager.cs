@@ -38,7 +38,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
+                        if (!IsSecret(key))
                         {
                             builder.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }
@@ -95,7 +95,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
+                        if (!IsSecret(key))
                         {
                             builder.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }
@@ -131,6 +131,12 @@ namespace CloudPanel
                 if (db != null)
                     db.Dispose();
             }
+        }
+
+        // Form fields that traces and audits leave out: passwords of any name and the ApiKey that signs in.
+        public static bool IsSecret(string key)
+        {
+            return key.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0 || key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) >= 0 || key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase);
         }
 
         #endregion Public Methods

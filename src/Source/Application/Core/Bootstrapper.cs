@@ -303,7 +303,7 @@ namespace CloudPanel
                 {
                     foreach (string key in ctx.Request.Form.Keys)
                     {
-                        if (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) < 0 && key.IndexOf("pwd", StringComparison.OrdinalIgnoreCase) < 0 && !key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase))
+                        if (!AuditManager.IsSecret(key))
                         {
                             queryString.AppendFormat("{0}: {1}||", key, ctx.Request.Form[key].Value);
                         }
