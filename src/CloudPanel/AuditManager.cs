@@ -5,6 +5,7 @@ using Nancy;
 using System;
 using System.Text;
 using CloudPanel.Settings;
+using System.Security.Claims;
 
 namespace CloudPanel
 {
@@ -57,7 +58,7 @@ namespace CloudPanel
                 {
                     TimeStamp = DateTime.Now,
                     Action = ctx.Request.Method,
-                    Username = ctx.CurrentUser == null ? String.Empty : ctx.CurrentUser.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn").Value,
+                    Username = ctx.CurrentUser == null ? String.Empty : ctx.CurrentUser.FindFirst(ClaimTypes.Upn).Value,
                     IPAddress = ctx.Request.UserHostAddress,
                     CompanyCode = ctx.Parameters.CompanyCode.HasValue ? ctx.Parameters.CompanyCode : "",
                     TargetObject = (target == null ? String.Empty : target),

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using CloudPanel.Base.Models.Database;
 using System.Reflection;
+using System.Security.Claims;
 
 namespace CloudPanel.Modules
 {
@@ -26,7 +27,7 @@ namespace CloudPanel.Modules
         {
 
             //Claims Validation
-            this.RequiresClaims(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "SuperAdmin");
+            this.RequiresClaims(x => x.Type == ClaimTypes.Role && x.Value == "SuperAdmin");
 
             Get("/", (_) =>
             {

@@ -10,6 +10,7 @@ using CloudPanel.Settings;
 using log4net;
 using Nancy;
 using Nancy.Security;
+using System.Security.Claims;
 
 namespace CloudPanel.Modules.Company
 {
@@ -23,7 +24,7 @@ namespace CloudPanel.Modules.Company
         {
             this.RequiresClaims(claim =>
 
-            claim.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && claim.Value == "SuperAdmin");
+            claim.Type == ClaimTypes.Role && claim.Value == "SuperAdmin");
 
 
             #region GET Routes

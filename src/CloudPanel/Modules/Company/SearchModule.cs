@@ -8,6 +8,7 @@ using CloudPanel.Models.ViewModels.Company.User;
 using Nancy.ModelBinding;
 using Nancy.Security;
 using log4net;
+using System.Security.Claims;
 
 namespace CloudPanel.Modules.Company
 {
@@ -22,7 +23,7 @@ namespace CloudPanel.Modules.Company
             Get("/",  _ =>
                 {
                     // only allow logged in users who have permissions to view users
-                    this.RequiresClaims(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, _.CompanyCode, "ViewUser"));
+                    this.RequiresClaims(x => x.Type == ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, _.CompanyCode, "ViewUser"));
 
                     // get company code from route
                     string companyCode = _.CompanyCode;
@@ -62,7 +63,7 @@ namespace CloudPanel.Modules.Company
                         var authUser = Context.CurrentUser;
 
                         // if authUser has Department Lockdown role, filter list by auth departent
-                        if (authUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "DepartmentLockdown"))
+                        if (authUser.HasClaim(x => x.Type == ClaimTypes.Role && x.Value == "DepartmentLockdown"))
                         {
                             users1 = users1.Where(x => x.Department == authUser.Department()).ToList();
                         }

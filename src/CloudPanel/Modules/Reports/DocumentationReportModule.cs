@@ -4,6 +4,7 @@ using System;
 using Microsoft.Reporting.WebForms;
 using log4net;
 using System.Collections.Generic;
+using System.Security.Claims;
 
 namespace CloudPanel.Modules.Reports
 {
@@ -16,8 +17,8 @@ namespace CloudPanel.Modules.Reports
             Get("/pdf/password/auditbyuser/{UserName}.pdf", _ =>
             {
                 // Make sure user is allowed to view passwords before generating report
-                if (!Context.CurrentUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "SuperAdmin") &&
-                    !Context.CurrentUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, Context.CurrentUser.FindFirst("CompanyCode")?.Value, "ViewPassword")))
+                if (!Context.CurrentUser.HasClaim(x => x.Type == ClaimTypes.Role && x.Value == "SuperAdmin") &&
+                    !Context.CurrentUser.HasClaim(x => x.Type == ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, Context.CurrentUser.FindFirst("CompanyCode")?.Value, "ViewPassword")))
                     return Response.AsRedirect("/users", RedirectResponse.RedirectType.Temporary);
                 var UserName = (string)_.UserName;
 
@@ -58,8 +59,8 @@ namespace CloudPanel.Modules.Reports
             Get("/pdf/password/auditbypassword/{CompanyCode}/{PasswordId:int}.pdf", _ =>
             {
                 // Make sure user is allowed to view passwords before generating report
-                if (!Context.CurrentUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "SuperAdmin") && 
-                    !Context.CurrentUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, _.CompanyCode, "ViewPassword")))
+                if (!Context.CurrentUser.HasClaim(x => x.Type == ClaimTypes.Role && x.Value == "SuperAdmin") && 
+                    !Context.CurrentUser.HasClaim(x => x.Type == ClaimTypes.Role && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, _.CompanyCode, "ViewPassword")))
                     return Response.AsRedirect("/users", RedirectResponse.RedirectType.Temporary);
                 var CompanyCode = (string)_.CompanyCode;
                 var PasswordId = (int)_.PasswordId;

@@ -22,7 +22,7 @@ namespace CloudPanel.Modules.Widgets
             // SET SECURITY
             ModuleSecurity.RequiresClaims(this, new Predicate<Claim>(delegate (Claim x)
             {
-                return (x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role") && ((x.Value == "SuperAdmin") || (x.Value == "BillingAdmin"));
+                return (x.Type == ClaimTypes.Role) && ((x.Value == "SuperAdmin") || (x.Value == "BillingAdmin"));
             }));
 
             int top = parameters.TOP;
@@ -70,7 +70,7 @@ namespace CloudPanel.Modules.Widgets
             // SET SECURITY
             ModuleSecurity.RequiresClaims(this, new Predicate<Claim>(delegate (Claim x)
             {
-                return ((x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role") && (x.Value == "SuperAdmin"));
+                return ((x.Type == ClaimTypes.Role) && (x.Value == "SuperAdmin"));
             }));
 
             int taskId = parameters.TaskID;
@@ -82,7 +82,7 @@ namespace CloudPanel.Modules.Widgets
                     var task = context.DelayedUserTask.Single(x => x.TaskID == taskId);
                     task.Acknowledged = true;
                     task.AcknowledgedOn = DateTime.Now;
-                    task.AcknowledgedBy = Context.CurrentUser.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier").Value;
+                    task.AcknowledgedBy = Context.CurrentUser.FindFirst(ClaimTypes.NameIdentifier).Value;
                     context.SaveChanges();
 
                     AuditManager.LogAudit(Context, task.TaskType.ToString(), $"Task {task.TaskID} has been acknowledged");

@@ -17,7 +17,7 @@ namespace CloudPanel.Modules.Widgets
     {
         private Negotiator GetActivelyInstalling(dynamic _)
         {
-            this.RequiresClaims(x => (x.Type.Equals("http://schemas.microsoft.com/ws/2008/06/identity/claims/role") && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
+            this.RequiresClaims(x => (x.Type.Equals(ClaimTypes.Role) && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
             var TOP = (int)_.TOP;
             try
             {
@@ -48,7 +48,7 @@ namespace CloudPanel.Modules.Widgets
 
         private Negotiator GetManualInstallRequired(dynamic _)
         {
-            this.RequiresClaims(x => (x.Type.Equals("http://schemas.microsoft.com/ws/2008/06/identity/claims/role") && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
+            this.RequiresClaims(x => (x.Type.Equals(ClaimTypes.Role) && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
             var TOP = (int)_.TOP;
             try
             {

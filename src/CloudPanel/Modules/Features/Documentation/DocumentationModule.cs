@@ -14,6 +14,7 @@ using Nancy;
 using Nancy.ModelBinding;
 using Nancy.Responses.Negotiation;
 using Nancy.Security;
+using System.Security.Claims;
 
 #endregion
 
@@ -25,7 +26,7 @@ namespace CloudPanel.Modules.Features.Documentation
 
         public DocumentationModule() : base("/features/documentation")
         {
-            this.RequiresClaims(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "SuperAdmin");
+            this.RequiresClaims(x => x.Type == ClaimTypes.Role && x.Value == "SuperAdmin");
 
             Get("/", _ => { return View["Features/Documentation/documentation.cshtml"]; });
             Get("/companies", _ =>
@@ -307,7 +308,7 @@ namespace CloudPanel.Modules.Features.Documentation
             {
                 this.RequiresClaims(
                     x =>
-                        x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" &&
+                        x.Type == ClaimTypes.Role &&
                         ValidationModule.AllowResellerAdmin(this.Context.CurrentUser, this.Context.CurrentUser.ResellerCode(), "ViewPassword"));
                 return Negotiate.WithView("Features/Documentation/passwords.cshtml");
             }, c => c.Request.Accept("text/html"));
@@ -316,7 +317,7 @@ namespace CloudPanel.Modules.Features.Documentation
                     var resellerCode = Context.CurrentUser.ResellerCode();
                     this.RequiresClaims(
                         x =>
-                            x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" &&
+                            x.Type == ClaimTypes.Role &&
                             ValidationModule.AllowResellerAdmin(Context.CurrentUser, resellerCode, "ViewPassword"));
                     CloudPanelContext db = null;
                     try
@@ -324,7 +325,7 @@ namespace CloudPanel.Modules.Features.Documentation
                         db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
                         db.Database.Connection.Open();
                         List<GlobalPasswordViewModel> passwords = null;
-                        if (Context.CurrentUser.HasClaim(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role" && x.Value == "SuperAdmin"))
+                        if (Context.CurrentUser.HasClaim(x => x.Type == ClaimTypes.Role && x.Value == "SuperAdmin"))
                         {
                             passwords = db.Companies.Include(x => x.Doc_Passwords).Include(x => x.Doc_Passwords.Select(a => a.Category)).OrderBy(x => x.CompanyName).SelectMany(x => x.Doc_Passwords).Select(x => new GlobalPasswordViewModel
                                 {
