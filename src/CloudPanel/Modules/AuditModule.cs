@@ -49,8 +49,8 @@ namespace CloudPanel.Modules
                     int lengthVal = Request.Query.length;
                     string sortVal = Request.Query["order[0][column]"];
                     string sortDir = Request.Query["order[0][dir]"].Value;
-                    var take = lengthVal != 0 ? Convert.ToInt32(lengthVal) : 0;
-                    var skip = startVal != 0 ? Convert.ToInt32(startVal) : 0;
+                    var take = lengthVal;
+                    var skip = startVal;
                     int recordsTotal = 0;
                     List<AuditViewModel> data= new List<AuditViewModel>();
                    
@@ -172,7 +172,7 @@ namespace CloudPanel.Modules
                 cpdc = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
 
                 var logs = cpdc.AuditLog.OrderByDescending(x => x.TimeStamp).Take(lastXLogs).ToList();
-                return logs.ToList();
+                return logs;
             }
             catch (Exception e)
             {

@@ -49,8 +49,8 @@ namespace CloudPanel.Modules.Company
                     string field = Request.Query["order[0][column]"];
                     string sort_direction = Request.Query["order[0][dir]"].Value;
 
-                    int offset = start != default(int) ? System.Convert.ToInt32(start) : 0;
-                    int limit = length != default(int) ? System.Convert.ToInt32(length) : 0;
+                    int offset = start;
+                    int limit = length;
                     int totalRecordsWithoutSearch = 0;
 
                     List<AuditViewModel> audits = new List<AuditViewModel>();
@@ -109,7 +109,7 @@ namespace CloudPanel.Modules.Company
                             case "4":
                                 if (sort_direction.Equals("asc")) audits = audits.OrderBy(x => x.Message).ToList();
                                 if (sort_direction.Equals("desc")) audits = audits.OrderByDescending(x => x.Message).ToList();
-                                break; ;
+                                break;
                         }
                     }
 

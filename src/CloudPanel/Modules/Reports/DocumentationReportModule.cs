@@ -29,7 +29,7 @@ namespace CloudPanel.Modules.Reports
                 // Create a list to hold the report parameters
                 var prm = new List<ReportParameter>();
 
-                DateTime ReportStartTime = DateTime.UtcNow.AddMinutes((double)-Settings.LocalTimeOffsetMinutes);
+                DateTime ReportStartTime = DateTime.UtcNow.AddMinutes(-Settings.LocalTimeOffsetMinutes);
                 string ReportStartTimeString = ReportStartTime.ToLongDateString() + " " + ReportStartTime.ToLongTimeString();
                 prm.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
                 if (!string.IsNullOrEmpty(UserName))
@@ -73,7 +73,7 @@ namespace CloudPanel.Modules.Reports
                 // Create a list to hold the report parameters
                 var prm = new List<ReportParameter>();
 
-                DateTime ReportStartTime = DateTime.UtcNow.AddMinutes((double)-Settings.LocalTimeOffsetMinutes);
+                DateTime ReportStartTime = DateTime.UtcNow.AddMinutes(-Settings.LocalTimeOffsetMinutes);
                 string ReportStartTimeString = ReportStartTime.ToLongDateString() + " " + ReportStartTime.ToLongTimeString();
                 prm.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
                 prm.Add(new ReportParameter("Title", "PASSWORD AUDIT BY PASSWORD", false));

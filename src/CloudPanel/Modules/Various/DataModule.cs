@@ -20,11 +20,9 @@ namespace CloudPanel.Modules.Various
         public DataModule() : base("/data")
         {
             Get("/users", _ => {
-                // AUTH START
                 ModuleSecurity.RequiresClaims(this, x => 
                     x.Type == System.Security.Claims.ClaimTypes.Role && (x.Value == "SuperAdmin" || x.Value == "ResellerAdmin" || x.Value == "CompanyAdmin")
                 );
-                // AUTH END
                 
                 CloudPanelContext db = null;
                 try

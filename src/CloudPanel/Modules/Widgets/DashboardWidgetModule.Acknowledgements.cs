@@ -19,11 +19,7 @@ namespace CloudPanel.Modules.Widgets
         private dynamic GetAcknowledgedTasks(dynamic parameters)
         {
             
-            // SET SECURITY
-            ModuleSecurity.RequiresClaims(this, new Predicate<Claim>(delegate (Claim x)
-            {
-                return (x.Type == ClaimTypes.Role) && ((x.Value == "SuperAdmin") || (x.Value == "BillingAdmin"));
-            }));
+            ModuleSecurity.RequiresClaims(this, x => (x.Type == ClaimTypes.Role) && ((x.Value == "SuperAdmin") || (x.Value == "BillingAdmin")));
 
             int top = parameters.TOP;
 
@@ -67,11 +63,7 @@ namespace CloudPanel.Modules.Widgets
         private dynamic AcknowledgeTask(dynamic parameters)
         {
             
-            // SET SECURITY
-            ModuleSecurity.RequiresClaims(this, new Predicate<Claim>(delegate (Claim x)
-            {
-                return ((x.Type == ClaimTypes.Role) && (x.Value == "SuperAdmin"));
-            }));
+            ModuleSecurity.RequiresClaims(this, x => (x.Type == ClaimTypes.Role) && (x.Value == "SuperAdmin"));
 
             int taskId = parameters.TaskID;
 

@@ -26,7 +26,7 @@ namespace CloudPanel.Models.ViewModels.Dashboard
             get
             {
                 var usedSizeInMB = ByteSize.FromBytes(UsedSizeInBytes).MegaBytes;
-                var percentUsed = (double)(100 * usedSizeInMB / MaxSizeInMB);
+                var percentUsed = 100 * usedSizeInMB / MaxSizeInMB;
                 return (int)Math.Round(percentUsed);
             }
         }

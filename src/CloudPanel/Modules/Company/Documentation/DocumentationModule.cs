@@ -322,10 +322,9 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     new DocumentationModelService().SaveFile(CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), Context.CurrentUser.Identity.Name, name, file, null);
 
-                    Negotiator rendered = Negotiate.WithAllowedMediaRange("text/html")
+                    return Negotiate.WithAllowedMediaRange("text/html")
                       .WithView("Partials/ModuleReloader.cshtml")
                       .WithModel(new ModuleReloaderViewModel());
-                    return rendered;
                 }
                 catch (Exception ex)
                 {
@@ -349,10 +348,9 @@ namespace CloudPanel.Modules.Company.Documentation
 
                     new DocumentationModelService().SaveFile(CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), Context.CurrentUser.Identity.Name, name, file, _.FileId);
 
-                    Negotiator rendered = Negotiate.WithAllowedMediaRange("text/html")
+                    return Negotiate.WithAllowedMediaRange("text/html")
                       .WithView("Partials/ModuleReloader.cshtml")
                       .WithModel(new ModuleReloaderViewModel());
-                    return rendered;
                 }
                 catch (Exception ex)
                 {
@@ -660,7 +658,7 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     char[] c = Path.GetInvalidFileNameChars();
-                    if(name.IndexOfAny(c.ToArray()) >= 0)
+                    if(name.IndexOfAny(c) >= 0)
                     {
                         return Negotiate.WithModel(new ErrorPayload("Tutorial names cannot contain special characters")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
@@ -737,11 +735,9 @@ namespace CloudPanel.Modules.Company.Documentation
 
 
 
-                    Negotiator rendered = Negotiate.WithAllowedMediaRange("text/html")
+                    return Negotiate.WithAllowedMediaRange("text/html")
                       .WithView("Partials/ModuleReloader.cshtml")
                       .WithModel(new ModuleReloaderViewModel());
-
-                    return rendered;
                 }
             });
 

@@ -39,10 +39,8 @@ namespace CloudPanel.Modules.Company.Integrations
                 // parse company code
                 string companyCode = _.CompanyCode;
 
-                var companyx = cpContext.Companies.Include(x => x.CWCompany).Include(x => x.CWCompany.Agreements);
-
                 // obtain company
-                Companies company = companyx.Include(x => x.CWCompany.Agreements.Select(a => a.ProductToSecurityGroup))   // Agreements
+                Companies company = cpContext.Companies.Include(x => x.CWCompany).Include(x => x.CWCompany.Agreements).Include(x => x.CWCompany.Agreements.Select(a => a.ProductToSecurityGroup))   // Agreements
                                .Single(x => x.CompanyCode == companyCode);
 
                 int agreementId = _.AgreementID;

@@ -107,7 +107,7 @@ namespace CloudPanel.Modules.Company.Integrations
                         results.Add(new AgreementResultsViewModel()
                         {
                             Name = agreement.CWAgreementName,
-                            LastAttempted = agreement.LastAttempted ?? null,
+                            LastAttempted = agreement.LastAttempted,
                             LastResultList = String.IsNullOrEmpty(agreement.LastResult) ? new string[1] { "" } : agreement.LastResult.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
                         });
                     }

@@ -83,7 +83,7 @@ namespace CloudPanel.Modules.Features.Documentation
                         {
                             foreach (var c in categories)
                             {
-                                if (c.Name.ToString().ToLower().Contains(searchValue.ToLower()) || (!string.IsNullOrEmpty(c.Description) && c.Description.ToLower().Contains(searchValue.ToLower())))
+                                if (c.Name.ToLower().Contains(searchValue.ToLower()) || (!string.IsNullOrEmpty(c.Description) && c.Description.ToLower().Contains(searchValue.ToLower())))
                                 {
                                     filteredCategories.Add(c);
                                 }
