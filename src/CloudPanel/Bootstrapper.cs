@@ -67,9 +67,9 @@ namespace CloudPanel
                 log4net.Config.XmlConfigurator.Configure();
 
                 //Load config settings
-                string uri = ReadConnectionStringFromXml();
+                string connectionString = ReadConnectionStringFromXml();
 
-                if (string.IsNullOrEmpty(uri))
+                if (string.IsNullOrEmpty(connectionString))
                 {
                     throw new Exception("Stopped loading CloudPanel due to not being able to read the connection string");
                 }
@@ -78,7 +78,7 @@ namespace CloudPanel
                 UpdateDb();
 
                 //Create new instance of Database
-                db = new CloudPanelContext(uri);
+                db = new CloudPanelContext(connectionString);
                 db.Database.Connection.Open();
 
                 //Load the database settings
@@ -348,9 +348,9 @@ namespace CloudPanel
             {
                 var cfg = new CloudPanel.Database.EntityFramework.Migrations.Configuration();
                 System.Data.Entity.Database.SetInitializer(new MigrateDatabaseToLatestVersion<CloudPanelContext, CloudPanel.Database.EntityFramework.Migrations.Configuration>());
-                var p = new System.Data.Entity.Migrations.DbMigrator(cfg);
+                var migrator = new System.Data.Entity.Migrations.DbMigrator(cfg);
 
-                var pendingMigrations = p.GetPendingMigrations();
+                var pendingMigrations = migrator.GetPendingMigrations();
 
                 if (pendingMigrations.Any())
                 {
@@ -358,7 +358,7 @@ namespace CloudPanel
 
                     logger.InfoFormat("The following migrations were pending: {0}", pm);
 
-                    p.Update();
+                    migrator.Update();
                 }
                 else
                 {
@@ -383,10 +383,10 @@ namespace CloudPanel
                 logger.Debug("Populating settings from config file");
 
                 //Read it in
-                var page = from s in doc.Elements("cloudpanel") select s;
+                var root = from s in doc.Elements("cloudpanel") select s;
 
                 logger.DebugFormat("Loading settings node");
-                SettingsModify.Update("SQLCONNSTR", page.Descendants("Settings").Elements("Database").FirstOrDefault().Value);
+                SettingsModify.Update("SQLCONNSTR", root.Descendants("Settings").Elements("Database").FirstOrDefault().Value);
 
                 return SettingsRetrieve.Read<string>("SQLCONNSTR");
             }

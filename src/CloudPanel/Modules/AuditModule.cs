@@ -69,14 +69,14 @@ namespace CloudPanel.Modules
                     if (!string.IsNullOrEmpty(searchValue))
                     {
                         List<AuditViewModel> restData = new List<AuditViewModel>();
-                        foreach (AuditViewModel post in data)
+                        foreach (AuditViewModel entry in data)
                         {
-                            if (post.TimeStamp.ToString().ToLower().Contains(searchValue.ToLower())
-                                 || (!String.IsNullOrEmpty(post.Username) && post.Username.ToLower().Contains(searchValue.ToLower()))
-                                 || (!String.IsNullOrEmpty(post.Action) && post.Action.ToLower().Contains(searchValue.ToLower()))
-                                 || (!String.IsNullOrEmpty(post.Message) && post.Message.ToLower().Contains(searchValue.ToLower())))
+                            if (entry.TimeStamp.ToString().ToLower().Contains(searchValue.ToLower())
+                                 || (!String.IsNullOrEmpty(entry.Username) && entry.Username.ToLower().Contains(searchValue.ToLower()))
+                                 || (!String.IsNullOrEmpty(entry.Action) && entry.Action.ToLower().Contains(searchValue.ToLower()))
+                                 || (!String.IsNullOrEmpty(entry.Message) && entry.Message.ToLower().Contains(searchValue.ToLower())))
                             {
-                                restData.Add(post);
+                                restData.Add(entry);
                             }
                         }
                         data = restData;

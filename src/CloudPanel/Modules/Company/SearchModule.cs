@@ -46,7 +46,7 @@ namespace CloudPanel.Modules.Company
                         List<ObjectSearchViewModel> vms = new List<ObjectSearchViewModel>();
 
                         // create a view model for the users found
-                        var users1 = db.Users.Where(x => x.CompanyCode == companyCode).Where(x => x.DisplayName.Contains(searchTerm) || x.UserPrincipalName.Contains(searchTerm) || x.Email.Contains(searchTerm) || x.Department.Contains(searchTerm)).Select(x => new ObjectSearchViewModelChild
+                        var users = db.Users.Where(x => x.CompanyCode == companyCode).Where(x => x.DisplayName.Contains(searchTerm) || x.UserPrincipalName.Contains(searchTerm) || x.Email.Contains(searchTerm) || x.Department.Contains(searchTerm)).Select(x => new ObjectSearchViewModelChild
                         {
                             id = x.UserGuid.ToString(),
                             text = x.DisplayName,
@@ -65,11 +65,11 @@ namespace CloudPanel.Modules.Company
                         // if authUser has Department Lockdown role, filter list by auth departent
                         if (authUser.HasClaim(x => x.Type == ClaimTypes.Role && x.Value == "DepartmentLockdown"))
                         {
-                            users1 = users1.Where(x => x.Department == authUser.Department()).ToList();
+                            users = users.Where(x => x.Department == authUser.Department()).ToList();
                         }
 
                         // create the parent vm for user
-                        vms.Add(new ObjectSearchViewModel { text = "Users", children = users1 });
+                        vms.Add(new ObjectSearchViewModel { text = "Users", children = users });
 
                         // create view model for groups if parameter is present and user has permission
                         if (Request.Query["IncludeGroups"].HasValue && bool.Parse(Request.Query["IncludeGroups"].Value) && ValidationModule.AllowCompanyAdmin(Context.CurrentUser, companyCode, "ViewGroup"))

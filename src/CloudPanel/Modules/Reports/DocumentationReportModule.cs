@@ -22,36 +22,36 @@ namespace CloudPanel.Modules.Reports
                     return Response.AsRedirect("/users", RedirectResponse.RedirectType.Temporary);
                 var UserName = (string)_.UserName;
 
-                LocalReport fReport = new LocalReport();
+                LocalReport report = new LocalReport();
                 var CompanyCode = Context.CurrentUser.FindFirst("CompanyCode")?.Value;
-                fReport.ReportPath = AppDomain.CurrentDomain.BaseDirectory + "\\ReportTemplates\\PasswordAudit.rdlc";
+                report.ReportPath = AppDomain.CurrentDomain.BaseDirectory + "\\ReportTemplates\\PasswordAudit.rdlc";
                 Company company = Company.Get(CompanyCode);
                 // Create a list to hold the report parameters
-                var prm = new List<ReportParameter>();
+                var reportParameters = new List<ReportParameter>();
 
                 DateTime ReportStartTime = DateTime.UtcNow.AddMinutes(-Settings.LocalTimeOffsetMinutes);
                 string ReportStartTimeString = ReportStartTime.ToLongDateString() + " " + ReportStartTime.ToLongTimeString();
-                prm.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
+                reportParameters.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
                 if (!string.IsNullOrEmpty(UserName))
-                    prm.Add(new ReportParameter("Title", "PASSWORD AUDIT BY USER (" + UserName + ")", false));
+                    reportParameters.Add(new ReportParameter("Title", "PASSWORD AUDIT BY USER (" + UserName + ")", false));
                 else
-                    prm.Add(new ReportParameter("Title", "PASSWORD AUDIT BY USER", false));
-                prm.Add(new ReportParameter("Company", company.CompanyName, false));
+                    reportParameters.Add(new ReportParameter("Title", "PASSWORD AUDIT BY USER", false));
+                reportParameters.Add(new ReportParameter("Company", company.CompanyName, false));
 
                 // Add parameters to report
-                if (prm.Count > 0)
+                if (reportParameters.Count > 0)
                 {
-                    fReport.SetParameters(prm);
+                    report.SetParameters(reportParameters);
                 }
 
                 //LocalReport can only be used for RDLC not RDL
-                fReport.DataSources.Clear();
+                report.DataSources.Clear();
 
-                string fDataSetName = "dsPasswordAudit";
-                fReport.DataSources.Add(new ReportDataSource(fDataSetName, PasswordAuditReport.PasswordAuditByUser(company.CompanyCode, UserName)));
+                string dataSetName = "dsPasswordAudit";
+                report.DataSources.Add(new ReportDataSource(dataSetName, PasswordAuditReport.PasswordAuditByUser(company.CompanyCode, UserName)));
 
-                var pdfContent = fReport.Render("PDF");   // "PDF", "Excel", "Image"
-                fReport.Dispose();
+                var pdfContent = report.Render("PDF");   // "PDF", "Excel", "Image"
+                report.Dispose();
 
                 return Response.FromByteArray(pdfContent, "application/pdf");
             });
@@ -67,32 +67,32 @@ namespace CloudPanel.Modules.Reports
 
                 if (string.IsNullOrEmpty(CompanyCode)) return null;
 
-                LocalReport fReport = new LocalReport();
-                fReport.ReportPath = AppDomain.CurrentDomain.BaseDirectory + "\\ReportTemplates\\PasswordAudit.rdlc";
+                LocalReport report = new LocalReport();
+                report.ReportPath = AppDomain.CurrentDomain.BaseDirectory + "\\ReportTemplates\\PasswordAudit.rdlc";
                 Company company = Company.Get(CompanyCode);
                 // Create a list to hold the report parameters
-                var prm = new List<ReportParameter>();
+                var reportParameters = new List<ReportParameter>();
 
                 DateTime ReportStartTime = DateTime.UtcNow.AddMinutes(-Settings.LocalTimeOffsetMinutes);
                 string ReportStartTimeString = ReportStartTime.ToLongDateString() + " " + ReportStartTime.ToLongTimeString();
-                prm.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
-                prm.Add(new ReportParameter("Title", "PASSWORD AUDIT BY PASSWORD", false));
-                prm.Add(new ReportParameter("Company", company.CompanyName, false));
+                reportParameters.Add(new ReportParameter("ReportStartTime", ReportStartTimeString, false));
+                reportParameters.Add(new ReportParameter("Title", "PASSWORD AUDIT BY PASSWORD", false));
+                reportParameters.Add(new ReportParameter("Company", company.CompanyName, false));
 
                 // Add parameters to report
-                if (prm.Count > 0)
+                if (reportParameters.Count > 0)
                 {
-                    fReport.SetParameters(prm);
+                    report.SetParameters(reportParameters);
                 }
 
                 //LocalReport can only be used for RDLC not RDL
-                fReport.DataSources.Clear();
+                report.DataSources.Clear();
 
-                string fDataSetName = "dsPasswordAudit";
-                fReport.DataSources.Add(new ReportDataSource(fDataSetName, PasswordAuditReport.PasswordAuditByPassword(CompanyCode, PasswordId)));
+                string dataSetName = "dsPasswordAudit";
+                report.DataSources.Add(new ReportDataSource(dataSetName, PasswordAuditReport.PasswordAuditByPassword(CompanyCode, PasswordId)));
 
-                var pdfContent = fReport.Render("PDF");   // "PDF", "Excel", "Image"
-                fReport.Dispose();
+                var pdfContent = report.Render("PDF");   // "PDF", "Excel", "Image"
+                report.Dispose();
 
                 return Response.FromByteArray(pdfContent, "application/pdf");
             });

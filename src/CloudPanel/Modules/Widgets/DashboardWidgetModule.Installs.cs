@@ -18,12 +18,12 @@ namespace CloudPanel.Modules.Widgets
         private Negotiator GetActivelyInstalling(dynamic _)
         {
             this.RequiresClaims(x => (x.Type.Equals(ClaimTypes.Role) && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
-            var TOP = (int)_.TOP;
+            var top = (int)_.TOP;
             try
             {
                 using (var db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR")))
                 {
-                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 1).Where(x => x.Acknowledged == false).OrderByDescending(x => x.Created).Take(TOP).Select(x => new DelayedUserTaskViewModel()
+                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 1).Where(x => x.Acknowledged == false).OrderByDescending(x => x.Created).Take(top).Select(x => new DelayedUserTaskViewModel()
                     {
                         TaskID = x.TaskID,
                         UserID = x.UserID,
@@ -49,12 +49,12 @@ namespace CloudPanel.Modules.Widgets
         private Negotiator GetManualInstallRequired(dynamic _)
         {
             this.RequiresClaims(x => (x.Type.Equals(ClaimTypes.Role) && x.Value.Equals("SuperAdmin")) || (x.Value.Equals("BillingAdmin")));
-            var TOP = (int)_.TOP;
+            var top = (int)_.TOP;
             try
             {
                 using (var db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR")))
                 {
-                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 3).OrderByDescending(x => x.Created).Take(TOP).Select(x => new DelayedUserTaskViewModel()
+                    var data = db.DelayedUserTask.Include(x => x.User).Where(x => x.Status == 3).OrderByDescending(x => x.Created).Take(top).Select(x => new DelayedUserTaskViewModel()
                     {
                         TaskID = x.TaskID,
                         UserID = x.UserID,

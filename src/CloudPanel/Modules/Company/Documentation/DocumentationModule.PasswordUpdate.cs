@@ -59,14 +59,14 @@ namespace CloudPanel.Modules.Company.Documentation
                             serverCredOriginal.Password = DataProtection.Encrypt(serverCredNew.Password, newKey);
                             serverCredOriginal.Key = newKey;
 
-                            var pl = new doc_passwordchangelog();
-                            pl.PasswordId = passwordId;
-                            pl.TimeStamp = DateTime.Now;
-                            pl.User = Context.CurrentUser != null ? Context.CurrentUser.FindFirst(ClaimTypes.Upn).Value : Request.UserHostAddress;
-                            pl.Key = CPStaticHelpers.RandomCharacters(128, false);
-                            pl.OldPassword = DataProtection.Encrypt(oldPassword, pl.Key);
+                            var changeLog = new doc_passwordchangelog();
+                            changeLog.PasswordId = passwordId;
+                            changeLog.TimeStamp = DateTime.Now;
+                            changeLog.User = Context.CurrentUser != null ? Context.CurrentUser.FindFirst(ClaimTypes.Upn).Value : Request.UserHostAddress;
+                            changeLog.Key = CPStaticHelpers.RandomCharacters(128, false);
+                            changeLog.OldPassword = DataProtection.Encrypt(oldPassword, changeLog.Key);
 
-                            db.Doc_PasswordChangeLog.Add(pl);
+                            db.Doc_PasswordChangeLog.Add(changeLog);
 
                             serverCredOriginal.LastPasswordChange = DateTime.Now;
                         }

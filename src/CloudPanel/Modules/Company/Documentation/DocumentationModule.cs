@@ -102,9 +102,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         secrecy = Enum.GetName(typeof(PasswordVisibility), int.Parse(secrecy));
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    await s.PasswordInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.CompanyCode, name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    await service.PasswordInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.CompanyCode, name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")
@@ -133,12 +133,12 @@ namespace CloudPanel.Modules.Company.Documentation
                             return Negotiate.WithModel(new ErrorPayload("Password could not be found!")).WithStatusCode(HttpStatusCode.NotFound);
                         }
 
-                        DocumentationModelService s = new DocumentationModelService();
-                        string p = Encoding.UTF8.GetString(Convert.FromBase64String(s.Decrypt(pw.Password, Context.CurrentUser.Identity.Name)));
+                        DocumentationModelService service = new DocumentationModelService();
+                        string password = Encoding.UTF8.GetString(Convert.FromBase64String(service.Decrypt(pw.Password, Context.CurrentUser.Identity.Name)));
                         return Negotiate.WithModel(new BasePayload<doc_password>(
                             new doc_password()
                             {
-                                Password = p,
+                                Password = password,
                                 Secrecy = pw.Secrecy
                             })).WithView("Partials/Documentation/password.cshtml");
                     }
@@ -212,9 +212,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         secrecy = Enum.GetName(typeof(PasswordVisibility), int.Parse(secrecy));
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    await s.PasswordUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.PasswordId, name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    await service.PasswordUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.PasswordId, name, pass, secrecy, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")
@@ -264,8 +264,8 @@ namespace CloudPanel.Modules.Company.Documentation
                 string filePath = null;
                 try
                 {
-                    string s = CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR");
-                    using (CloudPanelContext ctx = new CloudPanelContext(s))
+                    string connectionString = CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR");
+                    using (CloudPanelContext ctx = new CloudPanelContext(connectionString))
                     {
                         ctx.Database.Connection.Open();
                         int fileId = (int)_.FileId;
@@ -276,7 +276,7 @@ namespace CloudPanel.Modules.Company.Documentation
                             return Negotiate.WithModel(new ErrorPayload("File not found in database")).WithStatusCode(HttpStatusCode.InternalServerError);
                         }
 
-                        var fileSaver = new CloudPanel.Rollback.FileSaver.FileSaver(s, CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR));
+                        var fileSaver = new CloudPanel.Rollback.FileSaver.FileSaver(connectionString, CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR));
                         filePath = fileSaver.GetFullFilepath("CloudPanel-Documents", Context.CurrentUser.Identity.Name, dgf.Filename);
 
                         if (!File.Exists(filePath))
@@ -537,15 +537,15 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     string dir = Path.GetDirectoryName(dt.FilePath);
-                    string f = Path.Combine(dir, Path.GetFileName((string)_.FileName));
-                    if (!File.Exists(f))
+                    string imagePath = Path.Combine(dir, Path.GetFileName((string)_.FileName));
+                    if (!File.Exists(imagePath))
                     {
                         return Negotiate.WithModel(new ErrorPayload("Failed to find expected file")).WithStatusCode(HttpStatusCode.NotFound);
                     }
 
-                    string mime = new CloudPanel.Rollback.FileSaver.FileSaver(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR")).GetMimeType(f);
+                    string mime = new CloudPanel.Rollback.FileSaver.FileSaver(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR")).GetMimeType(imagePath);
 
-                    return Response.AsFile(f, mime);
+                    return Response.AsFile(imagePath, mime);
                 }
             });
 
@@ -569,24 +569,24 @@ namespace CloudPanel.Modules.Company.Documentation
                     }
 
                     string dir = Path.GetDirectoryName(dt.FilePath);
-                    string f = Path.Combine(dir, Path.GetFileName(file.Name));
+                    string imagePath = Path.Combine(dir, Path.GetFileName(file.Name));
 
-                    if (File.Exists(f))
+                    if (File.Exists(imagePath))
                     {
-                        File.Delete(f);
+                        File.Delete(imagePath);
                     }
 
-                    using (Stream fS = File.OpenWrite(f))
+                    using (Stream stream = File.OpenWrite(imagePath))
                     {
-                        file.Value.CopyTo(fS);
+                        file.Value.CopyTo(stream);
                     }
 
-                    Dictionary<string, string> d = new Dictionary<string, string>()
+                    Dictionary<string, string> imageUrl = new Dictionary<string, string>()
                     {
-                        { "url", $"{Request.Url.SiteBase}{Request.Url.BasePath}/company/{_.CompanyCode}/documentation/tutorials/{dt.ID}/image/{Path.GetFileName(f)}" }
+                        { "url", $"{Request.Url.SiteBase}{Request.Url.BasePath}/company/{_.CompanyCode}/documentation/tutorials/{dt.ID}/image/{Path.GetFileName(imagePath)}" }
                     };
 
-                    return Negotiate.WithModel(d);
+                    return Negotiate.WithModel(imageUrl);
                 }
             });
 
@@ -657,8 +657,8 @@ namespace CloudPanel.Modules.Company.Documentation
                         return Negotiate.WithModel(new ErrorPayload("Tutorial name already exists")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
 
-                    char[] c = Path.GetInvalidFileNameChars();
-                    if(name.IndexOfAny(c) >= 0)
+                    char[] invalidChars = Path.GetInvalidFileNameChars();
+                    if(name.IndexOfAny(invalidChars) >= 0)
                     {
                         return Negotiate.WithModel(new ErrorPayload("Tutorial names cannot contain special characters")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
@@ -802,9 +802,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         return Negotiate.WithModel(new ErrorPayload("Expiry cannot be empty")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    s.ProductKeyInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), product, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    service.ProductKeyInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), product, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")
@@ -833,14 +833,14 @@ namespace CloudPanel.Modules.Company.Documentation
                             return Negotiate.WithModel(new ErrorPayload("Key could not be found!")).WithStatusCode(HttpStatusCode.NotFound);
                         }
 
-                        DocumentationModelService s = new DocumentationModelService();
-                        string k = Encoding.UTF8.GetString(Convert.FromBase64String(s.Decrypt(key.Key, Context.CurrentUser.Identity.Name)));
+                        DocumentationModelService service = new DocumentationModelService();
+                        string decryptedKey = Encoding.UTF8.GetString(Convert.FromBase64String(service.Decrypt(key.Key, Context.CurrentUser.Identity.Name)));
                         return Negotiate.WithModel(new BasePayload<doc_product_key>(
                             new doc_product_key()
                             {
                                 ID = key.ID,
                                 Product = key.Product,
-                                Key = k,
+                                Key = decryptedKey,
                                 Expiry = key.Expiry
                             })).WithView("Partials/Documentation/productkey.cshtml");
                     }
@@ -877,9 +877,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         return Negotiate.WithModel(new ErrorPayload("Expiry cannot be empty")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    s.ProductKeyUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.KeyId, product, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    service.ProductKeyUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), _.KeyId, product, key, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")
@@ -973,9 +973,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         return Negotiate.WithModel(new ErrorPayload("Expiry cannot be empty")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    s.SSLCertificateInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), product, file, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    service.SSLCertificateInsert(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), product, file, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")
@@ -1070,9 +1070,9 @@ namespace CloudPanel.Modules.Company.Documentation
                         return Negotiate.WithModel(new ErrorPayload("Expiry cannot be empty")).WithStatusCode(HttpStatusCode.BadRequest);
                     }
 
-                    DocumentationModelService s = new DocumentationModelService();
+                    DocumentationModelService service = new DocumentationModelService();
 
-                    s.SSLCertificateUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), _.CertificateId, product, file, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
+                    service.SSLCertificateUpdate(CloudPanel.Settings.SettingsRetrieve.Read<string>("SQLCONNSTR"), CloudPanel.Settings.SettingsRetrieve.Read<string>(CloudPanel.Base.Settings.ApplicationSettings.FilesDirectory.VAR_DIR), _.CertificateId, product, file, expiry, Context.CurrentUser.Identity.Name, int.Parse(cid), reference);
 
                     return Negotiate.WithAllowedMediaRange("text/html")
                         .WithView("Partials/ModuleReloader.cshtml")

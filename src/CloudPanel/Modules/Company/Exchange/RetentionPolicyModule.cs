@@ -26,34 +26,34 @@ namespace CloudPanel.Modules.Company.Exchange {
                 dynamic exchPowershell = null;
                 try {
                     string companyCode = _.CompanyCode;
-                    var ob = this.Bind<exch_RetentionPolicies>("RetentionId");
-                    ob.CompanyCode = companyCode;
-                    if (string.IsNullOrEmpty(ob.Name)) throw new MissingFieldException("Missing field Name");
-                    if (string.IsNullOrEmpty(ob.Description)) throw new MissingFieldException("Missing field Description");
+                    var policy = this.Bind<exch_RetentionPolicies>("RetentionId");
+                    policy.CompanyCode = companyCode;
+                    if (string.IsNullOrEmpty(policy.Name)) throw new MissingFieldException("Missing field Name");
+                    if (string.IsNullOrEmpty(policy.Description)) throw new MissingFieldException("Missing field Description");
 
                     db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
                     db.Database.Connection.Open();
                     var companyTags = new List<exch_RetentionTags>();
-                    if (ob.RetentionPolicyTagLinks != null && ob.RetentionPolicyTagLinks.Length > 0) {
-                        foreach (string tag in ob.RetentionPolicyTagLinks) {
+                    if (policy.RetentionPolicyTagLinks != null && policy.RetentionPolicyTagLinks.Length > 0) {
+                        foreach (string tag in policy.RetentionPolicyTagLinks) {
                             Guid sentTagGuid = Guid.Parse(tag);
                             var foundTag = db.exch_RetentionTags.FirstOrDefault(x => x.CompanyCode == companyCode && x.TagGuid == sentTagGuid);
                             if (foundTag != null) companyTags.Add(foundTag);
                         }
-                        ob.RetentionPolicyTagLinks = companyTags.Select(x => x.TagGuid.ToString()).ToArray();
+                        policy.RetentionPolicyTagLinks = companyTags.Select(x => x.TagGuid.ToString()).ToArray();
                     }
 
                     exchPowershell = ExchPowershell.GetClass(SettingsGetters.ExchangeUri, SettingsRetrieve.Read<string>("AD_USERNAME"), SettingsRetrieve.ReadDecrypt("AD_PASSWORD"), SettingsRetrieve.Read<string>("AD_PRIMARYDC"), SettingsRetrieve.Read<string>("EX_CONNECTION"), SettingsRetrieve.Read<int>("EX_VERSION"));
-                    RetentionPolicy newPolicy = exchPowershell.New_RetentionPolicy(new RetentionPolicy() { Name = ob.Name, RetentionPolicyTagLinks = ob.RetentionPolicyTagLinks });
+                    RetentionPolicy newPolicy = exchPowershell.New_RetentionPolicy(new RetentionPolicy() { Name = policy.Name, RetentionPolicyTagLinks = policy.RetentionPolicyTagLinks });
                     actions.AddAction(Rollback.Actions.Exch_New_RetentionPolicy, newPolicy.Guid.ToString());
 
-                    ob.RetentionId = newPolicy.Guid;
+                    policy.RetentionId = newPolicy.Guid;
 
-                    ob.RetentionPolicyToTags = new List<exch_RetentionTagToPolicy>();
+                    policy.RetentionPolicyToTags = new List<exch_RetentionTagToPolicy>();
                     foreach (var foundTag in companyTags) {
-                        ob.RetentionPolicyToTags.Add(new exch_RetentionTagToPolicy() { RetentionId = newPolicy.Guid, TagGuid = foundTag.TagGuid });
+                        policy.RetentionPolicyToTags.Add(new exch_RetentionTagToPolicy() { RetentionId = newPolicy.Guid, TagGuid = foundTag.TagGuid });
                     }
-                    db.exch_RetentionPolicies.Add(ob);
+                    db.exch_RetentionPolicies.Add(policy);
                     db.SaveChanges();
 
                     return Negotiate.WithModel(new { success = "Successfully created retention policy" });
@@ -75,9 +75,9 @@ namespace CloudPanel.Modules.Company.Exchange {
                 dynamic exchPowershell = null;
                 try {
                     string companyCode = _.CompanyCode;
-                    var ob = this.Bind<exch_RetentionPolicies>("RetentionId");
-                    if (string.IsNullOrEmpty(ob.Name)) throw new MissingFieldException("Missing field Name");
-                    if (string.IsNullOrEmpty(ob.Description)) throw new MissingFieldException("Missing field Description");
+                    var policy = this.Bind<exch_RetentionPolicies>("RetentionId");
+                    if (string.IsNullOrEmpty(policy.Name)) throw new MissingFieldException("Missing field Name");
+                    if (string.IsNullOrEmpty(policy.Description)) throw new MissingFieldException("Missing field Description");
 
                     db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
                     db.Database.Connection.Open();
@@ -86,19 +86,19 @@ namespace CloudPanel.Modules.Company.Exchange {
                     var foundPolicy = db.exch_RetentionPolicies.FirstOrDefault(x => x.CompanyCode == companyCode && x.RetentionId == retentionId);
                     if (foundPolicy == null) throw new Exception("Unable to find retention policy in the database");
 
-                    if (ob.RetentionPolicyTagLinks != null && ob.RetentionPolicyTagLinks.Length > 0) {
-                        var requestedTags = ob.RetentionPolicyTagLinks.Select(x => Guid.Parse(x)).ToList();
+                    if (policy.RetentionPolicyTagLinks != null && policy.RetentionPolicyTagLinks.Length > 0) {
+                        var requestedTags = policy.RetentionPolicyTagLinks.Select(x => Guid.Parse(x)).ToList();
                         var companyTagGuids = db.exch_RetentionTags.Where(x => x.CompanyCode == companyCode && requestedTags.Contains(x.TagGuid)).Select(x => x.TagGuid).ToList();
-                        ob.RetentionPolicyTagLinks = companyTagGuids.Select(x => x.ToString()).ToArray();
+                        policy.RetentionPolicyTagLinks = companyTagGuids.Select(x => x.ToString()).ToArray();
                     }
 
                     exchPowershell = ExchPowershell.GetClass(SettingsGetters.ExchangeUri, SettingsRetrieve.Read<string>("AD_USERNAME"), SettingsRetrieve.ReadDecrypt("AD_PASSWORD"), SettingsRetrieve.Read<string>("AD_PRIMARYDC"), SettingsRetrieve.Read<string>("EX_CONNECTION"), SettingsRetrieve.Read<int>("EX_VERSION"));
-                    exchPowershell.Set_RetentionPolicy(retentionId.ToString(), new RetentionPolicy() { Name = ob.Name, RetentionPolicyTagLinks = ob.RetentionPolicyTagLinks });
+                    exchPowershell.Set_RetentionPolicy(retentionId.ToString(), new RetentionPolicy() { Name = policy.Name, RetentionPolicyTagLinks = policy.RetentionPolicyTagLinks });
 
-                    if (ob.RetentionPolicyTagLinks == null || ob.RetentionPolicyTagLinks.Length < 1) {
+                    if (policy.RetentionPolicyTagLinks == null || policy.RetentionPolicyTagLinks.Length < 1) {
                         db.exch_RetentionTagToPolicy.RemoveRange(db.exch_RetentionTagToPolicy.Where(x => x.RetentionId == foundPolicy.RetentionId));
                     } else {
-                        var linkedTags = ob.RetentionPolicyTagLinks.Select(x => Guid.Parse(x)).ToList();
+                        var linkedTags = policy.RetentionPolicyTagLinks.Select(x => Guid.Parse(x)).ToList();
                         var removeTags = db.exch_RetentionTagToPolicy.Where(x => x.RetentionId == retentionId && !linkedTags.Contains(x.TagGuid)).ToList();
                         if (removeTags != null) db.exch_RetentionTagToPolicy.RemoveRange(removeTags);
 
@@ -109,8 +109,8 @@ namespace CloudPanel.Modules.Company.Exchange {
                         }
                     }
 
-                    foundPolicy.Name = ob.Name;
-                    foundPolicy.Description = ob.Description;
+                    foundPolicy.Name = policy.Name;
+                    foundPolicy.Description = policy.Description;
                     db.SaveChanges();
 
                     return Negotiate.WithModel(new { success = "Successfully updated retention policy" });
@@ -162,10 +162,10 @@ namespace CloudPanel.Modules.Company.Exchange {
                 dynamic exchPowershell = null;
                 try {
                     string companyCode = _.CompanyCode;
-                    var ob = this.Bind<exch_RetentionTags>("AgeLimitForRetention");
-                    ob.CompanyCode = companyCode;
-                    if (string.IsNullOrEmpty(ob.Name)) throw new MissingFieldException("Missing field Name");
-                    if (string.IsNullOrEmpty(ob.RetentionAction)) throw new MissingFieldException("Missing field RetentionAction");
+                    var tag = this.Bind<exch_RetentionTags>("AgeLimitForRetention");
+                    tag.CompanyCode = companyCode;
+                    if (string.IsNullOrEmpty(tag.Name)) throw new MissingFieldException("Missing field Name");
+                    if (string.IsNullOrEmpty(tag.RetentionAction)) throw new MissingFieldException("Missing field RetentionAction");
                     if (!Request.Form.AgeLimitForRetention.HasValue) throw new MissingFieldException("Missing field AgeLimitForRetention");
 
                     TimeSpan? ts = null;
@@ -173,17 +173,17 @@ namespace CloudPanel.Modules.Company.Exchange {
                         if (!Request.Form.AgeLimitForRetentionDays.HasValue) throw new MissingFieldException("Missing field AgeLimitForRetentionDays");
                         string tsString = (string)Request.Form.AgeLimitForRetentionDays.Value;
                         ts = new TimeSpan(int.Parse(tsString), 0, 0, 0);
-                        ob.AgeLimitForRetention = ts.Value.Ticks;
+                        tag.AgeLimitForRetention = ts.Value.Ticks;
                     }
 
                     exchPowershell = ExchPowershell.GetClass(SettingsGetters.ExchangeUri, SettingsRetrieve.Read<string>("AD_USERNAME"), SettingsRetrieve.ReadDecrypt("AD_PASSWORD"), SettingsRetrieve.Read<string>("AD_PRIMARYDC"), SettingsRetrieve.Read<string>("EX_CONNECTION"), SettingsRetrieve.Read<int>("EX_VERSION"));
-                    RetentionPolicyTag newTag = exchPowershell.New_RetentionPolicyTag(new RetentionPolicyTag() { Name = ob.Name, RetentionAction = (RetentionPolicyTagAction)Enum.Parse(typeof(RetentionPolicyTagAction), ob.RetentionAction), RetentionType = (RetentionPolicyTagType)Enum.Parse(typeof(RetentionPolicyTagType), ob.RetentionType), AgeLimitForRetention = ts, Comment = ob.Comment });
+                    RetentionPolicyTag newTag = exchPowershell.New_RetentionPolicyTag(new RetentionPolicyTag() { Name = tag.Name, RetentionAction = (RetentionPolicyTagAction)Enum.Parse(typeof(RetentionPolicyTagAction), tag.RetentionAction), RetentionType = (RetentionPolicyTagType)Enum.Parse(typeof(RetentionPolicyTagType), tag.RetentionType), AgeLimitForRetention = ts, Comment = tag.Comment });
                     actions.AddAction(Rollback.Actions.Exch_New_RetentionPolicyTag, newTag.Guid.ToString());
 
-                    ob.TagGuid = newTag.Guid;
+                    tag.TagGuid = newTag.Guid;
 
                     db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
-                    db.exch_RetentionTags.Add(ob);
+                    db.exch_RetentionTags.Add(tag);
                     db.SaveChanges();
 
                     return Negotiate.WithModel(new { success = "Successfully created retention tag" });
@@ -206,17 +206,17 @@ namespace CloudPanel.Modules.Company.Exchange {
                 try {
                     string companyCode = _.CompanyCode;
                     Guid tagGuid = _.TagGuid;
-                    var ob = this.Bind<exch_RetentionTags>("AgeLimitForRetention");
-                    if (string.IsNullOrEmpty(ob.Name)) throw new MissingFieldException("Missing field Name");
-                    if (string.IsNullOrEmpty(ob.RetentionAction)) throw new MissingFieldException("Missing field RetentionAction");
+                    var tag = this.Bind<exch_RetentionTags>("AgeLimitForRetention");
+                    if (string.IsNullOrEmpty(tag.Name)) throw new MissingFieldException("Missing field Name");
+                    if (string.IsNullOrEmpty(tag.RetentionAction)) throw new MissingFieldException("Missing field RetentionAction");
                     if (!Request.Form.AgeLimitForRetention.HasValue) throw new MissingFieldException("Missing field AgeLimitForRetention");
 
                     db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
                     var foundTag = db.exch_RetentionTags.FirstOrDefault(x => x.CompanyCode == companyCode && x.TagGuid == tagGuid);
                     if (foundTag == null) throw new Exception("Unable to find retention tag in the database");
-                    foundTag.Name = ob.Name;
-                    foundTag.RetentionAction = ob.RetentionAction;
-                    foundTag.Comment = ob.Comment;
+                    foundTag.Name = tag.Name;
+                    foundTag.RetentionAction = tag.RetentionAction;
+                    foundTag.Comment = tag.Comment;
                     foundTag.AgeLimitForRetention = null;
 
                     TimeSpan? ts = null;
@@ -228,7 +228,7 @@ namespace CloudPanel.Modules.Company.Exchange {
                     }
 
                     exchPowershell = ExchPowershell.GetClass(SettingsGetters.ExchangeUri, SettingsRetrieve.Read<string>("AD_USERNAME"), SettingsRetrieve.ReadDecrypt("AD_PASSWORD"), SettingsRetrieve.Read<string>("AD_PRIMARYDC"), SettingsRetrieve.Read<string>("EX_CONNECTION"), SettingsRetrieve.Read<int>("EX_VERSION"));
-                    exchPowershell.Set_RetentionPolicyTag(foundTag.TagGuid.ToString(), new RetentionPolicyTag() { Name = ob.Name, RetentionAction = (RetentionPolicyTagAction)Enum.Parse(typeof(RetentionPolicyTagAction), ob.RetentionAction), AgeLimitForRetention = ts, Comment = ob.Comment });
+                    exchPowershell.Set_RetentionPolicyTag(foundTag.TagGuid.ToString(), new RetentionPolicyTag() { Name = tag.Name, RetentionAction = (RetentionPolicyTagAction)Enum.Parse(typeof(RetentionPolicyTagAction), tag.RetentionAction), AgeLimitForRetention = ts, Comment = tag.Comment });
 
                     db.SaveChanges();
                     return Negotiate.WithModel(new { success = "Successfully updated retention tag" });

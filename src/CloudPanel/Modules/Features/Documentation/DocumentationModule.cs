@@ -152,13 +152,13 @@ namespace CloudPanel.Modules.Features.Documentation
                     }
                 },
                 c => !c.Request.Accept("text/html"));
-            Get("/categories/{id:int}", dynamic =>
+            Get("/categories/{id:int}", _ =>
             {
                 CloudPanelContext db = null;
                 try
                 {
                     db = new CloudPanelContext(SettingsRetrieve.Read<string>("SQLCONNSTR"));
-                    int categoryId = dynamic.id;
+                    int categoryId = _.id;
                     var category = db.Doc_Category.FirstOrDefault(x => x.CategoryId == categoryId);
                     return Negotiate.WithModel(new
                         {
