@@ -13,7 +13,6 @@ start_db() {
         rm -f /var/run/postgresql/.s.PGSQL.5432.lock
         pg_ctlcluster 15 main start
     fi
-    for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
     su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='cloudpanel'\"" | grep -q 1 ||
         su postgres -c "psql -c \"CREATE ROLE cloudpanel LOGIN PASSWORD 'cloudpanel'\""
     [ -z "$FRESH" ] || su postgres -c "dropdb --if-exists cloudpanel"
